@@ -1,0 +1,5 @@
+using System.IO.Compression;
+
+namespace Civ_1_5_Remastered.Machine.Library
+{
+}

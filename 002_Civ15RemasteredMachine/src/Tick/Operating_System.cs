@@ -1,0 +1,3 @@
+namespace Civ_1_5_Remastered.Machine.Tick
+{
+}
