@@ -83,7 +83,7 @@ namespace Civ_1_5_Remastered.Machine.Library
 
         int FindSubtext(ushort charactersFirstAddress, ushort charactersSecondAddress);
 
-        string IntegerToText(int amount, short baseAlternate);
+        string IntegerToText(int amount, short baseAlternate = 10);
 
         int CurrentTime(uint momentAddress);
 

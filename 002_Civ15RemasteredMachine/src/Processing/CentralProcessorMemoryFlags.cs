@@ -15,6 +15,9 @@ namespace Civ_1_5_Remastered.Machine.Processing
         ReadWrite = CentralProcessorMemoryFlags.Read | CentralProcessorMemoryFlags.Write,
         ReadWarning = 0b0000_0100,
         WriteWarning = 0b0000_1000,
-        AccessNotAllowed = 0b0001_0000
+        AccessNotAllowed = 0b0001_0000,
+        Execute = 0b0010_0000,
+        Stack = 0b0100_0000,
+        Check = CentralProcessorMemoryFlags.ReadWarning | CentralProcessorMemoryFlags.WriteWarning
     }
 }
