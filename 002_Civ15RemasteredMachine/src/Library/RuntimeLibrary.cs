@@ -138,9 +138,9 @@ namespace Civ_1_5_Remastered.Machine.Library
         }
 
         /// <summary>
-        /// fopen(): "r" reads an existing file, "w" creates or empties one, "a" appends, "+" adds
-        /// the other direction, "t" reads and writes text (line ends read as 10), otherwise
-        /// bytes pass unchanged. Returns the stream, or 0 when it can't be opened.
+        /// fopen(): "r" reads an existing file, "w" creates or empties one, "a" appends, "+" after
+        /// "r" or "w" adds the other direction; with "t" line ends read as 10, otherwise bytes
+        /// pass unchanged. Returns the stream, or 0 when it can't be opened.
         /// </summary>
         public short OpenStream(string documentName, string style)
         {
@@ -152,8 +152,6 @@ namespace Civ_1_5_Remastered.Machine.Library
                 _ => FileMode.Open
             };
             FileAccess access = update ? FileAccess.ReadWrite : style[0] == 'r' ? FileAccess.Read : FileAccess.Write;
-            if(mode == FileMode.Append && update)
-                mode = FileMode.OpenOrCreate;
             short handle = this.Open(documentName, mode, access, style.Contains('t') ? FileStreamType.Text : FileStreamType.Binary);
             return handle < 0 ? (short)0 : handle;
         }

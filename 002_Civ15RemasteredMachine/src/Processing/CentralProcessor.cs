@@ -30,8 +30,8 @@ namespace Civ_1_5_Remastered.Machine.Processing
         /// </summary>
         private const long TimerInput = 1193182;
         /// <summary>
-        /// Offset, in the data segment that was current when the clock was allowed, of the word
-        /// the timer counts down per interrupt: 19886 gives 60 interrupts a second.
+        /// Offset, in the data segment that was current when the clock was allowed, of the game's
+        /// fixed rate, the timer count between two interrupts: 19886 gives 60 a second.
         /// </summary>
         private const ushort TimerRateDisplacement = 0x48;
         /// <summary>
@@ -50,11 +50,18 @@ namespace Civ_1_5_Remastered.Machine.Processing
         private readonly int gameThread = Environment.CurrentManagedThreadId;
         private readonly ManualResetEventSlim quitSignal = new ManualResetEventSlim(false);
         /// <summary>
+        /// For each address, the warning and no-access flags of the zones that hold it, as the
+        /// zones were when watchedZones was noted.
+        /// </summary>
+        private readonly byte[] watchedAddresses = new byte[0x100000];
+        /// <summary>
         /// Zones already reported, with the access (ReadWarning or WriteWarning) that hit them.
         /// </summary>
         private readonly HashSet<(CentralProcessorMemoryRegion, CentralProcessorMemoryFlags)> reportedZones =
             new HashSet<(CentralProcessorMemoryRegion, CentralProcessorMemoryFlags)>();
 
+        private (CentralProcessorMemoryRegion Zone, uint Origin, uint Extent, CentralProcessorMemoryFlags Flags)[] watchedZones =
+            Array.Empty<(CentralProcessorMemoryRegion, uint, uint, CentralProcessorMemoryFlags)>();
         private volatile bool quitting;
         private bool allowClock;
         private bool interruptsEnabled = true;
@@ -447,6 +454,8 @@ namespace Civ_1_5_Remastered.Machine.Processing
             if(--this.pollCountdown > 0)
                 return;
             this.pollCountdown = PollInterval;
+            if(!this.WatchIsCurrent())
+                this.Watch();
             this.Deliver();
         }
 
@@ -566,17 +575,65 @@ namespace Civ_1_5_Remastered.Machine.Processing
         /// </summary>
         private void Inspect(uint linearAddress, uint extent, CentralProcessorMemoryFlags warning)
         {
-            List<CentralProcessorMemoryRegion> zones = this.storage.StorageZones;
-            for(int index = 0; index < zones.Count; index++)
+            if(this.watchedZones.Length != this.storage.StorageZones.Count)
+                this.Watch();
+            byte markers = (byte)(warning | CentralProcessorMemoryFlags.AccessNotAllowed);
+            for(uint place = 0; place < extent; place++)
             {
-                CentralProcessorMemoryRegion zone = zones[index];
+                if((this.watchedAddresses[(linearAddress + place) & 0xFFFFF] & markers) != 0)
+                {
+                    this.Report(linearAddress, extent, warning);
+                    return;
+                }
+            }
+        }
+
+        private void Report(uint linearAddress, uint extent, CentralProcessorMemoryFlags warning)
+        {
+            foreach(CentralProcessorMemoryRegion zone in this.storage.StorageZones)
+            {
                 if((zone.PermissionMarkers & (warning | CentralProcessorMemoryFlags.AccessNotAllowed)) != 0 &&
-                   extent != 0 && zone.VerifyOverlap(linearAddress, extent) && this.reportedZones.Add((zone, warning)))
+                   zone.VerifyOverlap(linearAddress, extent) && this.reportedZones.Add((zone, warning)))
                 {
                     string access = warning == CentralProcessorMemoryFlags.ReadWarning ? "Read" : "Write";
                     this.Journal.EmitLine($"{access} of zone {zone} at 0x{linearAddress:x5} ({zone.PermissionMarkers})");
                 }
             }
+        }
+
+        /// <summary>
+        /// Marks every address of a zone with warning or no-access flags, and notes the zones as
+        /// they are now, so a change to them is seen (a zone added at the next access, any other
+        /// change at the next poll).
+        /// </summary>
+        private void Watch()
+        {
+            List<CentralProcessorMemoryRegion> zones = this.storage.StorageZones;
+            Array.Clear(this.watchedAddresses);
+            this.watchedZones = new (CentralProcessorMemoryRegion, uint, uint, CentralProcessorMemoryFlags)[zones.Count];
+            for(int index = 0; index < zones.Count; index++)
+            {
+                CentralProcessorMemoryRegion zone = zones[index];
+                this.watchedZones[index] = (zone, zone.Origin, zone.Extent, zone.PermissionMarkers);
+                byte markers = (byte)(zone.PermissionMarkers & (CentralProcessorMemoryFlags.ReadWarning |
+                    CentralProcessorMemoryFlags.WriteWarning | CentralProcessorMemoryFlags.AccessNotAllowed));
+                for(uint place = 0; markers != 0 && place < zone.Extent; place++)
+                    this.watchedAddresses[(zone.Origin + place) & 0xFFFFF] |= markers;
+            }
+        }
+
+        private bool WatchIsCurrent()
+        {
+            List<CentralProcessorMemoryRegion> zones = this.storage.StorageZones;
+            if(this.watchedZones.Length != zones.Count)
+                return false;
+            for(int index = 0; index < zones.Count; index++)
+            {
+                CentralProcessorMemoryRegion zone = zones[index];
+                if(this.watchedZones[index] != (zone, zone.Origin, zone.Extent, zone.PermissionMarkers))
+                    return false;
+            }
+            return true;
         }
     }
 }
