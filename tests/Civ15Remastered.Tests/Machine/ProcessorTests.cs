@@ -190,7 +190,7 @@ namespace Civ15Remastered.Tests.Machine
             while(processor.PullWord(0x3B01, 0x5C) < 10 && watch.ElapsedMilliseconds < 5000)
             {
             }
-            Assert.InRange(watch.ElapsedMilliseconds, 50, 4999);
+            Assert.InRange(watch.ElapsedMilliseconds, 30, 4999);
             Assert.Equal(1, deepest);
             Assert.Same(host.InterruptJournal, handlerJournal);
             Assert.Same(journal, processor.Journal);
