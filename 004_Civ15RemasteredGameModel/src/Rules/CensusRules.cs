@@ -69,7 +69,7 @@ public static class CitizenSpecialistRules
     /// <summary>
     /// The specialist a citizen slot holds.
     /// </summary>
-    public enum SpecialistType : ushort { Entertainer, Taxman, Scientist }
+    public enum SpecialistType : ushort { Entertainer, Taxman, Scientist, LowGrowthEntertainer = Entertainer }
 
     /// <returns>The <see cref="CityRadiusOffsets"/> index of the delta, or -1.</returns>
     public static int FindCityTileIndex(

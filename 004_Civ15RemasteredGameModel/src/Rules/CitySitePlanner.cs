@@ -52,7 +52,7 @@ public static class CitySitePlanner
             {
                 if (Math.Abs(horizontal) == 2 && Math.Abs(vertical) == 2) continue;
                 var column = Wrap(tile.X + horizontal);
-                var (food, trade, shield) = map.TerrainYield(map.Terrain(column, row));
+                var (food, shield, trade) = map.TerrainYield(map.Terrain(column, row));
                 // For example, a tile yielding (2 food, 1 trade, 1 shield) adds 6 + 2 + 1 = 9.
                 score += 3 * food + 2 * trade + shield;
                 if (map.HasSpecialResource(column, row)) score += 3;

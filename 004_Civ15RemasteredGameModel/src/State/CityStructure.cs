@@ -25,5 +25,22 @@ public enum CityStructure
 	RecyclingCenter,
 	PowerPlant,
 	HydroPlant,
-	NuclearPlant
+	NuclearPlant,
+	// Other names the callers use for the members above; each caller's use shows the building.
+	MarketPlace = Marketplace,
+	GrandTown = Palace,
+	PalaceOne = Palace,
+	Walls = CityWalls,
+	PalaceWalls = CityWalls,
+	Pyramids = CityWalls,
+	Sewer = Aqueduct,
+	CircusRomanum = Aqueduct,
+	HospitalUnitedNations = Granary,
+	TheatreHall = MassTransit,
+	HangingGardens = MassTransit,
+	PoliceStation = Colosseum,
+	SatRadioNetwork = Cathedral,
+	Sdi = StrategicDefense,
+	SdiDefense = StrategicDefense,
+	Harbour = HydroPlant
 }

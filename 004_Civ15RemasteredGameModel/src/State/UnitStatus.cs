@@ -20,5 +20,6 @@ public enum UnitStatus
 	/// </summary>
 	SettlerBuildFortress = 0xC0,
 	SettlerCleanPollution = 0x82,
-	SettlerBuildMask = 0xC2
+	SettlerBuildMask = 0xC2,
+	Fairness = Sentry
 }

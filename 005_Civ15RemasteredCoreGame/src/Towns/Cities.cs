@@ -189,8 +189,8 @@ public partial class Cities : GameComponent, ICities
       this.CityTurn.Trade,
       this.CityTurn.PalaceDistance,
       owner.RegimeKind,
-      city.Has(MarketPlace),
-      city.Has(Harbor));
+      city.Has(Courthouse),
+      city.Has(Palace));
     // Trade and corruption are cut to bytes and the difference is stored signed, so net values
     // above 127 wrap negative.
     city.RootCommerce = (SByte)((UInt32)(Byte)this.CityTurn.Trade - (UInt32)(Byte)this.CityTurn.Corruption);
@@ -223,8 +223,8 @@ public partial class Cities : GameComponent, ICities
       this.CityTurn.Trade,
       this.CityTurn.PalaceDistance,
       owner.RegimeKind,
-      city.Has(MarketPlace),
-      city.Has(Harbor));
+      city.Has(Courthouse),
+      city.Has(Palace));
 
     var trade = (Int16)this.CityTurn.Trade;
     var corruption = (Int16)this.CityTurn.Corruption;
@@ -391,7 +391,7 @@ public partial class Cities : GameComponent, ICities
         this.DrawContentIcon(11);
     }
 
-    if (city.Has(Colosseum))
+    if (city.Has(Temple))
     {
       // Tech 26 gives 2, otherwise tech 25 gives 1. Wonder 6 adds 2 more with tech 26, else 1.
       if (this.Owner.Advisors.PlayerKnowsTechnology(ownerId, (Int16)26) != 0)

@@ -254,7 +254,7 @@ public class CityPanorama : GameComponent, ICityPanorama
                     Owner.Services.DrawPictureToScreen(Screen.BackScreenBox, (wrkWonderMapVal == 3 ? 80 : 0) + ((short)SceneryBoxField(wrkWonderMapVal, 0) < 10 ? -1 : 2) + (short)SceneryBoxField(wrkWonderMapVal, 0), wrkWonderMapVal <= 7 ? 0 : (short)SceneryBoxField(wrkWonderMapVal, 2) - 6, this.WonderPicture(wrkWonderMapVal));
             }
 
-            if (city.Has(CityStructure.CityWalls) && improvement != 19)
+            if (city.Has(CityStructure.PowerPlant) && improvement != 19)
             {
                 for (int wrkPicIdx0 = townIndex == Owner.World.MarvelTownIndex[7] ? 69 : 0; wrkPicIdx0 < 310; wrkPicIdx0 += 45)
                     Owner.Services.DrawPictureToScreenAlternate(Screen.BackScreenBox, wrkPicIdx0, 2, this.CityStructurePicture(17));
