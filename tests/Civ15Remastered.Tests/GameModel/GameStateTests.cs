@@ -116,6 +116,20 @@ namespace Civ15Remastered.Tests.GameModel
         }
 
         [Fact]
+        public void SightBitsWrapAtTheMapEdgeAsTownRevealsWriteThem()
+        {
+            // As a captured town's surroundings are revealed: column offsets added to column 0
+            // and cast to ushort.
+            ChartSightGrid sights = new GameState().ChartSight;
+            sbyte flag = 1 << 3;
+            foreach (int offset in new[] { -2, -1, 1 })
+                sights[(ushort)(offset + 0), 10] = (sbyte)(sights[(ushort)(offset + 0), 10] | flag);
+            Assert.Equal(new sbyte[] { flag, flag, 0, flag }, new[] { sights[78, 10], sights[79, 10], sights[0, 10], sights[1, 10] });
+            Assert.Equal(flag, sights[80 + 79, 10]);
+            Assert.Equal((80, 50), (sights.GetLength(0), sights.GetLength(1)));
+        }
+
+        [Fact]
         public void ProductionTallyAndHumanMarkersFollowTheTowns()
         {
             var world = new GameState();
