@@ -190,7 +190,7 @@ public partial class Cities : GameComponent, ICities
       this.CityTurn.PalaceDistance,
       owner.RegimeKind,
       city.Has(Courthouse),
-      city.Has(Palace));
+      city.Has(CityStructure.Palace));
     // Trade and corruption are cut to bytes and the difference is stored signed, so net values
     // above 127 wrap negative.
     city.RootCommerce = (SByte)((UInt32)(Byte)this.CityTurn.Trade - (UInt32)(Byte)this.CityTurn.Corruption);
@@ -224,7 +224,7 @@ public partial class Cities : GameComponent, ICities
       this.CityTurn.PalaceDistance,
       owner.RegimeKind,
       city.Has(Courthouse),
-      city.Has(Palace));
+      city.Has(CityStructure.Palace));
 
     var trade = (Int16)this.CityTurn.Trade;
     var corruption = (Int16)this.CityTurn.Corruption;
