@@ -15,8 +15,8 @@ namespace Civ_1_5_Remastered.GameModel.State;
 public sealed class GameState
 {
     /// <summary>
-    /// A fresh state holds the stock town labels; RestoreOriginalCivilizations copies them back
-    /// from a new instance.
+    /// A fresh state holds the stock town labels, numbered placeholders; RestoreOriginalCivilizations
+    /// copies them back from a new instance.
     /// </summary>
     public GameState()
     {
