@@ -1,4 +1,5 @@
 using Civ_1_5_Remastered.Foundation.Support;
+using MouseEventType = Civ_1_5_Remastered.Foundation.Support.PointerButtons;
 using Civ_1_5_Remastered.Imaging.Pictures;
 using Civ_1_5_Remastered.Imaging.Typefaces;
 using Civ_1_5_Remastered.Machine.Processing;
