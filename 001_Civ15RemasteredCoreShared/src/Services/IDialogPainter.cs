@@ -10,7 +10,7 @@ public interface IDialogPainter
 	bool ChoicesIndentTokenDown { get; set; }
 
 	// INDEX_MENU
-	ushort ShowMenu(ushort charactersAddress, int horizontalLocation, int verticalLocation, ushort marker);
+	ushort ShowMenu(ushort charactersAddress, int horizontalLocation, int verticalLocation, ushort marker = 1);
 
 	/// <summary>
 	/// Takes the menu as managed text instead of a DGROUP address.

@@ -10,12 +10,12 @@ namespace Civ_1_5_Remastered.Core.Shared.Services;
             /// <summary>
             /// Loads and displays a picture at a rectangular location.
             /// </summary>
-            void LoadPictureOrColors(short displayIndex, ushort horizontalLocation, ushort verticalLocation, GameText documentName, ushort swatchAddress);
+            void LoadPictureOrColors(short displayIndex, ushort horizontalLocation, ushort verticalLocation, GameText documentName, ushort swatchAddress = 0);
 
             /// <summary>
             /// Loads and displays a picture at a rectangular location from a document name string.
             /// </summary>
-            void LoadPictureOrColors(short displayIndex, ushort horizontalLocation, ushort verticalLocation, string fileName, ushort swatchAddress);
+            void LoadPictureOrColors(short displayIndex, ushort horizontalLocation, ushort verticalLocation, string fileName, ushort swatchAddress = 0);
 
             /// <summary>
             /// Loads an icon picture by document name.

@@ -20,7 +20,7 @@ namespace Civ_1_5_Remastered.Core.Shared.Services;
             /// <summary>
             /// Draw text to primary screen using a set of letters.
             /// </summary>
-            void DrawTextToPrimaryScreen(string text, int horizontalLocation, int verticalLocation, ushort style);
+            void DrawTextToPrimaryScreen(string text, int horizontalLocation, int verticalLocation, ushort style = 0);
 
             /// <summary>
             /// Draw text to primary screen using a set of letters (game text overload).
@@ -40,12 +40,12 @@ namespace Civ_1_5_Remastered.Core.Shared.Services;
             /// <summary>
             /// Draw centered text onto primary screen using a set of letters.
             /// </summary>
-            void DrawCenteredTextToPrimaryScreen(string text, int horizontalLocation, int verticalLocation, ushort style);
+            void DrawCenteredTextToPrimaryScreen(string text, int horizontalLocation, int verticalLocation, ushort style = 0);
 
             /// <summary>
             /// Draw centered text onto primary screen using a set of letters (game text overload).
             /// </summary>
-            void DrawCenteredTextToPrimaryScreen(GameText text, int horizontalLocation, int verticalLocation, ushort style);
+            void DrawCenteredTextToPrimaryScreen(GameText text, int horizontalLocation, int verticalLocation, ushort style = 0);
 
             /// <summary>
             /// Draw a centered shadow text  black onto alternate screen and white onto primary screen.

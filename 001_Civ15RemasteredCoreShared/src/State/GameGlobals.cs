@@ -543,7 +543,7 @@ namespace Civ_1_5_Remastered.Core.Shared.State
                 // that is the low byte, and the high byte keeps its value. For example, a word
                 // holding 0x1234 becomes 0x1200 after writing zero. The property is byte-typed and
                 // has no getter; read the whole word through DisabledLines.
-                set => disabledLines.Write(offset: 0, value);  // menu.cpp sets `DisabledLines.low = FALSE`.
+                set => disabledLines.Write(place: 0, value);  // menu.cpp sets `DisabledLines.low = FALSE`.
             }
             public ushort DefaultLine
             {
