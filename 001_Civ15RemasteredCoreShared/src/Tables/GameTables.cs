@@ -64,7 +64,7 @@ public sealed class GameTables(IGameEngine game)
 	/// <summary>
 	/// The byte at a DS address inside the tables.
 	/// </summary>
-	public byte Byte(ushort tableOffset) => Content[tableOffset - ContentAddress];
+	public byte Byte(ushort address) => Content[address - ContentAddress];
 
 	public static ushort TerrainText(int terrain) => (ushort)(TerrainAddress + 19 * terrain);
 	public static ushort TerrainTextAt(ushort recordOffset) => (ushort)(TerrainAddress + recordOffset);
