@@ -1,7 +1,6 @@
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Tables;
 using Civ_1_5_Remastered.Core.Shared.Texts;
-using Civ_1_5_Remastered.Foundation.Specifications;
 using Civ_1_5_Remastered.Foundation.Support;
 using Civ_1_5_Remastered.GameModel.Rules;
 using Civ_1_5_Remastered.GameModel.State;
@@ -119,7 +118,7 @@ public class CivilWar : GameComponent, ICivilWar
             ushort continentIndex = Owner.MapOperations.ObtainContinentIdentifier(
                 town.Place.X, town.Place.Y);
 
-            continentShares[continentIndex] += town.TrueExtent;
+            continentShares[continentIndex] += (ushort)town.TrueExtent;
 
             if (!town.Has(CityStructure.Palace))
                 continue;

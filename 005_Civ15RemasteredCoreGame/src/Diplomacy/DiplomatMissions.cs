@@ -1,16 +1,9 @@
 using Civ_1_5_Remastered.Core.Shared;
-using Civ_1_5_Remastered.Core.Shared.Globals;
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.State;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Core.Shared.Tables;
-using Civ_1_5_Remastered.Foundation.Files;
-using Civ_1_5_Remastered.Foundation.Logging;
-using Civ_1_5_Remastered.Foundation.System;
 using Civ_1_5_Remastered.Foundation.Support;
-using Civ_1_5_Remastered.Foundation.Time;
-using Civ_1_5_Remastered.Imaging.Math;
-using Civ_1_5_Remastered.Imaging.Media;
 using Civ_1_5_Remastered.Machine.Processing;
 using Civ_1_5_Remastered.GameModel.State;
 using Civ_1_5_Remastered.GameModel.Rules;

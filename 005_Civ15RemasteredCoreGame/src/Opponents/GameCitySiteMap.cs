@@ -39,7 +39,7 @@ internal sealed class GameCitySiteMap : ICitySiteMap
     /// The sbyte casts read yields as signed, so a stored byte of 255 gives -1. Fields 14, 15 and
     /// 16 are food, production and trade.
     /// </summary>
-    public (int Food, int Production, int Trade) TerrainYield(int terrain) =>
+    public (int Food, int Shield, int Trade) TerrainYield(int terrain) =>
         ((sbyte)owner.Tables.TerrainField(terrain, 14),
             (sbyte)owner.Tables.TerrainField(terrain, 15), (sbyte)owner.Tables.TerrainField(terrain, 16));
 }

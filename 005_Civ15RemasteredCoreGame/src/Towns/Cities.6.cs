@@ -1,11 +1,9 @@
 namespace Civ_1_5_Remastered.Core.Game.Towns;
 
 using System;
-using Civ_1_5_Remastered.Core.Shared.Messages;
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Core.Shared.Tables;
-using Civ_1_5_Remastered.Core.Shared.World;
 using Civ_1_5_Remastered.Foundation.Support;
 using Civ_1_5_Remastered.GameModel.State;
 

@@ -292,7 +292,7 @@ public partial class Cities : GameComponent, ICities
       if ((city.StructureMarkersLow & marker) != (UInt16)0)
       {
         round.Value += (UInt16)((Int16)this.CityTurn.Science / 2);
-        if (this.PlayerEnjoysWonderEffect(ownerId, (UInt16)12) != 0)
+        if (this.PlayerEnjoysWonderEffect(ownerId, 12) != 0)
           round.Value += (UInt16)((Int32)this.CityTurn.Science / 3);
       }
     }
@@ -359,7 +359,7 @@ public partial class Cities : GameComponent, ICities
     if ((Int32)marker != 1 || this.CityTurn.ScreenTab != (ushort)1 || (int)this.CityTurn.Happy == 0)
       return;
     this.DrawCitizenIcons(townIndex, (short)100, (short)round.IconVertical, round.Specialists, 92);
-    this.Owner.Services.DrawPictureToScreen(this.Screen.Box, 208, (Int16)round.IconVertical + (Int16)4, (Int32)this.Tables.SpritePicture((UInt16)14));
+    this.Owner.Services.DrawPictureToScreen(this.Screen.Box, 208, (Int16)round.IconVertical + (Int16)4, this.Tables.SpritePicture((UInt16)14));
     round.IconVertical += (UInt16)16;
     this.Owner.VideoCard.RenderLine(this.Screen.Box, (Int16)100, (short)round.IconVertical - (Int16)2, 222, (short)round.IconVertical - (Int16)2, (Byte)1);
   }
@@ -383,7 +383,7 @@ public partial class Cities : GameComponent, ICities
     {
       if (city.Has(SatRadioNetwork))
       {
-        var relief = (UInt16)(this.PlayerEnjoysWonderEffect(ownerId, (UInt16)9) != 0 ? 6 : 4);
+        var relief = (UInt16)(this.PlayerEnjoysWonderEffect(ownerId, 9) != 0 ? 6 : 4);
         this.CityTurn.Unhappy -= relief;
       }
 
@@ -398,7 +398,7 @@ public partial class Cities : GameComponent, ICities
         this.CityTurn.Unhappy -= (UInt16)2;
       else if (this.Owner.Advisors.PlayerKnowsTechnology(ownerId, (Int16)25) != 0)
         --this.CityTurn.Unhappy;
-      if (this.PlayerEnjoysWonderEffect(ownerId, (UInt16)6) != 0)
+      if (this.PlayerEnjoysWonderEffect(ownerId, 6) != 0)
       {
         var relief = (UInt16)(this.Owner.Advisors.PlayerKnowsTechnology(ownerId, (Int16)26) != 0 ? 2 : 1);
         this.CityTurn.Unhappy -= relief;
@@ -450,7 +450,7 @@ public partial class Cities : GameComponent, ICities
           ++round.UnitsAway;
           if (drawTile && (Int16)round.UnitsAway <= (Int16)3)
           {
-            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.IconHorizontal, (Int16)round.IconVertical - (Int16)1, (Int32)this.Tables.SpritePicture((UInt32)(this.troops.Pull(ownerId, (int)createdUnitId, 3) + (int)ownerId * 32 + 64)));
+            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.IconHorizontal, (Int16)round.IconVertical - (Int16)1, this.Tables.SpritePicture((UInt32)(this.troops.Pull(ownerId, (int)createdUnitId, 3) + (int)ownerId * 32 + 64)));
             round.IconHorizontal -= (UInt16)2;
           }
         }
@@ -478,7 +478,7 @@ public partial class Cities : GameComponent, ICities
     {
       // Each attacker away adds 1 unhappy, or 0 with wonder 16, plus one more under regime 5.
       // Example: regime 5 without the wonder and 3 away give 6.
-      round.Value = this.PlayerEnjoysWonderEffect(ownerId, (UInt16)16) >= 1 ? (UInt16)0 : (UInt16)1;
+      round.Value = this.PlayerEnjoysWonderEffect(ownerId, 16) >= 1 ? (UInt16)0 : (UInt16)1;
       if ((Int32)owner.RegimeKind == 5)
         ++round.Value;
       if ((int)round.Value != 0)
@@ -489,7 +489,7 @@ public partial class Cities : GameComponent, ICities
         {
           for (round.NewUnit = (UInt16)0; (int)awayPenalty > (int)(Int16)round.NewUnit; ++round.NewUnit)
           {
-            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.IconHorizontal, (Int16)round.IconVertical + (Int16)4, (Int32)this.Tables.SpritePicture((UInt16)13));
+            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.IconHorizontal, (Int16)round.IconVertical + (Int16)4, this.Tables.SpritePicture((UInt16)13));
             round.IconHorizontal -= (UInt16)2;
           }
         }
@@ -509,14 +509,14 @@ public partial class Cities : GameComponent, ICities
     var ownerId = (Int16)this.CityTurn.Owner;
     // Snapshot of the balance. The Wonders row is drawn only when wonders changed it.
     round.Value = (UInt16)((Int32)this.CityTurn.Happy - (Int32)this.CityTurn.Unhappy);
-    if (this.PlayerEnjoysWonderEffect(ownerId, (UInt16)2) != 0)
+    if (this.PlayerEnjoysWonderEffect(ownerId, 2) != 0)
       ++this.CityTurn.Happy;
-    if (this.PlayerEnjoysWonderEffect(ownerId, (UInt16)21) != 0)
+    if (this.PlayerEnjoysWonderEffect(ownerId, 21) != 0)
       ++this.CityTurn.Happy;
     if (this.ObtainWonderCityIdentifier(11) == (UInt16)townIndex)
       this.CityTurn.Unhappy = (UInt16)0;
     // Cities on the same continent as wonder 13's city lose 2 unhappy.
-    if (this.PlayerEnjoysWonderEffect(ownerId, (UInt16)13) != 0)
+    if (this.PlayerEnjoysWonderEffect(ownerId, 13) != 0)
     {
       var godMaopTown = this.Owner.World.MarvelTownIndex[13];
       var marvelContinent = this.Owner.MapOperations.ObtainContinentIdentifier(this.Owner.World.Towns[godMaopTown].Place.X, this.Owner.World.Towns[godMaopTown].Place.Y);
@@ -662,32 +662,32 @@ public partial class Cities : GameComponent, ICities
     if ((Int32)this.troops.PullSigned(ownerId, (int)index, 3) < 26)
     {
       if ((int)this.CityTurn.UnitUpkeep != 0)
-        this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)8, round.DrawVertical + (Int16)12, (Int32)this.Tables.SpritePicture((UInt32)9));
+        this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)8, round.DrawVertical + (Int16)12, this.Tables.SpritePicture((UInt32)9));
       if ((int)this.troops.Pull(ownerId, (int)index, 3) == 0)
       {
-        this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, round.DrawVertical + (Int16)12, (Int32)this.Tables.SpritePicture((UInt32)8));
+        this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, round.DrawVertical + (Int16)12, this.Tables.SpritePicture((UInt32)8));
         // Kind 0 units show one sprite 8, or two under regime 2 or above.
         if ((int)owner.RegimeKind >= 2)
-          this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)2, round.DrawVertical + (Int16)12, (Int32)this.Tables.SpritePicture((UInt32)8));
+          this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)2, round.DrawVertical + (Int16)12, this.Tables.SpritePicture((UInt32)8));
       }
       else
       {
-        round.Value = this.PlayerEnjoysWonderEffect(ownerId, (UInt16)16) >= 1 ? (UInt16)0 : (UInt16)1;
+        round.Value = this.PlayerEnjoysWonderEffect(ownerId, 16) >= 1 ? (UInt16)0 : (UInt16)1;
         if ((Int32)owner.RegimeKind == 5)
           ++round.Value;
         // Under regime 4 or above this marks units that cause unhappiness in the field: kind field
         // 14 equal to 1, or away from the city tile. A penalty of 2 draws two marks.
         if ((Int32)owner.RegimeKind >= 4 && (int)round.Value != 0 && MilitaryUnhappinessRules.CausesUnhappinessAway((int)this.troops.Pull(ownerId, (int)index, 3), (int)this.troops.KindField(ownerId, (int)index, 20)) && ((int)this.troops.KindField(ownerId, (int)index, 14) == 1 || (int)this.troops.Pull(ownerId, (int)index, 1) != (Byte)(SByte)city.Place.X || (int)this.troops.Pull(ownerId, (int)index, 2) != (Byte)(SByte)city.Place.Y))
         {
-          this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, round.DrawVertical + (Int16)12, (Int32)this.Tables.SpritePicture((UInt32)13));
+          this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, round.DrawVertical + (Int16)12, this.Tables.SpritePicture((UInt32)13));
           if ((Int16)round.Value > (Int16)1)
-            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)2, round.DrawVertical + (Int16)12, (Int32)this.Tables.SpritePicture((UInt32)13));
+            this.Owner.Services.DrawPictureToScreen(this.Screen.Box, round.DrawHorizontal + (Int16)2, round.DrawVertical + (Int16)12, this.Tables.SpritePicture((UInt32)13));
         }
       }
     }
 
     // Unit sprite index is kind + owner * 32 + 64.
-    this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, (Int16)round.DrawVertical, (Int32)this.Tables.SpritePicture((UInt32)(this.troops.Pull(ownerId, (int)index, 3) + (int)ownerId * 32 + 64)));
+    this.Owner.Services.DrawPictureToScreen(this.Screen.Box, (Int16)round.DrawHorizontal, (Int16)round.DrawVertical, this.Tables.SpritePicture((UInt32)(this.troops.Pull(ownerId, (int)index, 3) + (int)ownerId * 32 + 64)));
     this.DrawMiniMapDot(this.troops.Pull(ownerId, (int)index, 1), this.troops.Pull(ownerId, (int)index, 2), (Byte)7);
     // Seven units fit in a row, x 8 to 104. Rows run 69, 85, 77 and then 69 again.
     round.DrawHorizontal += (UInt16)16;

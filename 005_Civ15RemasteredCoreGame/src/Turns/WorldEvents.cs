@@ -1303,7 +1303,7 @@ public class WorldEvents : GameComponent, IWorldEvents
         Owner.World.Participants[ownerIndex].Gold -= (short)Owner.Helpers.ClampValue(Owner.World.Participants[ownerIndex].Gold / 3, 0, 10 * (short)Tables.BuildingWord(24 + wonderIndex, 24) - Owner.World.Towns[roll].MaterialsTally);
         if (MapView.WorldMapView != 1)
         {
-            Owner.Services.PerformSound(Tables.LeaderWord(Owner.World.Participants[ownerIndex].ChiefVisuals, 54));
+            Owner.Services.PerformSound(Tables.LeaderWord(Owner.World.Participants[ownerIndex].ChiefVisuals, 54), 0);
             Screen.DialogStyle = (Owner.World.Participants[Owner.World.PersonParticipantIndex].Relations[ownerIndex] & 64) == 0 ? (ushort)2 : (ushort)5;
             ShowDialog(47622, 100, 80);
             Owner.Encyclopedia.ShowCivilopediaRecord((ushort)(wonderIndex + 24), 1);

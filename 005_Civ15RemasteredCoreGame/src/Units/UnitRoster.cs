@@ -1,5 +1,4 @@
 using System;
-using Civ_1_5_Remastered.Core.Game.Text;
 using Civ_1_5_Remastered.Core.Game.Turns;
 using Civ_1_5_Remastered.Core.Shared;
 using Civ_1_5_Remastered.Core.Shared.Services;

@@ -1,5 +1,4 @@
 using System;
-using Civ_1_5_Remastered.Core.Shared.Data;
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Foundation.Randomness;

@@ -1,6 +1,5 @@
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Texts;
-using Civ_1_5_Remastered.Machine.Memory;
 using Civ_1_5_Remastered.Machine.Processing;
 
 namespace Civ_1_5_Remastered.Core.UI.CityScreens

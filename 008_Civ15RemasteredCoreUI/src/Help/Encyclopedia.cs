@@ -3,7 +3,6 @@ using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Tables;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Foundation.Support;
-using Civ_1_5_Remastered.GameModel.Records;
 using Civ_1_5_Remastered.GameModel.Rules;
 using Civ_1_5_Remastered.Imaging.Pictures;
 using Civ_1_5_Remastered.Machine.Processing;

@@ -1,10 +1,8 @@
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.State;
-using Civ_1_5_Remastered.Core.Shared.Taxonomy;
 using Civ_1_5_Remastered.Core.Shared.Tables;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Foundation.Support;
-using Civ_1_5_Remastered.Machine.System;
 
 namespace Civ_1_5_Remastered.Core.UI.Opening;
 
@@ -71,7 +69,7 @@ public class IntroSequence : GameComponent, IIntroSequence
         FrameWords enclosingFrame = screenFrame;
         byte[] enclosingText = screenText;
 
-        screenFrame = new FrameWords(Processor);
+        screenFrame = new FrameWords(Processor, 582);
         screenText = new byte[512];
 
         LoadShipPictures();

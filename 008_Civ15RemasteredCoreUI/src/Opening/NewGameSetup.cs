@@ -226,7 +226,7 @@ public class NewGameSetup : GameComponent, INewGameSetup
             {
                 SavePicture(54478, index, 1, (ushort)(index << 4), 32, 16, 16);
             }
-            Owner.Mouse.Picture = Owner.Mouse.Icon;
+            Mouse.Picture = Mouse.Icon;
             for (int index = 0; index < 8; index++)
             {
                 SavePicture(54494, index, 1, (ushort)(((index & 3) << 3) + 129), (ushort)(((index & 4) << 1) + 33), 7, 7);

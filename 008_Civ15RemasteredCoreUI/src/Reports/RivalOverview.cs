@@ -1,10 +1,8 @@
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Tables;
 using Civ_1_5_Remastered.Core.Shared.Texts;
-using Civ_1_5_Remastered.Core.Shared.Views;
 using Civ_1_5_Remastered.GameModel.Rules;
 using Civ_1_5_Remastered.GameModel.State;
-using Civ_1_5_Remastered.Machine.Emulation.Abstractions;
 using Trace = Civ_1_5_Remastered.Foundation.Support.JournalScope;
 
 namespace Civ_1_5_Remastered.Core.UI.Reports;

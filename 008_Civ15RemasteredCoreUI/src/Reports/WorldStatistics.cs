@@ -1,7 +1,7 @@
 using Civ_1_5_Remastered.Core.Shared.Services;
 using Civ_1_5_Remastered.Core.Shared.Tables;
 using Civ_1_5_Remastered.Core.Shared.Texts;
-using Civ_1_5_Remastered.Machine;
+using Processing = Civ_1_5_Remastered.Machine.Processing;
 
 using Civ_1_5_Remastered.GameModel.Rules;
 using Civ_1_5_Remastered.GameModel.State;

@@ -3,7 +3,6 @@ using Civ_1_5_Remastered.GameModel.State;
 using Civ_1_5_Remastered.GameModel.Rules;
 using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Foundation.Support;
-using Civ_1_5_Remastered.Imaging.VideoHardware;
 using Civ_1_5_Remastered.Machine.Processing;
 namespace Civ_1_5_Remastered.Core.UI.Starship;
 

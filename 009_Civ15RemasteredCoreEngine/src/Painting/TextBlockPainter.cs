@@ -191,7 +191,7 @@ public class TextBlockPainter(IGameEngine owner) : GameComponent(owner), ITextBl
                 // heading moves on to the next slot, wrapping at 255.
                 case not (<= 0x1ff or 0x3030):
                     Owner.Runtime.SeekStream((short)stream, entryOffset, 0);
-                    Owner.Runtime.ScanStreamLine((short)stream, ref lineText);
+                    Owner.Runtime.ScanStreamLine((short)stream, out lineText);
                     if (Owner.Runtime.CompareTextNoCase(lineText, topic) == 0)
                     {
                         foundInIndex = true;
@@ -212,20 +212,20 @@ public class TextBlockPainter(IGameEngine owner) : GameComponent(owner), ITextBl
             do
             {
                 entryOffset = (ushort)Owner.Runtime.TellStream((short)stream);
-                characterCount = (ushort)Owner.Runtime.ScanStreamLine((short)stream, ref lineText);
+                characterCount = (ushort)Owner.Runtime.ScanStreamLine((short)stream, out lineText);
             } while (Owner.Runtime.CompareTextNoCase(lineText, topic) != 0 && characterCount != 0xffff);
         }
         if (characterCount != 0xffff)
         {
             // '*' lines after the heading are skipped. The body runs to the next '*' line, with
             // the lines joined by spaces.
-            do Owner.Runtime.ScanStreamLine((short)stream, ref lineText);
+            do Owner.Runtime.ScanStreamLine((short)stream, out lineText);
             while (lineText.StartsWith('*'));
             do
             {
                 Owner.Words.Append(lineText);
                 Owner.Words.Append(" ");
-                Owner.Runtime.ScanStreamLine((short)stream, ref lineText);
+                Owner.Runtime.ScanStreamLine((short)stream, out lineText);
                 lineCount++;
             } while (!lineText.StartsWith('*'));
             Owner.Words.Set(Owner.Words.ToString().TrimEnd(' ', '^'));

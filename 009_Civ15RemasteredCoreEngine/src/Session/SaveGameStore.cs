@@ -1388,7 +1388,7 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			AppendDriveLetter(47621);
 			Owner.Words.Append(":\n\n    Press drive letter and\nReturn when disk is inserted.\n");
 			Owner.Words.Append("    Press Escape to cancel.\n");
-			Owner.BlockText.DrawTextChunk(99, 80, 72);
+			Owner.BlockText.DrawTextChunk(99, 80, 72, 0);
 			num = Owner.Dialogs.ReadNavigationKey();
 			// Keys A–F in either case pick drives 0–5 and redraw the prompt. Return keeps the
 			// current choice and Escape sets 65535. Other keys only redraw.
