@@ -337,8 +337,8 @@ public class NewGameSetup : GameComponent, INewGameSetup
 
     public void CutPolishUnitSprites(int playerIndex)
     {
-        // Without both displays there is nothing to cut into, so nothing is loaded.
-        if (!Owner.VideoCard.Displays.ContainsKey(1) || !Owner.VideoCard.Displays.ContainsKey(Screen.BackScreenBox))
+        // Without display 1 and the back screen's display nothing is cut, so nothing is loaded.
+        if (!Owner.VideoCard.Displays.ContainsKey(1) || !Owner.VideoCard.Displays.ContainsKey(new Civ_1_5_Remastered.Imaging.Pictures.CivilizationRectangle(Processor, CentralProcessor.AsLinearAddress(Processor.SegmentData.Word, Screen.BackScreenBox)).DisplayIndex))
         {
             return;
         }

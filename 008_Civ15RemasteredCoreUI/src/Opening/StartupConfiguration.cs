@@ -246,9 +246,10 @@ public class StartupConfiguration(IGameEngine owner) : GameComponent(owner), ISt
 			if (resolvedChoice == '\0' && (owner.VideoCard.DisplayPointerClicks & 1) != 0)
 			{
 				Point clickPos = owner.VideoCard.DisplayPointerSite;
+				// The site is relative to the centred classic frame, so its origin is added back.
 				// Text rows are 16 pixels high on the 400-pixel screen, so a click at Y = 275
 				// lands on row 17, which is option '2' in the first two stages.
-				int clickedRow = clickPos.Y / 16;
+				int clickedRow = (clickPos.Y + owner.VideoCard.ClassicOrigin.Y) / 16;
 
 				// Clicks outside the mapped option rows are ignored and the wait continues.
 				if (rowToChoiceMap.TryGetValue(clickedRow, out char mappedChar))

@@ -815,7 +815,7 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 	/// </summary>
 	private void RepairEuropeMap()
 	{
-		string text = Path.Combine(AppContext.BaseDirectory, "Assets", "Pictures", "EUROPE.PIC");
+		string text = Path.Combine(Processor.StandardFolder, "EUROPE.PIC");
 		if (!File.Exists(text))
 		{
 			return;
@@ -893,7 +893,7 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 	// EUROPE.PIC (dot 1) agree; 3400 of the 4000 cells mark a Europe game.
 	private bool LooksLikeEurope()
 	{
-		string text = Path.Combine(AppContext.BaseDirectory, "Assets", "Pictures", "EUROPE.PIC");
+		string text = Path.Combine(Processor.StandardFolder, "EUROPE.PIC");
 		if (!File.Exists(text))
 		{
 			return false;
@@ -1200,7 +1200,8 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 		}
 		ushort num2 = 1;
 		// A nonzero marker only previews the file. It appends a one-line description to Words and
-		// returns 0 when the file cannot be opened. Marker 0 loads the game.
+		// returns 0 when the file cannot be opened. Marker 0 loads the game and returns 0 when the
+		// load fails.
 		if (marker != 0)
 		{
 			Files.LoadFile = (ushort)Owner.Runtime.OpenHandle(documentNameAddress, 32768);
@@ -1247,7 +1248,8 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 		}
 		else
 		{
-			LoadGameContent(Processor.PullText(CentralProcessor.AsLinearAddress(Processor.SegmentData.Word, documentNameAddress)));
+			if (!LoadGameContent(Processor.PullText(CentralProcessor.AsLinearAddress(Processor.SegmentData.Word, documentNameAddress))))
+				return 0;
 			Owner.Startup.AskForDisk(0, 1);
 			// Display 2, holding the loaded map, is the drawing target while continent sizes are
 			// reckoned, then drawing returns to display 0.
