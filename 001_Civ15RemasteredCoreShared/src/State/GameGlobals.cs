@@ -730,12 +730,12 @@ namespace Civ_1_5_Remastered.Core.Shared.State
                 set => earthGame.Value = value;
             }
             /// <summary>
-            /// The four world-setting words have no setter, so this class only reads them.
+            /// The four world-setting words, 0 to 2 each, written before a new world is built.
             /// </summary>
-            public ushort Climate => climate.Value;
-            public ushort LandMass => landMass.Value;
-            public ushort Temperature => temperature.Value;
-            public ushort WorldAge => worldAge.Value;
+            public ushort Climate { get => climate.Value; set => climate.Value = value; }
+            public ushort LandMass { get => landMass.Value; set => landMass.Value = value; }
+            public ushort Temperature { get => temperature.Value; set => temperature.Value = value; }
+            public ushort WorldAge { get => worldAge.Value; set => worldAge.Value = value; }
 
             // ─── Dynamic handles (ONLY holder of these bare addresses) ───
             private readonly GlobalWord earthGame = new(0xD76A);             // ug/cmuninit.cpp (earth_game flag)

@@ -540,7 +540,9 @@ public class TurnController : GameComponent, ITurnController
                     default:
                         step = CarryOutKey(participantIndex) switch
                         {
-                            KeyStep.MenuOrder => LookStep.Order,
+                            // At slot 128 a menu code goes to the keys, since PrepareOrder would
+                            // replace it there.
+                            KeyStep.MenuOrder => LookStep.OrderOrKey,
                             KeyStep.EndOfTurn => LookStep.EndOfTurn,
                             _ => LookStep.NextLook,
                         };
