@@ -222,11 +222,11 @@ public class NewGameSetup : GameComponent, INewGameSetup
             {
                 SavePicture(32492, n, 1, (ushort)((n << 4) + 80), 128, 16, 16);
             }
-            for (int index = 0; index < 7; index++)
+            // Entry 7 is Mouse.Picture, the normal cursor (SpritePictureAt(7 << 1) in goto mode).
+            for (int index = 0; index < 8; index++)
             {
                 SavePicture(54478, index, 1, (ushort)(index << 4), 32, 16, 16);
             }
-            Mouse.Picture = Mouse.Icon;
             for (int index = 0; index < 8; index++)
             {
                 SavePicture(54494, index, 1, (ushort)(((index & 3) << 3) + 129), (ushort)(((index & 4) << 1) + 33), 7, 7);
