@@ -22,7 +22,6 @@ using Civ_1_5_Remastered.Core.UI.Opening;
 using Civ_1_5_Remastered.Core.UI.Reports;
 using Civ_1_5_Remastered.Core.UI.Starship;
 using Civ_1_5_Remastered.Core.UI.Units;
-using Civ_1_5_Remastered.GameModel.Gameplay;
 using Civ_1_5_Remastered.GameModel.State;
 using Civ_1_5_Remastered.Imaging.Typefaces;
 using Civ_1_5_Remastered.Imaging.Video;
@@ -345,7 +344,7 @@ namespace Civ_1_5_Remastered.Core.Composition
                 {
                     // Each retry tests the same path again. Without a host, or when the dialog
                     // returns 1, Quit(-1) runs and the loop stops waiting for this file.
-                    if ((host?.ShowRetryCancel($"Missing resource file {path}. Plsease ensure that the file exists at specified path.\nSome File systems are case sensitive, ensure that the file name is in uppercase.", "Error") ?? 1) == 1)
+                    if ((host?.ShowRetryCancel($"Missing resource file {path}. Plsease ensure that the file exists at specified path.\nSome File systems are case sensitive, ensure that the file name is in uppercase.", "Error") ?? HostDialogResult.Cancel) == HostDialogResult.Cancel)
                     {
                         processor.Quit(-1);
                         break;
