@@ -191,6 +191,9 @@ public class GameLauncher(IGameEngine owner) : GameComponent(owner), IGameLaunch
         // The map goes to the picture screen first, the sprites are cut over it, and the wizard
         // draws its portraits from the difficulty picture on the back screen.
         Owner.WorldSetup.OpeningSequence();
+        // The world is built on display 1 and the main screen box is left there; the wizard
+        // draws on the visible screen, display 0.
+        DrawingBox.DisplayIndex = 0;
         Owner.NewGameWizard.ShowTribeSelection();
         Owner.ImageToolkit.LoadPictureOrColors(1, 0, 0, GameTexts.FileDiffsPicture, 1);
         Owner.NewGameWizard.ConfigureFreshGame();

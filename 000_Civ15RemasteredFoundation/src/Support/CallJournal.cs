@@ -6,15 +6,23 @@ namespace Civ_1_5_Remastered.Foundation.Support
 {
     /// <summary>
     /// A journal file beside the program (Log.txt, InterruptLog.txt, VGADriverLog.txt,
-    /// IntroLog.txt). Every Scope writes its call text one level deeper than the scope that is
-    /// still open; EmitLine writes a line as it is. The file is opened at the first line and
-    /// flushed when a line is emitted directly and when the process ends.
+    /// IntroLog.txt). Every Scope notes its call text one level deeper than the scope that is
+    /// still open; EmitLine notes a line as it is. The game notes every call it makes, so the
+    /// journal keeps only the latest lines in memory and writes them to its file when flushed,
+    /// which it does when the process ends.
     /// </summary>
     public class CallJournal
     {
+        /// <summary>
+        /// How many of the latest lines the journal keeps.
+        /// </summary>
+        private const int LineCapacity = 1 << 16;
+
         private readonly string documentName;
         private readonly object latch = new object();
-        private StreamWriter writer;
+        private readonly string[] lines = new string[LineCapacity];
+        private readonly int[] lineDepths = new int[LineCapacity];
+        private long lineCount;
         private int depth;
 
         public CallJournal(string documentName)
@@ -29,21 +37,20 @@ namespace Civ_1_5_Remastered.Foundation.Support
         public IJournalProbe Probe { get; set; }
 
         /// <summary>
-        /// Writes the call text and opens a level; disposing the scope closes it again.
+        /// Notes the call text and opens a level; disposing the scope closes it again.
         /// </summary>
         public JournalScope Scope(string call)
         {
             lock(this.latch)
             {
-                Write(call);
+                Note(call);
                 this.depth++;
             }
             return new JournalScope(this);
         }
 
         /// <summary>
-        /// Writes one line at the current level, with the probe's state when there is a probe,
-        /// and flushes the file.
+        /// Notes one line at the current level, with the probe's state when there is a probe.
         /// </summary>
         public void EmitLine(string line)
         {
@@ -58,8 +65,7 @@ namespace Civ_1_5_Remastered.Foundation.Support
             }
             lock(this.latch)
             {
-                Write(state == null ? line : line + "    [" + state + "]");
-                Flush();
+                Note(state == null ? line : line + "    [" + state + "]");
             }
         }
 
@@ -73,7 +79,7 @@ namespace Civ_1_5_Remastered.Foundation.Support
         }
 
         /// <summary>
-        /// Writes what is buffered to the file; never throws.
+        /// Writes the lines kept, oldest first, over the journal file; never throws.
         /// </summary>
         public void Flush()
         {
@@ -81,32 +87,27 @@ namespace Civ_1_5_Remastered.Foundation.Support
             {
                 try
                 {
-                    this.writer?.Flush();
+                    using var writer = new StreamWriter(Path.Combine(AppContext.BaseDirectory, this.documentName), false, new UTF8Encoding(false));
+                    for(long index = Math.Max(0, this.lineCount - LineCapacity); index < this.lineCount; index++)
+                    {
+                        int slot = (int)(index % LineCapacity);
+                        writer.Write(new string(' ', Math.Min(this.lineDepths[slot], 64) * 2));
+                        writer.WriteLine(this.lines[slot]);
+                    }
                 }
                 catch(Exception)
                 {
-                    this.writer = null;
+                    // A journal that can't be written is not a reason to stop the game.
                 }
             }
         }
 
-        private void Write(string line)
+        private void Note(string line)
         {
-            try
-            {
-                if(this.writer == null)
-                {
-                    var stream = new FileStream(Path.Combine(AppContext.BaseDirectory, this.documentName),
-                                                FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-                    this.writer = new StreamWriter(stream, new UTF8Encoding(false), 1 << 16);
-                }
-                this.writer.Write(new string(' ', Math.Min(this.depth, 64) * 2));
-                this.writer.WriteLine(line);
-            }
-            catch(Exception)
-            {
-                // A journal that can't be written is not a reason to stop the game.
-            }
+            int slot = (int)(this.lineCount % LineCapacity);
+            this.lines[slot] = line;
+            this.lineDepths[slot] = this.depth;
+            this.lineCount++;
         }
     }
 }
