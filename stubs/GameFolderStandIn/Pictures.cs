@@ -1,0 +1,65 @@
+// Stand-in: writes placeholder pictures and palettes for the game folder stand-in tool; they hold
+// no art, only black screens, coloured boxes and a blocky land map.
+namespace Civ_1_5_Remastered.Stubs.GameFolderStandIn;
+
+using Civ_1_5_Remastered.Imaging.Pictures;
+
+/// <summary>
+/// 320 x 200 pictures in the adapter's first palette, written through VideoGraphicsBitmap.Store
+/// (an M0 block and an X0 block); a .PAL file keeps only the M0 block.
+/// </summary>
+internal static class Pictures
+{
+    public enum Look
+    {
+        /// <summary>Black, for screens that text is drawn on.</summary>
+        Plain,
+        /// <summary>16 x 16 boxes in turn of the hues 1 to 15, each with a black rim and a white
+        /// dot, for the sheets sprites are cut from; rows 64 to 95, where the sea tiles are cut,
+        /// are plain blue.</summary>
+        Sheet,
+        /// <summary>Each 16-row band of cells one hue, for the terrain tiles (a band per terrain
+        /// type).</summary>
+        Terrain,
+        /// <summary>The 80 x 50 map corner as sea (dot 1) with blocks of land (dot 2).</summary>
+        Land,
+    }
+
+    // Brown, light green, green, yellow, grey, dark grey, cyan, magenta, red, dark red.
+    private static readonly byte[] TerrainHues = [6, 10, 2, 14, 7, 8, 3, 13, 12, 4];
+
+    public static void Write(string folder, string name, Look look)
+    {
+        var path = Path.Combine(folder, name.ToUpperInvariant());
+        var picture = new VideoGraphicsBitmap();
+        var dots = picture.PictureStorage;
+        for (var row = 0; row < 200; row++)
+        {
+            for (var column = 0; column < 320; column++)
+            {
+                dots[row * 320 + column] = look switch
+                {
+                    Look.Sheet when row / 32 == 2 => 1,
+                    Look.Sheet when column % 16 == 0 || row % 16 == 0 => 0,
+                    Look.Sheet when column % 16 == 8 && row % 16 == 8 => 15,
+                    Look.Sheet => (byte)(1 + (column / 16 + row / 16 * 20) % 15),
+                    Look.Terrain => TerrainHues[row / 16 % TerrainHues.Length],
+                    Look.Land when column < 80 && row < 50 => IsLand(column, row) ? (byte)2 : (byte)1,
+                    _ => 0,
+                };
+            }
+        }
+        picture.Store(path, false);
+        if (Path.GetExtension(path) == ".PAL")
+        {
+            var content = File.ReadAllBytes(path);
+            File.WriteAllBytes(path, content[..(4 + (content[2] | content[3] << 8))]);
+        }
+    }
+
+    /// <summary>
+    /// Blocks of land away from the map's rim, cut by sea lanes every 12 columns and at row 25.
+    /// </summary>
+    public static bool IsLand(int column, int row) =>
+        row is >= 6 and < 44 && column is >= 4 and < 76 && column % 12 != 0 && row != 25;
+}
