@@ -25,7 +25,17 @@ internal sealed class CodeScan
         var gameTextMaker = typeof(GameText).GetConstructor([typeof(ushort), typeof(string)]);
         foreach (var assembly in ProjectAssemblies())
         {
-            foreach (var type in assembly.GetTypes())
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException failure)
+            {
+                // An assembly whose dependencies are not beside it (the window's) gives the types it can.
+                types = [.. failure.Types.OfType<Type>()];
+            }
+            foreach (var type in types)
             {
                 const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
                     BindingFlags.Static | BindingFlags.DeclaredOnly;

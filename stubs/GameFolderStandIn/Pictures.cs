@@ -16,7 +16,8 @@ internal static class Pictures
         Plain,
         /// <summary>16 x 16 boxes in turn of the hues 1 to 15, each with a black rim and a white
         /// dot, for the sheets sprites are cut from; rows 64 to 95, where the sea tiles are cut,
-        /// are plain blue.</summary>
+        /// are plain blue, and the 32 x 16 piece at (288, 120) that GameHelpers tiles panels
+        /// with is plain grey.</summary>
         Sheet,
         /// <summary>Each 16-row band of cells one hue, for the terrain tiles (a band per terrain
         /// type).</summary>
@@ -40,6 +41,7 @@ internal static class Pictures
                 dots[row * 320 + column] = look switch
                 {
                     Look.Sheet when row / 32 == 2 => 1,
+                    Look.Sheet when column >= 288 && row is >= 120 and < 136 => 7,
                     Look.Sheet when column % 16 == 0 || row % 16 == 0 => 0,
                     Look.Sheet when column % 16 == 8 && row % 16 == 8 => 15,
                     Look.Sheet => (byte)(1 + (column / 16 + row / 16 * 20) % 15),
