@@ -76,6 +76,15 @@ internal static class StandInTexts
         0x53CE,                                                                         // CityNamingScreen
     ];
 
+    // Captions whose meaning their callers show: the menu line that WorldEvents.ClearStatusLine
+    // draws over MenuBar's menus, and the year suffixes of FormatCurrentYear (before and after
+    // year 0). The other captions get their address in hex.
+    private static readonly Dictionary<ushort, string> KnownCaptions = new()
+    {
+        [0x1D6F] = "GAME", [0x1D75] = "ORDERS", [0x1D7D] = "ADVISORS", [0x1D87] = "WORLD",
+        [0x1D8E] = "CIVILOPEDIA", [0x1DF0] = " BC", [0x1DF4] = " AD",
+    };
+
     /// <summary>
     /// The topics of TopicAddresses, as written (king.txt holds them).
     /// </summary>
@@ -139,9 +148,10 @@ internal static class StandInTexts
         // next written byte.
         foreach (var address in Captions.OrderDescending())
         {
-            var room = block.Room(address, 5);
+            var text = KnownCaptions.GetValueOrDefault(address, $"{address:X4}");
+            var room = block.Room(address, text.Length + 1);
             if (room > 0)
-                block.Text(address, $"{address:X4}"[..(room - 1)]);
+                block.Text(address, text[..(room - 1)]);
         }
     }
 
