@@ -9,9 +9,11 @@ using Civ_1_5_Remastered.Imaging.Typefaces;
 using Civ_1_5_Remastered.Imaging.Video;
 using Civ_1_5_Remastered.Machine.Processing;
 using Civ15Remastered.Tests.Machine;
+using Civ_1_5_Remastered.Stubs.GameFolderStandIn;
 
 namespace Civ15Remastered.Tests.CoreEngine
 {
+    [Collection("Game folder")]
     public class CoreEngineTests
     {
         /// <summary>
@@ -90,16 +92,14 @@ namespace Civ15Remastered.Tests.CoreEngine
         [Fact]
         public void GameFolderCheckNamesTheFolderAndWhatItLacks()
         {
-            Directory.CreateDirectory(Folder);
             Assert.Equal(Folder, GameFolderCheck.ExpectedLocation());
+            StandInFolder.Write(Folder);
+            Assert.True(GameFolderCheck.Verify(out string message));
+            Assert.Empty(message);
+
+            File.Move(Path.Combine(Folder, "FONTS.CV"), Path.Combine(Folder, "FONTS.OLD"), true);
             try
             {
-                foreach (string file in GameFolderCheck.RequiredFiles)
-                    File.WriteAllText(Path.Combine(Folder, file), "stand-in");
-                Assert.True(GameFolderCheck.Verify(out string message));
-                Assert.Empty(message);
-
-                File.Delete(Path.Combine(Folder, "FONTS.CV"));
                 Assert.False(GameFolderCheck.Verify(out message));
                 Assert.Contains(Folder, message);
                 Assert.Contains("FONTS.CV", message);
@@ -107,8 +107,7 @@ namespace Civ15Remastered.Tests.CoreEngine
             }
             finally
             {
-                foreach (string file in GameFolderCheck.RequiredFiles)
-                    File.Delete(Path.Combine(Folder, file));
+                File.Move(Path.Combine(Folder, "FONTS.OLD"), Path.Combine(Folder, "FONTS.CV"), true);
             }
         }
     }

@@ -7,6 +7,7 @@ using Civ_1_5_Remastered.Machine.Processing;
 
 namespace Civ15Remastered.Tests.Machine
 {
+    [Collection("Game folder")]
     public class RuntimeLibraryTests
     {
         private readonly TestMachineHost host = new TestMachineHost();
