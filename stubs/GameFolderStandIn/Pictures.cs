@@ -14,10 +14,10 @@ internal static class Pictures
     {
         /// <summary>Black, for screens that text is drawn on.</summary>
         Plain,
-        /// <summary>16 x 16 boxes in turn of the hues 1 to 15, each with a black rim and a white
-        /// dot, for the sheets sprites are cut from; rows 64 to 95, where the sea tiles are cut,
-        /// are plain blue, and the 32 x 16 piece at (288, 120) that GameHelpers tiles panels
-        /// with is plain grey.</summary>
+        /// <summary>16 x 16 black boxes, each with a rim and a 4 x 4 middle in turn of the hues 1
+        /// to 15, for the sheets sprites are cut from (text drawn over them stays readable); rows
+        /// 64 to 95, where the sea tiles are cut, are plain blue, and the 32 x 16 piece at
+        /// (288, 120) that GameHelpers tiles panels with is plain grey.</summary>
         Sheet,
         /// <summary>Each 16-row band of cells one hue, for the terrain tiles (a band per terrain
         /// type).</summary>
@@ -42,9 +42,8 @@ internal static class Pictures
                 {
                     Look.Sheet when row / 32 == 2 => 1,
                     Look.Sheet when column >= 288 && row is >= 120 and < 136 => 7,
-                    Look.Sheet when column % 16 == 0 || row % 16 == 0 => 0,
-                    Look.Sheet when column % 16 == 8 && row % 16 == 8 => 15,
-                    Look.Sheet => (byte)(1 + (column / 16 + row / 16 * 20) % 15),
+                    Look.Sheet when column % 16 is 0 or 15 || row % 16 is 0 or 15 || (column % 16 is >= 6 and < 10 && row % 16 is >= 6 and < 10)
+                        => (byte)(1 + (column / 16 + row / 16 * 20) % 15),
                     Look.Terrain => TerrainHues[row / 16 % TerrainHues.Length],
                     Look.Land when column < 80 && row < 50 => IsLand(column, row) ? (byte)2 : (byte)1,
                     _ => 0,
