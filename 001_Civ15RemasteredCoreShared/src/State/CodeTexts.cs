@@ -17,7 +17,6 @@ public sealed class CodeTexts(IGameEngine game)
 {
 	private const ushort StoreAddress = 0xCA00;
 	private const int SlotLength = 64;
-	private bool attached;
 	private readonly byte[] store = new byte[0x300];
 
 	public void Set(int index, string text) => Write((ushort)(StoreAddress + SlotLength * index), text);
@@ -35,7 +34,6 @@ public sealed class CodeTexts(IGameEngine game)
 		game.Processor.Storage.AttachOverlay(
 			CentralProcessor.AsLinearAddress(game.Processor.SegmentData.Word, StoreAddress),
 			store);
-		attached = true;
 		for (var index = 0; index < 5; index++)
 			game.Processor.EmitGlobalWord((ushort)(0x30B8 + 2 * index), (ushort)(StoreAddress + SlotLength * index));
 		for (var regimeKind = 0; regimeKind < GameTables.GovernmentNames.Length; regimeKind++)
@@ -49,19 +47,12 @@ public sealed class CodeTexts(IGameEngine game)
 	}
 
 	/// <summary>
-	/// Writes the text and its zero terminator, each char keeping its low byte. Bytes outside the
-	/// store, or all bytes before Attach, go to emulated memory.
+	/// Writes the text and its zero terminator to data memory (the store, once attached), each
+	/// char keeping its low byte.
 	/// </summary>
 	private void Write(ushort address, string text)
 	{
 		for (var index = 0; index <= text.Length; index++)
-		{
-			var value = index < text.Length ? (byte)text[index] : (byte)0;
-			var place = address - StoreAddress + index;
-			if (attached && place >= 0 && place < store.Length)
-				store[place] = value;
-			else
-				game.Processor.EmitGlobalByte((ushort)(address + index), value);
-		}
+			game.Processor.EmitGlobalByte((ushort)(address + index), index < text.Length ? (byte)text[index] : (byte)0);
 	}
 }
