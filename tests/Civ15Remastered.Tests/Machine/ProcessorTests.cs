@@ -14,8 +14,12 @@ namespace Civ15Remastered.Tests.Machine
 {
     public class ProcessorTests
     {
-        private static string JournalText(string documentName)
+        /// <summary>
+        /// The processor's journal as written to its file (it is written when flushed).
+        /// </summary>
+        private static string JournalText(CentralProcessor processor, string documentName)
         {
+            processor.Journal.Flush();
             using var flow = new FileStream(Path.Combine(AppContext.BaseDirectory, documentName), FileMode.Open,
                                             FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             return new StreamReader(flow).ReadToEnd();
@@ -79,7 +83,7 @@ namespace Civ15Remastered.Tests.Machine
             extension.Word = 0x8000;
             processor.DivideSignedWord(accumulator, extension, 0xFFFF);
             Assert.Equal((0, 0x8000), (accumulator.Word, extension.Word));
-            Assert.Contains("Divide fault", JournalText("MachineTestArithmeticLog.txt"));
+            Assert.Contains("Divide fault", JournalText(processor, "MachineTestArithmeticLog.txt"));
 
             accumulator.Word = 300;
             processor.MultiplySignedWord(accumulator, extension, 300);
@@ -146,7 +150,7 @@ namespace Civ15Remastered.Tests.Machine
             processor.EmitByte(0x3772, 0x520, 7);
             Assert.Equal(7, processor.PullByte(0x3772, 0x520));
             Assert.Equal(7, processor.PullByte(0x3772, 0x521 - 1));
-            string journal = JournalText("MachineTestMemoryLog.txt");
+            string journal = JournalText(processor, "MachineTestMemoryLog.txt");
             Assert.Single(journal.Split('\n'), line => line.StartsWith("Read of zone"));
             Assert.Single(journal.Split('\n'), line => line.StartsWith("Write of zone"));
         }
