@@ -81,10 +81,13 @@ public class FameRecords(IGameEngine owner)
         short handle = Owner.Runtime.OpenHandle("fame.dta",
             FameFileOpenMode, FameFilePermissions);
         // The file is read into the scratch buffer in the data segment, then copied into the
-        // record segment as one 276-byte block.
-        Owner.Runtime.ReadHandle(handle, ScratchBuffer, HallOfFameByteCount);
-        Owner.Runtime.MoveFarData(Processor.SegmentData.Word, ScratchBuffer,
-            HallOfFameSegment, HallOfFameRecordAddress(0), HallOfFameByteCount);
+        // record segment as one 276-byte block. The open creates a missing file, so a new, empty
+        // file leaves the records vacant.
+        if (Owner.Runtime.ReadHandle(handle, ScratchBuffer, HallOfFameByteCount) == HallOfFameByteCount)
+        {
+            Owner.Runtime.MoveFarData(Processor.SegmentData.Word, ScratchBuffer,
+                HallOfFameSegment, HallOfFameRecordAddress(0), HallOfFameByteCount);
+        }
         Owner.Runtime.CloseHandle(handle);
     }
 

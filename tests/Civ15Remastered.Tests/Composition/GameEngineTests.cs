@@ -4,17 +4,29 @@ namespace Civ15Remastered.Tests.Composition
     public class GameEngineTests
     {
         [Fact]
-        public void AnEarthGameStartsFromTheIntroAndPlaysItsFirstRound()
+        public void AnEarthGameStartsFromTheIntroWithTheWizardsChoicesAndPlaysItsFirstRound()
         {
-            // Setup screen: VGA, no sound, mouse; then E in the intro chooses the EARTH map.
+            // Setup screen: VGA, no sound, mouse; then E in the intro chooses the EARTH map, whose
+            // story is played to its end.
             using var session = new GameSession('1', '1', '1', 'e');
             session.WaitUntil(() => session.Words.Contains("Difficulty"));
             Assert.Equal(1, session.Engine.Globals.NewWorld.EarthGame);
-            // Difficulty, competition, tribe, the leader's name, the welcome.
+            // King; 4 civilizations; the tribe list is Poles, Japanese, the leaders of slots 1 to
+            // 3, then their alternates: Lagoon is the alternate of slot 3.
+            session.Choose("K");
+            session.Choose("4");
+            Assert.Contains(" Lagoon\n", session.Words);
+            session.Choose("L");
+            // The leader's name, the welcome.
             while (!session.Words.Contains("Stand-in text") && session.Engine.World.RoundTally == 0)
                 session.Answer(GameSession.Enter);
+            var world = session.Engine.World;
+            Assert.Equal((3, 3, 0b11111, 3, 11), (world.HardnessTier, world.ComputerRivalTally, world.LiveRealms, world.PersonParticipantIndex, world.Participants[3].ChiefVisuals));
+            Assert.Equal("Lagoon", session.Text(session.Engine.Tables.CivilizationName(3)));
+            // Instant advice is on at the easiest level only.
+            Assert.Equal(0, world.SessionPreferenceMarkers & 1);
             // No orders for every unit, then end of turn.
-            session.Press(GameSession.Space, () => session.Engine.World.RoundTally >= 1, 120);
+            session.Press(GameSession.Space, () => world.RoundTally >= 1, 120);
             Assert.Null(session.Failure);
         }
 
@@ -26,7 +38,7 @@ namespace Civ15Remastered.Tests.Composition
             session.WaitUntil(() => session.Words.Contains("drive"));
             session.Press(GameSession.Escape, () => session.Words.Contains("Load a Saved Game"));
 
-            session.Choose('V');
+            session.Choose("V");
             session.Press(GameSession.Enter, () => session.Words.Contains("Load a Saved Game"));
             Assert.Equal(0, session.Engine.World.RoundTally);
             Assert.Null(session.Failure);

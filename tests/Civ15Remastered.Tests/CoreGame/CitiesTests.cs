@@ -1,0 +1,56 @@
+using System.Diagnostics;
+using Civ15Remastered.Tests.Composition;
+
+namespace Civ15Remastered.Tests.CoreGame
+{
+    [Collection("Game folder")]
+    public class CitiesTests
+    {
+        [Fact]
+        public void ATownGrowsAndBuildsRoundByRoundAsTheRulesSay()
+        {
+            using var session = GameSession.StartEarthGame("W");
+            var world = session.Engine.World;
+            var human = world.Participants[world.PersonParticipantIndex];
+            // 'b' founds a town with the settlers, Enter takes the first Polish name.
+            session.Press('b', () => session.Words.StartsWith("Warsaw"));
+            session.Press(GameSession.Enter, () => world.Towns.Any(town => town.ConditionMarker != 255 && town.ParticipantIndex == world.PersonParticipantIndex));
+            var town = world.Towns.First(town => town.ConditionMarker != 255 && town.ParticipantIndex == world.PersonParticipantIndex);
+            int kind = town.PresentMakingIndex;
+
+            // The town's state each time it has settled on a new one, one per round; Space ends a
+            // turn only once the state it led to has been noted.
+            var states = new List<(int Size, int Food, int Shields, int Units)>();
+            var clock = Stopwatch.StartNew();
+            (int, int, int, int) last = default;
+            for (int steady = 0; states.Count(state => state.Size == 2) < 3 || states[^1].Units < 2; Thread.Sleep(10))
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 60 && session.Alive, $"{session.Failure} {string.Join(" ", states)}");
+                var now = (town.TrueExtent, town.GrainTally, town.MaterialsTally, (int)human.LiveTroops[kind]);
+                steady = now == last ? steady + 1 : 0;
+                last = now;
+                if (steady == 5 && (states.Count == 0 || states[^1] != now))
+                    states.Add(now);
+                lock (session.Engine.VideoCard.VideoLatch)
+                    if (states.Count > 0 && states[^1] == now && session.Engine.VideoCard.Tokens.Count == 0)
+                        session.Engine.VideoCard.Tokens.Enqueue(GameSession.Space);
+            }
+
+            // What a round makes at each size, read off the rounds in which nothing was finished.
+            var steps = states.Zip(states.Skip(1));
+            var made = steps.Where(step => step.First.Size == step.Second.Size && step.First.Units == step.Second.Units)
+                .GroupBy(step => step.Second.Size)
+                .ToDictionary(group => group.Key, group => group.Select(step => (step.Second.Food - step.First.Food, step.Second.Shields - step.First.Shields)).Distinct().Single());
+            // The human's towns pay 10 food per size step to grow and 10 shields per unit cost
+            // point, and keep nothing beyond either.
+            int cost = session.Engine.Tables.UnitKindWord(kind, 24) * 10;
+            foreach (var (before, after) in steps)
+            {
+                bool grows = before.Food >= (before.Size + 1) * 10;
+                var (food, shields) = made[after.Size];
+                bool builds = before.Shields + shields >= cost;
+                Assert.Equal((before.Size + (grows ? 1 : 0), (grows ? 0 : before.Food) + food, builds ? 0 : before.Shields + shields, before.Units + (builds ? 1 : 0)), after);
+            }
+        }
+    }
+}
