@@ -148,7 +148,6 @@ public static class StandInFolder
         names.AddRange("abcde".Select(page => $"iconpg{page}.pic"));
         names.AddRange(["iconpgt1.pic", "iconpgt2.pic"]);
 
-        string[] lands = [GameTexts.FileMapPicture.ToString(), "europe.pic"];
         string[] screens =
         [
             GameTexts.FileLogoPicture.ToString(), GameTexts.FileBirthPicture.ToString(), GameTexts.FileBirthFirstPicture.ToString(),
@@ -159,7 +158,8 @@ public static class StandInFolder
         foreach (var name in names.Select(name => name.ToLowerInvariant()).Distinct())
         {
             Pictures.Write(folder, name,
-                lands.Contains(name) ? Pictures.Look.Land
+                name == GameTexts.FileMapPicture.ToString() ? Pictures.Look.Land
+                : name == "europe.pic" ? Pictures.Look.Europe
                 : name == GameTexts.FileTerrainPicture.ToString() ? Pictures.Look.Terrain
                 : screens.Contains(name) || name.StartsWith("birth") ? Pictures.Look.Plain
                 : Pictures.Look.Sheet);

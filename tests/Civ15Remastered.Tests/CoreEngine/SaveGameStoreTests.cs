@@ -72,9 +72,6 @@ namespace Civ15Remastered.Tests.CoreEngine
                 Assert.Null(session.Failure);
             }
 
-            // The stand-in's EARTH and Europe maps are one picture, so without this the loaded
-            // EARTH game would pass for a Europe game saved without its map kind.
-            File.Delete(Path.Combine(CentralProcessor.ExpectedStandardFolder(), "EUROPE.PIC"));
             using (var session = new GameSession(false, '1', '1', '1', 'l'))
             {
                 session.WaitUntil(() => session.Words.Contains("drive"));
