@@ -24,8 +24,8 @@ internal static class Pictures
         Terrain,
         /// <summary>The 80 x 50 map corner as sea (dot 1) with blocks of land (dot 2).</summary>
         Land,
-        /// <summary>The same with land only in the western half, so a game on the other map is
-        /// not taken for one on this (SaveGameStore compares a loaded map with it).</summary>
+        /// <summary>One wider continent without channels, on every start tile of EuropeMap, so a
+        /// game on the other map is not taken for one on this (SaveGameStore compares them).</summary>
         Europe,
     }
 
@@ -49,7 +49,7 @@ internal static class Pictures
                         => (byte)(1 + (column / 16 + row / 16 * 20) % 15),
                     Look.Terrain => TerrainHues[row / 16 % TerrainHues.Length],
                     Look.Land when column < 80 && row < 50 => IsLand(column, row) ? (byte)2 : (byte)1,
-                    Look.Europe when column < 80 && row < 50 => column < 40 && IsLand(column, row) ? (byte)2 : (byte)1,
+                    Look.Europe when column < 80 && row < 50 => row is >= 4 and < 48 && column is >= 2 and < 78 ? (byte)2 : (byte)1,
                     _ => 0,
                 };
             }
