@@ -9,6 +9,37 @@ namespace Civ15Remastered.Tests.CoreGame
         [Fact]
         public void ATownGrowsAndBuildsRoundByRoundAsTheRulesSay()
         {
+            // The game's dice are seeded from the clock, so a rival may walk into the undefended
+            // town now and then; such a game is played again.
+            var (states, cost) = PlayRounds();
+            for (int attempt = 1; states == null; attempt++)
+            {
+                Assert.True(attempt < 3, "A rival took the town in every game.");
+                (states, cost) = PlayRounds();
+            }
+
+            // What a round makes at each size, read off the rounds in which nothing was finished.
+            var steps = states.Zip(states.Skip(1));
+            var made = steps.Where(step => step.First.Size == step.Second.Size && step.First.Units == step.Second.Units)
+                .GroupBy(step => step.Second.Size)
+                .ToDictionary(group => group.Key, group => group.Select(step => (step.Second.Food - step.First.Food, step.Second.Shields - step.First.Shields)).Distinct().Single());
+            // The human's towns pay 10 food per size step to grow and 10 shields per unit cost
+            // point, and keep nothing beyond either.
+            foreach (var (before, after) in steps)
+            {
+                bool grows = before.Food >= (before.Size + 1) * 10;
+                var (food, shields) = made[after.Size];
+                bool builds = before.Shields + shields >= cost;
+                Assert.Equal((before.Size + (grows ? 1 : 0), (grows ? 0 : before.Food) + food, builds ? 0 : before.Shields + shields, before.Units + (builds ? 1 : 0)), after);
+            }
+        }
+
+        /// <summary>
+        /// The town's states round by round and the shields its first unit costs, or no states
+        /// when the town was lost.
+        /// </summary>
+        private static (List<(int Size, int Food, int Shields, int Units)> States, int Cost) PlayRounds()
+        {
             using var session = GameSession.StartEarthGame("W");
             var world = session.Engine.World;
             var human = world.Participants[world.PersonParticipantIndex];
@@ -25,6 +56,8 @@ namespace Civ15Remastered.Tests.CoreGame
             (int, int, int, int) last = default;
             for (int steady = 0; states.Count(state => state.Size == 2) < 3 || states[^1].Units < 2; Thread.Sleep(10))
             {
+                if (town.ConditionMarker == 255 || town.ParticipantIndex != world.PersonParticipantIndex || town.TrueExtent == 0)
+                    return (null, 0);
                 Assert.True(clock.Elapsed.TotalSeconds < 60 && session.Alive, $"{session.Failure} {string.Join(" ", states)}");
                 var now = (town.TrueExtent, town.GrainTally, town.MaterialsTally, (int)human.LiveTroops[kind]);
                 steady = now == last ? steady + 1 : 0;
@@ -36,21 +69,7 @@ namespace Civ15Remastered.Tests.CoreGame
                         session.Engine.VideoCard.Tokens.Enqueue(GameSession.Space);
             }
 
-            // What a round makes at each size, read off the rounds in which nothing was finished.
-            var steps = states.Zip(states.Skip(1));
-            var made = steps.Where(step => step.First.Size == step.Second.Size && step.First.Units == step.Second.Units)
-                .GroupBy(step => step.Second.Size)
-                .ToDictionary(group => group.Key, group => group.Select(step => (step.Second.Food - step.First.Food, step.Second.Shields - step.First.Shields)).Distinct().Single());
-            // The human's towns pay 10 food per size step to grow and 10 shields per unit cost
-            // point, and keep nothing beyond either.
-            int cost = session.Engine.Tables.UnitKindWord(kind, 24) * 10;
-            foreach (var (before, after) in steps)
-            {
-                bool grows = before.Food >= (before.Size + 1) * 10;
-                var (food, shields) = made[after.Size];
-                bool builds = before.Shields + shields >= cost;
-                Assert.Equal((before.Size + (grows ? 1 : 0), (grows ? 0 : before.Food) + food, builds ? 0 : before.Shields + shields, before.Units + (builds ? 1 : 0)), after);
-            }
+            return (states, session.Engine.Tables.UnitKindWord(kind, 24) * 10);
         }
     }
 }
