@@ -35,6 +35,11 @@ internal static class Pictures
     public static void Write(string folder, string name, Look look)
     {
         var path = Path.Combine(folder, name.ToUpperInvariant());
+        if (Path.GetExtension(path) == ".PAL")
+        {
+            File.WriteAllBytes(path, VideoGraphicsBitmap.PaletteBlock(VideoGraphicsBitmap.FirstSwatch));
+            return;
+        }
         var picture = new VideoGraphicsBitmap();
         var dots = picture.PictureStorage;
         for (var row = 0; row < 200; row++)
@@ -55,11 +60,6 @@ internal static class Pictures
             }
         }
         picture.Store(path, false);
-        if (Path.GetExtension(path) == ".PAL")
-        {
-            var content = File.ReadAllBytes(path);
-            File.WriteAllBytes(path, content[..(4 + (content[2] | content[3] << 8))]);
-        }
     }
 
     /// <summary>

@@ -73,12 +73,7 @@ public sealed partial class VideoGraphicsBitmap
             for (var place = 0; place < PictureStorage.Length; place++)
                 dots[place / 2] |= (byte)((PictureStorage[place] & 15) << (place % 2 * 4));
         }
-        var content = new List<byte> { (byte)'M', (byte)'0', 2, 3, 0, 255 };
-        foreach (var colour in SwatchColor)
-        {
-            var levels = HueToDigitalLevels(Color.FromArgb(colour));
-            content.AddRange(new[] { levels.R, levels.G, levels.B });
-        }
+        var content = new List<byte>(PaletteBlock(Array.ConvertAll(SwatchColor, Color.FromArgb)));
         var codes = Compress(Runs(dots));
         var length = codes.Count + 5;
         content.AddRange(new[]
@@ -89,6 +84,23 @@ public sealed partial class VideoGraphicsBitmap
         });
         content.AddRange(codes);
         File.WriteAllBytes(path, content.ToArray());
+    }
+
+    /// <summary>
+    /// An M0 block with all 256 colours: 'M', '0', the length word, first index 0, last index 255,
+    /// then a triple of 0..63 levels per colour.
+    /// </summary>
+    public static byte[] PaletteBlock(Color[] hues)
+    {
+        var block = new byte[6 + 768];
+        block[0] = (byte)'M';
+        block[1] = (byte)'0';
+        block[2] = 2;
+        block[3] = 3;
+        block[5] = 255;
+        for (var ordinal = 0; ordinal < 256; ordinal++)
+            (block[6 + ordinal * 3], block[7 + ordinal * 3], block[8 + ordinal * 3]) = HueToDigitalLevels(hues[ordinal]);
+        return block;
     }
 
     private static VideoGraphicsBitmap Decode(byte[] content, int start, int end, bool nibblePacked)

@@ -15,9 +15,8 @@ public class PictureLoader(IGameEngine owner) : GameComponent(owner), IPictureLo
     /// Draws the file's picture, unmasked, at the location on the display, which leaves any
     /// widescreen or snapshot framing first; display -1 takes the palette alone. Swatch address 0
     /// leaves the palette unused, 1 puts it on every display, and any other address receives it as
-    /// a palette structure: 'M','0', the length word, first index 0, last index 255, then 256
-    /// triples of 0..63 levels. A missing or unreadable file changes nothing, and a file without a
-    /// palette leaves the palette as it is.
+    /// a palette structure (VideoGraphicsBitmap.PaletteBlock). A missing or unreadable file
+    /// changes nothing, and a file without a palette leaves the palette as it is.
     /// </summary>
     public void LoadPictureOrColors(short displayIndex, ushort horizontalLocation, ushort verticalLocation, string fileName, ushort swatchAddress)
     {
@@ -33,14 +32,7 @@ public class PictureLoader(IGameEngine owner) : GameComponent(owner), IPictureLo
         }
         if (palette == null || swatchAddress == 0)
             return;
-        var hueLayout = new byte[6 + 768];
-        hueLayout[0] = (byte)'M';
-        hueLayout[1] = (byte)'0';
-        hueLayout[2] = 2;
-        hueLayout[3] = 3;
-        hueLayout[5] = 255;
-        for (int ordinal = 0; ordinal < 256; ordinal++)
-            (hueLayout[6 + ordinal * 3], hueLayout[7 + ordinal * 3], hueLayout[8 + ordinal * 3]) = VideoGraphicsBitmap.HueToDigitalLevels(palette[ordinal]);
+        var hueLayout = VideoGraphicsBitmap.PaletteBlock(palette);
         if (swatchAddress == 1)
             Owner.VideoCard.AssignHuesFromHueStructure(hueLayout);
         else
