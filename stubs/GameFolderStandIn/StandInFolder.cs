@@ -55,7 +55,8 @@ public static class StandInFolder
         block.Put(2 + 2 * cycles, BitConverter.GetBytes((ushort)0xFFFF));
 
         // Screen boxes: box i shows display i over the whole 320 x 200 in typeface 1, and the
-        // word after each box points at it. The fields are found through CivilizationRectangle.
+        // word after each box points at it. The fields are laid out as CivilizationRectangle's
+        // comment gives them (+6 breadth, +8 altitude).
         var processor = new CentralProcessor(null, new CallJournal("StandInLog.txt"));
         var boxes = new ScreenBoxes();
         for (var box = 0; box < ScreenBoxes.Addresses.Length; box++)
@@ -63,14 +64,8 @@ public static class StandInFolder
             var address = ScreenBoxes.Addresses[box];
             var length = boxes.Content[box].Length;
             var rectangle = new CivilizationRectangle(processor, CentralProcessor.AsLinearAddress(0, address));
-            for (var place = 0; place < length; place += 2)
-                processor.EmitWord(0, (ushort)(address + place), (ushort)(0x100 + place));
-            var (horizontal, vertical) = (rectangle.Horizontal - 0x100, rectangle.Vertical - 0x100);
-            var (breadth, altitude) = (rectangle.Breadth - 0x100, rectangle.Altitude - 0x100);
-            for (var place = 0; place < length; place += 2)
-                processor.EmitWord(0, (ushort)(address + place), 0);
-            processor.EmitWord(0, (ushort)(address + breadth), 320);
-            processor.EmitWord(0, (ushort)(address + altitude), 200);
+            processor.EmitWord(0, (ushort)(address + 6), 320);
+            processor.EmitWord(0, (ushort)(address + 8), 200);
             rectangle.DisplayIndex = (ushort)box;
             rectangle.ForegroundHues = 15;
             rectangle.TypefaceIndex = 1;
