@@ -304,7 +304,7 @@ public class CityCapture : GameComponent, ICityCapture
         short routeRevenue1 = (short)(routeRevenue / 24);
 
         short onContinentCityColumn = (short)city2.Place.X;
-        if (Owner.MapOperations.ObtainContinentIdentifier(onContinentCityColumn, onContinentCityColumn) == Owner.MapOperations.ObtainContinentIdentifier(city1.Place.X, city1.Place.Y))
+        if (Owner.MapOperations.ObtainContinentIdentifier(onContinentCityColumn, city2.Place.Y) == Owner.MapOperations.ObtainContinentIdentifier(city1.Place.X, city1.Place.Y))
             routeRevenue1 /= 2;
 
         if (city1.ParticipantIndex == participantIndex)

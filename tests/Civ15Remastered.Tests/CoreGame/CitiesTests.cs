@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using System.Drawing;
+using Civ_1_5_Remastered.Core.Composition;
+using Civ_1_5_Remastered.Core.Shared.State;
+using Civ_1_5_Remastered.Machine.Processing;
+using Civ_1_5_Remastered.Stubs.GameFolderStandIn;
 using Civ15Remastered.Tests.Composition;
 
 namespace Civ15Remastered.Tests.CoreGame
@@ -32,6 +37,34 @@ namespace Civ15Remastered.Tests.CoreGame
                 bool builds = before.Shields + shields >= cost;
                 Assert.Equal((before.Size + (grows ? 1 : 0), (grows ? 0 : before.Food) + food, builds ? 0 : before.Shields + shields, before.Units + (builds ? 1 : 0)), after);
             }
+        }
+
+        [Fact]
+        public void ATradeRouteOnItsHomeContinentPaysHalfOfOneBetweenContinents()
+        {
+            // An engine on this thread, its machine prepared as Launch prepares it.
+            StandInFolder.Write(CentralProcessor.ExpectedStandardFolder());
+            var engine = new GameEngine(null);
+            engine.PrepareMachine();
+            var world = engine.World;
+            (world.Towns[0].ParticipantIndex, world.Towns[0].Place, world.Towns[0].RootCommerce) = (2, new Point(16, 37), 20);
+            (world.Towns[1].ParticipantIndex, world.Towns[1].Place, world.Towns[1].RootCommerce) = (3, new Point(20, 37), 20);
+            // Continents are the second plane of the map's screen: Gdansk's is 4, tile (16, 16)'s another.
+            engine.VideoCard.ReserveScreen(2);
+            engine.VideoCard.AssignDot(2, 20, 37 + 50, 4);
+            engine.VideoCard.AssignDot(2, 16, 16 + 50, 1);
+            int Revenue(byte homeContinent)
+            {
+                // Participant 2's caravan from town 0 enters town 1.
+                engine.VideoCard.AssignDot(2, 16, 37 + 50, homeContinent);
+                new UnitMemory(engine.Processor).Assign(2, 0, 11, 0);
+                short before = world.Participants[2].Gold;
+                engine.Conquest.FoundTradeRoute(2, 0, 1);
+                return world.Participants[2].Gold - before;
+            }
+            int between = Revenue(5);
+            Assert.True(between > 1);
+            Assert.Equal(between / 2, Revenue(4));
         }
 
         /// <summary>
