@@ -250,11 +250,11 @@ public class CityNamingScreen(IGameEngine owner) : GameComponent(owner), ICityNa
                 continue;
             }
             ushort key = Owner.MenuPointerState != 0 ? (ushort)13 : (ushort)Owner.Runtime.ReadKey();
-            // Extended keys arrive as 0 followed by a code, which is stored plus 128 so they stay
-            // apart from printable 32–127.
-            if (key == 0)
+            // Extended keys arrive with a zero low byte and their scan code in the high byte; the
+            // scan code is kept plus 128 so they stay apart from printable 32–127.
+            if ((key & 0xFF) == 0)
             {
-                key = (ushort)(Owner.Runtime.ReadKey() + 128);
+                key = (ushort)((key >> 8) + 128);
             }
             if (key == 13)
             {
@@ -329,7 +329,7 @@ public class CityNamingScreen(IGameEngine owner) : GameComponent(owner), ICityNa
             DrawTextInputField(horizontalLocation, verticalLocation, breadth);
         }
         for (short trail = (short)(breadth - 1);
-             trail > 0 && Owner.Words[trail] == ' '; trail--)
+             trail >= 0 && Owner.Words[trail] == ' '; trail--)
         {
             Owner.Words[trail] = 0;
         }

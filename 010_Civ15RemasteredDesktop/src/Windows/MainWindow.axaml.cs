@@ -572,6 +572,10 @@ namespace Civ_1_5_Remastered.Desktop.Windows
                         session.VideoCard.Tokens.Enqueue(0x5300);
                         arguments.Handled = true;
                         break;
+                    case Key.Insert:
+                        session.VideoCard.Tokens.Enqueue(0x5200);
+                        arguments.Handled = true;
+                        break;
                     case Key.F1:
                         session.VideoCard.Tokens.Enqueue(0x3B00);
                         arguments.Handled = true;
