@@ -74,10 +74,13 @@ public static class StandInFolder
             block.Word((ushort)(address + length), address);
         }
 
-        // Globals whose idle value is not 0 (DialogPainter: no dialog style, no mood).
+        // Globals whose idle value is not 0 (DialogPainter: no dialog style, no mood;
+        // RulerAudience: no audience under way; SaveGameStore: no save drive chosen yet).
         var globals = new GameGlobals();
         globals.Screen.DialogStyle = 0xFFFF;
         globals.King.Mood = 0xFFFF;
+        globals.King.Answer = 0xFFFF;
+        globals.Files.SaveDrive = 0xFFFF;
         foreach (var word in globals.All.Where(word => word.Value != 0))
             block.Word(word.Address, word.Value);
 

@@ -98,9 +98,13 @@ internal static class StandInTables
             block.Word((ushort)(address + UnitAttack), (ushort)attack);
             block.Word((ushort)(address + UnitDefence), (ushort)defence);
             block.Word((ushort)(address + UnitCost), (ushort)(kind == 0 ? 3 : 1 + kind / 2));
-            block.Word((ushort)(address + UnitCapacity), (ushort)(kind switch { 17 => 2, 18 => 3, 23 => 4, _ => 0 }));
-            block.Word((ushort)(address + UnitRole), (ushort)(kind == 0 ? 5 : domain == 1 ? 4 : domain == 2 ? 3 :
-                kind is >= 8 and <= 13 or >= 26 ? 1 : attack >= defence ? 0 : 2));
+            var capacity = kind switch { 17 => 2, 18 => 3, 23 => 4, _ => 0 };
+            block.Word((ushort)(address + UnitCapacity), (ushort)capacity);
+            // Roles as the computer players read them: 0 founds towns, 1 attacks, 2 defends, 3
+            // fights at sea, 5 carries land units by sea; 4, which no slot asks for, is left to
+            // air units and the diplomat and caravan, whose targets are set when they are built.
+            block.Word((ushort)(address + UnitRole), (ushort)(kind == 0 ? 0 : capacity > 0 ? 5 : domain == 2 ? 3 :
+                domain == 1 || kind >= 26 ? 4 : kind is >= 8 and <= 13 ? 1 : defence > attack ? 2 : 1));
             block.Word((ushort)(address + UnitTechnology), (ushort)(kind <= 2 ? -1 : (5 * kind) % 70));
         }
         for (var leader = 0; leader < 16; leader++)
