@@ -49,7 +49,7 @@ namespace Civ15Remastered.Tests.CoreGame
             var world = engine.World;
             (world.Towns[0].ParticipantIndex, world.Towns[0].Place, world.Towns[0].RootCommerce) = (2, new Point(16, 37), 20);
             (world.Towns[1].ParticipantIndex, world.Towns[1].Place, world.Towns[1].RootCommerce) = (3, new Point(20, 37), 20);
-            // Continents are the second plane of the map's screen: Gdansk's is 4, tile (16, 16)'s another.
+            // Continents are the second plane of the map's screen: town 1's is 4, tile (16, 16)'s another.
             engine.VideoCard.ReserveScreen(2);
             engine.VideoCard.AssignDot(2, 20, 37 + 50, 4);
             engine.VideoCard.AssignDot(2, 16, 16 + 50, 1);
