@@ -78,9 +78,19 @@ public partial class WaveOutPlayer : IDisposable
             AdditionalExtent = 0
         };
         // 0x50000 is CALLBACK_EVENT: the device signals stagingFinished whenever a buffer
-        // finishes. If opening fails the thread ends and no sound plays.
-        if (OpenWaveDevice(out nint handle, WaveMapperIdentifier, ref waveFormat, stagingFinished.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, 0x50000) != MmsysERR_NOERROR)
+        // finishes. If opening fails, also because winmm can't be loaded, the thread ends and no
+        // sound plays.
+        nint handle;
+        try
+        {
+            if (OpenWaveDevice(out handle, WaveMapperIdentifier, ref waveFormat, stagingFinished.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, 0x50000) != MmsysERR_NOERROR)
+                return;
+        }
+        catch (Exception refusal)
+        {
+            Console.WriteLine($"Sound stopped: {refusal.Message}");
             return;
+        }
 
         int headerSpan = Marshal.SizeOf<WaveHeader>();
         int flagOffset = (int)Marshal.OffsetOf<WaveHeader>("FlagSet");

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
+using System.Threading;
 using Civ_1_5_Remastered.Acoustics.Drivers;
+using Civ_1_5_Remastered.Acoustics.Output;
 
 namespace Civ15Remastered.Tests.Acoustics
 {
@@ -13,7 +16,9 @@ namespace Civ15Remastered.Tests.Acoustics
         /// A driver executable whose Perform(port, value) runs OUT port, value, or with value 0x100
         /// IN port into a cell that CurrentOffset returns; its other verbs return at once.
         /// </summary>
-        private static SoundDriverHost Driver(string label)
+        private static SoundDriverHost Driver(string label) => new SoundDriverHost(DriverDocument(), Rate, label);
+
+        private static byte[] DriverDocument()
         {
             byte[] document = new byte[160];
             document[0] = (byte)'M'; document[1] = (byte)'Z';
@@ -29,7 +34,7 @@ namespace Civ15Remastered.Tests.Acoustics
                 0x31, 0xC0, 0x2E, 0xA0, 0x70, 0x00, 0xCB        // 85: xor ax,ax; mov al,cs:[70h]; retf
             ];
             code.CopyTo(document, 32 + 64);
-            return new SoundDriverHost(document, Rate, label);
+            return document;
         }
 
         private static void Poke(SoundDriverHost host, int port, params int[] values)
@@ -156,6 +161,21 @@ namespace Civ15Remastered.Tests.Acoustics
             Assert.Equal(5, sent.Count(message => message.Item1 == 0x99));
             Assert.Equal(5, sent.Count(message => message.Item1 == 0x89));
             Assert.Equal(0x89, sent[^1].Item1);
+        }
+
+        [Fact]
+        public void AWaveDeviceThatCannotBeOpenedLeavesTheGameGoingOnSilent()
+        {
+            // Off Windows winmm can't be loaded; before, the Sound thread's throw ended the process.
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(folder, "ISOUND.CVL"), DriverDocument());
+            AudioOutput output = new(() => folder) { DriverPreference = "ibm" };
+            output.Prepare();
+            Thread.Sleep(500);
+            // The driver still takes the game's calls: the speaker gate written reads back.
+            output.PerformSound(0x61, 0x03);
+            output.PerformSound(0x61, 0x100);
+            Assert.Equal(0x03, output.ReadSongPosition());
         }
     }
 }
