@@ -7,6 +7,7 @@ using Civ_1_5_Remastered.Core.Engine.Session;
 using System.Text.RegularExpressions;
 using Civ_1_5_Remastered.Core.Shared.State;
 using Civ_1_5_Remastered.Core.Shared.Texts;
+using Civ_1_5_Remastered.Core.UI.Menus;
 using Civ_1_5_Remastered.Foundation.Support;
 using Civ_1_5_Remastered.Imaging.Pictures;
 using Civ_1_5_Remastered.Machine.Processing;
@@ -120,7 +121,7 @@ public static class StandInFolder
     /// Every picture and palette the code names: the literals of its GameTexts and strings, the
     /// names the stand-in block holds, and the names the callers build from patterns. Map
     /// pictures show land, the terrain tiles a hue per terrain, the screens text is drawn over
-    /// are black, the rest are box sheets.
+    /// are black, those menus are drawn straight onto grey, the rest are box sheets.
     /// </summary>
     private static void WritePictures(string folder, CodeScan scan)
     {
@@ -160,14 +161,15 @@ public static class StandInFolder
                 : name == "europe.pic" ? Pictures.Look.Europe
                 : name == GameTexts.FileTerrainPicture.ToString() ? Pictures.Look.Terrain
                 : screens.Contains(name) || name.StartsWith("birth") ? Pictures.Look.Plain
+                : name.StartsWith("back") || name == GameTexts.FileDiffsPicture.ToString() ? Pictures.Look.Backdrop
                 : Pictures.Look.Sheet);
         }
     }
 
     /// <summary>
     /// The topic files (every topic the code names, in each), the advice files (also a topic per
-    /// unit and building), the encyclopedia's five parts (a page and its second text per entry),
-    /// and the credits and story lines.
+    /// unit and building), the help file (also a topic per menu line), the encyclopedia's five
+    /// parts (a page and its second text per entry), and the credits and story lines.
     /// </summary>
     private static void WriteTexts(string folder, CodeScan scan)
     {
@@ -180,8 +182,11 @@ public static class StandInFolder
         var files = scan.GameTexts.Select(text => text.Text).Concat(StandInTexts.Files.Select(file => file.Name))
             .Where(name => name.EndsWith(".txt") && name != StandInTexts.EncyclopediaFile).Distinct();
         var items = StandInTables.UnitNames.Concat(StandInTables.BuildingNames).Select(name => "*" + name.ToUpperInvariant());
+        // MenuBar: help on a menu line looks up the line's text, in capitals after a '*'.
+        var menuLines = ((ValueTuple<string, ushort>[][])StandInTexts.Private(typeof(MenuBar), "Menus"))
+            .SelectMany(menu => menu).Select(line => "*" + line.Item1.ToUpperInvariant());
         foreach (var file in files)
-            TopicFiles.Write(folder, file, file.StartsWith("advice") ? topics.Concat(items) : topics);
+            TopicFiles.Write(folder, file, file.StartsWith("advice") ? topics.Concat(items) : file == "help.txt" ? topics.Concat(menuLines) : topics);
 
         string[][] parts =
         [

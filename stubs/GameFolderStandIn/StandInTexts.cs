@@ -3,6 +3,7 @@
 namespace Civ_1_5_Remastered.Stubs.GameFolderStandIn;
 
 using System.Reflection;
+using Civ_1_5_Remastered.Core.Shared.Texts;
 using Civ_1_5_Remastered.Core.UI.Reports;
 using Civ_1_5_Remastered.GameModel.Rules;
 
@@ -78,12 +79,31 @@ internal static class StandInTexts
 
     // Captions whose meaning their callers show: the menu line that WorldEvents.ClearStatusLine
     // draws over MenuBar's menus, and the year suffixes of FormatCurrentYear (before and after
-    // year 0). The other captions get their address in hex.
+    // year 0) and of FameRecords' years. The other captions get their address in hex.
     private static readonly Dictionary<ushort, string> KnownCaptions = new()
     {
         [0x1D6F] = "GAME", [0x1D75] = "ORDERS", [0x1D7D] = "ADVISORS", [0x1D87] = "WORLD",
-        [0x1D8E] = "CIVILOPEDIA", [0x1DF0] = " BC", [0x1DF4] = " AD",
+        [0x1D8E] = "CIVILOPEDIA", [0x1DF0] = " BC", [0x1DF4] = " AD", [0x33F1] = " BC", [0x33F6] = " AD",
     };
+
+    /// <summary>
+    /// The topics the callers show as questions, with the answer lines whose indexes they test
+    /// (line 1 is the yes): TurnController (revolution), WorldEvents.EndGame (*FAME: 1 goes on
+    /// playing), ForeignAffairs.AskKing (the first two of TopicAddresses) and RulerAudience
+    /// (*THREAT: 1 asks for an attack on a third nation, 2 demands gold).
+    /// </summary>
+    public static Dictionary<string, string[]> Answers { get; } = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["*FAME"] = ["End the game", "Go on playing"],
+        [GameTexts.TopicThreat.ToString()] = ["Leave", "Ask for an attack", "Demand gold"],
+    };
+
+    private static readonly GameText[] YesOrNo =
+    [
+        GameTexts.TopicRevolution, GameTexts.TopicExchange, GameTexts.TopicCancel, GameTexts.TopicTribute,
+        GameTexts.TopicTakeCivilization, GameTexts.TopicPeace, GameTexts.TopicGiveCivilization,
+        GameTexts.TopicGiveCash, GameTexts.TopicGrovel, GameTexts.TopicMercenary,
+    ];
 
     /// <summary>
     /// The topics of TopicAddresses, as written (king.txt holds them).
@@ -109,6 +129,8 @@ internal static class StandInTexts
             AddressTopics.Add($"*Q{topic + 1}");
             block.Text(TopicAddresses[topic], AddressTopics[^1]);
         }
+        foreach (var question in YesOrNo.Select(topic => topic.ToString()).Concat(AddressTopics.Take(2)))
+            Answers[question] = ["No", "Yes"];
         foreach (var (address, choices) in Menus)
             block.Text(address, $"{address:X4}\n" + string.Concat(Enumerable.Range(0, choices).Select(choice => $" {(char)('A' + choice)}\n")));
         for (var placeholder = 0; placeholder < 5; placeholder++)
@@ -155,6 +177,6 @@ internal static class StandInTexts
         }
     }
 
-    private static object Private(Type type, string name) =>
+    public static object Private(Type type, string name) =>
         type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 }

@@ -8,13 +8,15 @@ using Civ_1_5_Remastered.Foundation.DOS;
 /// FONTS.CV as CivilizationFonts.Read takes it: a face count word, one word per face with the
 /// offset of its dot sheet, and before each sheet one breadth byte per letter and eight header
 /// bytes (first code, last code, bytes per row, top row, altitude, gap before each letter, line
-/// spacing, unused). Faces 1 to 7 hold the codes 32 to 126, proportional: each letter is the
+/// spacing, unused). Faces 1 to 7 hold the codes 32 to 0x8C, proportional: each letter is the
 /// 8 x 8 glyph of ClassicRomTypeface, trimmed to its dots and shaped per face.
 /// </summary>
 internal static class Typefaces
 {
     private const char FirstLetter = ' ';
-    private const char LastLetter = '~';
+    // The last code the program draws: 0x8C, the narrow blank before the save and load titles and
+    // some advisor lines (127 to 0x8C have no dots in ClassicRomTypeface).
+    private const char LastLetter = '\u008C';
 
     /// <summary>
     /// Per face: the glyph rows it keeps, in order (a row may repeat, which makes the face

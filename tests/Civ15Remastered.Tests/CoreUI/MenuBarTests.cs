@@ -56,6 +56,11 @@ namespace Civ15Remastered.Tests.CoreUI
             }
             Assert.Equal(0xFFFF, session.Engine.Globals.Menu.DisabledLines);
             session.Type(GameSession.Escape);
+            // Revolution asks its question (king.txt's answer lines, 1 the yes); yes starts
+            // anarchy.
+            session.Press(AltG, () => session.Words.Contains("Revolution"));
+            session.Choose("R", () => session.Words.Contains("REVOLUTION"));
+            session.Choose("Y", () => human.RegimeKind == 0);
             Assert.Null(session.Failure);
         }
 
