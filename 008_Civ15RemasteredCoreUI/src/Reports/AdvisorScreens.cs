@@ -1186,7 +1186,8 @@ public class AdvisorScreens : GameComponent, IAdvisorScreens
 			// theirs is their relation towards us, and bit 8 marks a vendetta.
 			bool vendetta = (theirs & 8) != 0;
 			DiplomacyForecast forecast = ForecastAudience(participantIndex, otherIndex);
-			Owner.Words.Set($"{i + 1}. {Tables.CivilizationPlural(otherIndex)}");
+			Owner.Words.Set($"{i + 1}. ");
+			Owner.Words.Append(Tables.CivilizationPlural(otherIndex));
 			AppendTreatyStatus(participantIndex, otherIndex);
 			Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 8, y, Tables.PlayerColour(otherIndex));
 			Owner.Words.Set(DiplomacyRules.AttitudeName(forecast.Attitude, vendetta)
@@ -1239,8 +1240,9 @@ public class AdvisorScreens : GameComponent, IAdvisorScreens
 			line += 8;
 		}
 
-		Owner.Words.Set(Tables.CivilizationPlural(otherIndex) + ", ruled by "
-			+ Tables.LeaderName(otherIndex));
+		Owner.Words.Set(Tables.CivilizationPlural(otherIndex));
+		Owner.Words.Append(", ruled by ");
+		Owner.Words.Append(Tables.LeaderName(otherIndex));
 		Draw(Owner.Words.ToString(), Tables.PlayerColour(otherIndex));
 		Owner.Words.Set("Status:");
 		AppendTreatyStatus(participantIndex, otherIndex);

@@ -277,7 +277,7 @@ namespace Civ_1_5_Remastered.Core.UI.Reports
             Owner.Services.FloodBox(Screen.Box, 0, 0, 320, 200, (ushort)3);
             GameMessage message = Message(Processor.PullGlobalWord((ushort)((Owner.Runtime.Dice.DrawInteger(4) << 1) + 17686)));
             message.Text(" completes his epic history:");
-            Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), 0, 4, (ushort)15);
+            Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), 160, 4, (ushort)15);
             message = Message("'The ");
             message = message.Text(Processor.PullGlobalWord((ushort)((storyCategory << 1) + 17708)));
             message.Text(" Civilizations in the World'");

@@ -1,4 +1,7 @@
+using System.Drawing;
 using System.Text;
+using Civ_1_5_Remastered.Imaging.Pictures;
+using Civ_1_5_Remastered.Imaging.Typefaces;
 using Civ_1_5_Remastered.Machine.Processing;
 using Civ15Remastered.Tests.Composition;
 
@@ -7,7 +10,7 @@ namespace Civ15Remastered.Tests.CoreUI
     [Collection("Game folder")]
     public class MenuBarTests
     {
-        private const int AltG = 0x2200, AltO = 0x1800, AltA = 0x1E00, AltC = 0x2E00, AltH = 0x2300, Tab = 0x09;
+        private const int AltG = 0x2200, AltO = 0x1800, AltA = 0x1E00, AltC = 0x2E00, AltH = 0x2300, Tab = 0x09, F12 = 0x8600;
 
         [Fact]
         public void EachMenuHandsItsLineToTheTurnOrOpensItsScreen()
@@ -61,6 +64,36 @@ namespace Civ15Remastered.Tests.CoreUI
             session.Press(AltG, () => session.Words.Contains("Revolution"));
             session.Choose("R", () => session.Words.Contains("REVOLUTION"));
             session.Choose("Y", () => human.RegimeKind == 0);
+            Assert.Null(session.Failure);
+        }
+
+        [Fact]
+        public void TheWarAdvisorNamesARivalAndItsLeader()
+        {
+            using var session = GameSession.StartEarthGame("W");
+            var world = session.Engine.World;
+            var tables = session.Engine.Tables;
+            short rival = (short)Enumerable.Range(1, 7).First(index => index != world.PersonParticipantIndex && (world.LiveRealms & (1 << index)) != 0);
+            // Contact, as a meeting sets it (17 keeps it past round 0's treaty check), puts the
+            // rival on the report's first row.
+            world.Participants[world.PersonParticipantIndex].Relations[rival] |= 17;
+            var faces = CivilizationFonts.Read(File.ReadAllBytes(Path.Combine(CentralProcessor.ExpectedStandardFolder(), "FONTS.CV")));
+            // The dots in the rival's hue at (8, 30) on the screen are those of these words there.
+            bool Shows(string words)
+            {
+                byte hue = (byte)tables.PlayerColour(rival);
+                var expected = new VideoGraphicsBitmap();
+                expected.RenderText(words, faces[1], new Rectangle(8, 30, 312, 8), hue, 0, PixelWriteMode.Normal);
+                var screen = session.Engine.VideoCard.Displays[0];
+                Point origin = session.Engine.VideoCard.ClassicOrigin;
+                return Enumerable.Range(8, session.Engine.VideoCard.ObtainRenderTextSize(1, words).Width).All(x => Enumerable.Range(30, 8).All(y =>
+                    (screen.ObtainDot(origin.X + x, origin.Y + y) == hue) == (expected.ObtainDot(x, y) == hue)));
+            }
+
+            string plural = session.Text(tables.CivilizationPlural(rival));
+            session.Press(F12, () => Shows("1. " + plural));
+            session.Type('1');
+            session.WaitUntil(() => Shows(plural + ", ruled by " + session.Text(tables.LeaderName(rival))));
             Assert.Null(session.Failure);
         }
 
