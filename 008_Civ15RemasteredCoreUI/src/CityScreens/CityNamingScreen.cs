@@ -292,7 +292,6 @@ public class CityNamingScreen(IGameEngine owner) : GameComponent(owner), ICityNa
                 Owner.Runtime.CopyText(
                     (ushort)(Writing.Cursor + 0xBA06),
                     (ushort)(Writing.Cursor + 0xBA07));
-                Owner.Words[Writing.Cursor] = (byte)' ';
                 Owner.Words[breadth - 1] = (byte)' ';
                 Owner.Words[breadth] = 0;
             }

@@ -18,11 +18,12 @@ namespace Civ15Remastered.Tests.CoreUI
             session.Type([.. Enumerable.Repeat(Right, 6), .. Enumerable.Repeat(Backspace, 6)]);
             session.Type(GameSession.Enter);
             Assert.StartsWith("Warsaw", session.Words);
-            // "Alphas", Delete on the s, Insert and X before "pha", then Backspace on the l.
-            session.Type([.. "Alphas".Select(letter => (int)letter), Left, Delete, Left, Left, Left, Insert, 'X', Left, Backspace]);
+            // "Alphas", Delete on the s, Insert and X before "pha", Delete on the p (the h stays),
+            // then Backspace on the l.
+            session.Type([.. "Alphas".Select(letter => (int)letter), Left, Delete, Left, Left, Left, Insert, 'X', Delete, Left, Backspace]);
             session.Press(GameSession.Enter, () => world.Towns.Any(town => town.ConditionMarker != 255 && town.ParticipantIndex == world.PersonParticipantIndex));
             var town = world.Towns.First(town => town.ConditionMarker != 255 && town.ParticipantIndex == world.PersonParticipantIndex);
-            Assert.Equal("AXpha", world.TownLabels[town.LabelIndex].TrimEnd('\0'));
+            Assert.Equal("AXha", world.TownLabels[town.LabelIndex].TrimEnd('\0'));
         }
     }
 }
