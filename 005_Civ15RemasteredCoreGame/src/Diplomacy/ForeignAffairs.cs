@@ -180,7 +180,7 @@ public class ForeignAffairs(IGameEngine owner) : GameComponent(owner), IForeignA
             if (AskKing(0x2988))
             {
                 Owner.World.Participants[people].Gold += tribute;
-                civ.Gold += tribute;
+                civ.Gold -= tribute;
                 AllyAgainst(participantIndex, otherIndex);
             }
 

@@ -31,6 +31,31 @@ namespace Civ15Remastered.Tests.Composition
         }
 
         [Fact]
+        public void AWeakerNationsEnvoyPaysTheTributeItOffersOutOfItsOwnTreasury()
+        {
+            using var session = GameSession.StartEarthGame("W");
+            var world = session.Engine.World;
+            // The Poles are participant 1. Participant 2 sends its envoys in round 8 (4 × its
+            // index, of 32) right after the human's turn, before participant 3 plays again.
+            var (human, civ, other) = (world.Participants[1], world.Participants[2], world.Participants[3]);
+            world.RoundTally = 8;
+            // Participant 2 is set against 3 (bit 32), the human is at peace with 3, 2's army is
+            // less than half of 3's, and no audience is under way (as FinishAudience leaves it).
+            civ.Relations[3] |= 32;
+            human.Relations[3] |= 3;
+            (civ.MartialMight, other.MartialMight, civ.Gold) = (0, 100, 730);
+            (session.Engine.Globals.King.Answer, session.Engine.Globals.King.EmissaryAudience) = (0, 0);
+            // Received (the first line), the envoy offers 350 gold (730 / 100 × 50) for an alliance.
+            session.Press(GameSession.Space, () => session.Words.Contains("Will you receive him?"), 120);
+            session.Answer(GameSession.Enter);
+            session.Press(GameSession.Enter, () => session.Words.Contains(" Yes"));
+            var (humanGold, envoyGold) = (human.Gold, civ.Gold);
+            session.Choose("Y", () => human.Gold == humanGold + 350);
+            Assert.Equal(envoyGold - 350, civ.Gold);
+            Assert.Null(session.Failure);
+        }
+
+        [Fact]
         public void ACancelledLoadAndTheHallOfFameLeadBackToTheTitleMenu()
         {
             // L in the intro chooses loading a game; Escape at the drive question cancels it.
