@@ -85,9 +85,10 @@ internal static class StandInTables
         }
         for (var kind = 0; kind < 28; kind++)
         {
-            // 0 founds cities; 1 to 13 and 26, 27 go by land (8 to 13 two moves), 14 to 16 and 25
-            // fly, 17 to 24 sail, and 17, 18 and 23 carry others.
-            var domain = kind is >= 14 and <= 16 or 25 ? 1 : kind is >= 17 and <= 24 ? 2 : 0;
+            // 0 founds cities; 1 to 13 and 26, 27 go by land (8 to 13 two moves), 14, 15 and 25
+            // fly, 16 to 24 sail; 16, 17, 18 and 24 carry land units, and 23 air units by its
+            // own rule, with no capacity.
+            var domain = kind is 14 or 15 or 25 ? 1 : kind is >= 16 and <= 24 ? 2 : 0;
             var attack = kind is 0 or >= 26 ? 1 : 1 + kind % 6;
             var defence = kind is 0 or >= 26 ? 1 : 1 + (kind + 3) % 5;
             var address = GameTables.UnitText(kind);
@@ -98,7 +99,7 @@ internal static class StandInTables
             block.Word((ushort)(address + UnitAttack), (ushort)attack);
             block.Word((ushort)(address + UnitDefence), (ushort)defence);
             block.Word((ushort)(address + UnitCost), (ushort)(kind == 0 ? 3 : 1 + kind / 2));
-            var capacity = kind switch { 17 => 2, 18 => 3, 23 => 4, _ => 0 };
+            var capacity = kind switch { 16 or 17 or 24 => 2, 18 => 3, _ => 0 };
             block.Word((ushort)(address + UnitCapacity), (ushort)capacity);
             // Roles as the computer players read them: 0 founds towns, 1 attacks, 2 defends, 3
             // fights at sea, 5 carries land units by sea; 4, which no slot asks for, is left to
