@@ -816,8 +816,8 @@ public class RoutePlanner : GameComponent, IRoutePlanner
         int verticalDelta = firstStep.Y - position.Y;
         for (ushort candidate = 1; candidate <= 8; candidate++)
         {
-            if (Tables.DirectionHorizontal(candidate) != horizontalDelta ||
-                Tables.DirectionVertical(candidate) != verticalDelta)
+            if ((short)Tables.DirectionHorizontal(candidate) != horizontalDelta ||
+                (short)Tables.DirectionVertical(candidate) != verticalDelta)
             {
                 continue;
             }
@@ -856,8 +856,8 @@ public class RoutePlanner : GameComponent, IRoutePlanner
         }
         for (ushort candidate = 1; candidate <= 8; candidate++)
         {
-            if (Tables.DirectionHorizontal(candidate) == deltaHorizontal &&
-                Tables.DirectionVertical(candidate) == deltaVertical)
+            if ((short)Tables.DirectionHorizontal(candidate) == deltaHorizontal &&
+                (short)Tables.DirectionVertical(candidate) == deltaVertical)
             {
                 direction = candidate;
                 break;

@@ -34,5 +34,27 @@ namespace Civ15Remastered.Tests.CoreGame
                 Assert.NotEqual(seen, Drawn(row));
             }
         }
+
+        [Fact]
+        public void AGotoWhoseStepsGoNorthWestEndsOnItsGoal()
+        {
+            using var session = GameSession.StartEarthGame("W");
+            var engine = session.Engine;
+            var world = engine.World;
+            // The human's settlers, troop 0: column and row at bytes 1 and 2 of its record.
+            var troop = (ushort)(33236 + world.PersonParticipantIndex * 1536);
+            (int, int) Place() => (engine.Processor.PullByte(GameSession.DataSegment, (ushort)(troop + 1)), engine.Processor.PullByte(GameSession.DataSegment, (ushort)(troop + 2)));
+            Assert.Equal((35, 14), Place());
+            // A goto takes only a seen tile; the settlers see one tile around.
+            world.ChartSight[33, 12] |= (sbyte)(1 << world.PersonParticipantIndex);
+            session.Answer(GameSession.Enter);
+            session.WaitUntil(() => session.CallsSince("DisplayHelpPopup(").Contains("ChoreographUnitMove("));
+            // g, Home twice (the marked tile goes north-west), Enter: one step a round, the first
+            // by the route, the last next to the goal.
+            session.Type('g', 0x4700, 0x4700, GameSession.Enter);
+            session.Press(GameSession.Space, () => Place() == (33, 12) || world.RoundTally > 3, 120);
+            Assert.Equal((33, 12), Place());
+            Assert.Null(session.Failure);
+        }
     }
 }
