@@ -18,7 +18,7 @@ namespace Civ_1_5_Remastered.Machine.Library
                 candidate = candidate.Substring(2);
             }
 
-            if(candidate.IndexOf('\\') > 0)
+            if(candidate.IndexOf('\\') >= 0)
             {
                 candidate = candidate.Substring(candidate.LastIndexOf('\\') + 1);
             }
