@@ -776,7 +776,7 @@ public class Battles : GameComponent, IBattles
         foreach (short trailingTroopIndex in others)
         {
             int trailingTroopKind = PullUnitByte(secondParticipantIndex, trailingTroopIndex, 3);
-            if (trailingTroopKind == 255)
+            if (trailingTroopKind == -1)
             {
                 continue; // Deleted entry
             }
