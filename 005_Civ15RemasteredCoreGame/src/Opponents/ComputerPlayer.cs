@@ -1372,7 +1372,7 @@ public class ComputerPlayer : GameComponent, IComputerPlayer
             newNeededGuard = (short)(CentralProcessor.SignedQuotient((short)unitCity.TrueExtent, (short)look.GuardShare) + 1);
             if (newNeededGuard > atLand)
             {
-                Processor.EmitByte(Processor.SegmentData.Word, (ushort)((ushort)participantIndex * 1536), (byte)look.Round);
+                Processor.EmitByte(Processor.SegmentData.Word, unitStrategicOffset, (byte)look.Round);
                 return CityGuard.Stays;
             }
         }
@@ -2772,6 +2772,7 @@ public class ComputerPlayer : GameComponent, IComputerPlayer
             }
 
             Owner.UnitOperations.DestroyUnit(participantIndex, troopIndex);
+            return 32;
         }
 
         var exploreOutcome = ExploreAround(participantIndex);
@@ -3213,13 +3214,13 @@ public class ComputerPlayer : GameComponent, IComputerPlayer
         if (look.Foreign is not 0 &&
             troops.PullSigned(participantIndex, troopIndex, 4) < 3)
         {
-            Owner.Helpers.ClampValue((int)(short)Owner.UnitOperations.CountUnitsByDomainInStack(
+            var stackCount = (ushort)Owner.Helpers.ClampValue((int)(short)Owner.UnitOperations.CountUnitsByDomainInStack(
                 participantIndex, troopIndex, 3), 1, 99);
 
             ushort txs = MultiplyWords(
                 Owner.UnitOperations.CountUnitsByDomainInStack(participantIndex, troopIndex, 1), look.Score);
 
-            look.Score = DivideWords(txs, (ushort)(participantIndex * 1536));
+            look.Score = DivideWords(txs, stackCount);
         }
 
         // BestScore starts at 64537, which is -999 read as signed.
