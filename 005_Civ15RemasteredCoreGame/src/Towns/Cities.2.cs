@@ -581,7 +581,7 @@ public partial class Cities : GameComponent, ICities
         City town = Owner.World.Towns[townIndex];
         short owner = (short) CityTurn.Owner;
         short personIndex = Owner.World.PersonParticipantIndex;
-        if (owner == personIndex || round.NewUnit == 65535)
+        if (owner == personIndex || (round.NewUnit == 65535 && town.PresentMakingIndex != 26))
         {
             town.MaterialsTally = 0;
             short unitChoice = town.PresentMakingIndex;
