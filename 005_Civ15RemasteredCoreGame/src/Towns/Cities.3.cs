@@ -188,7 +188,7 @@ public partial class Cities : GameComponent, ICities
             }
             else
             {
-                flag = ((ushort)Owner.World.StarshipMarkers & (ushort)(1 << (byte)((num & 255) + 8 & 255))) != 0 && Owner.World.Participants![Owner.World.LiveRealms].Gold > 1000;
+                flag = ((ushort)Owner.World.StarshipMarkers & (ushort)(1 << (byte)((num & 255) + 8 & 255))) != 0 && rival.Gold > 1000;
             }
         }
         if (flag)
@@ -232,10 +232,10 @@ public partial class Cities : GameComponent, ICities
                 Owner.Words!.Append(".\n");
                 Screen!.DialogStyle = 5;
                 Owner.TurnHooks!.ShowDialog((ushort)47622, 80, 80);
-                Owner.World.Participants![num].HorizontalBegin = (short)val.Place!.X;
-                val.StructureMarkersLow |= 1;
-                val.StructureMarkersHigh |= 0;
             }
+            Owner.World.Participants![num].HorizontalBegin = (short)val.Place!.X;
+            val.StructureMarkersLow |= 1;
+            val.StructureMarkersHigh |= 0;
         }
         if (num3 == 38)
         {
@@ -309,7 +309,7 @@ public partial class Cities : GameComponent, ICities
         // wins. Only the rich-treasury bonus adds on top.
         round!.Amount = 0;
         ushort num = Owner.MapOperations!.ObtainContinentIdentifier((short)round!.Horizontal, (short)round!.Vertical);
-        round!.Approach = (ushort)((num < Owner.World!.Participants!.Length) ? Owner.World.Participants[num].Landmasses![owner].Approach : 0);
+        round!.Approach = (ushort)((num < player.Landmasses!.Length) ? player.Landmasses[num].Approach : 0);
         ushort approach = round!.Approach;
         if ((approach == 1 || approach == 2 || approach == 5) && round!.Value != 0 && city.PresentMakingIndex >= 0 && Tables!.UnitKindWord(city.PresentMakingIndex, 30) == approach)
         {
@@ -334,7 +334,7 @@ public partial class Cities : GameComponent, ICities
         }
         if (city.PresentMakingIndex == -1 && city.MaterialsTally != 0)
         {
-            BuyShortfall(townIndex, player.Gold / 3);
+            round!.Amount = (ushort)Owner.Helpers!.ClampValue((short)Tables!.BuildingWord(-city.PresentMakingIndex, 24) * (short)round!.CostFactor - city.MaterialsTally, 0, player.Gold / 3);
         }
         if (city.ConditionMarker == 25 && player.LiveTroops![25] == 0 && city.MaterialsTally != 0)
         {
