@@ -589,6 +589,10 @@ public partial class Cities
                 {
                     round.Index = (ushort)(round.Selected + 1);
                 }
+                else
+                {
+                    round.Index = round.Selected;
+                }
                 round.Selected = (ushort)Owner.Helpers.ClampValue((short)round.Index, 0, round.ImprovementCount - 1);
                 if (activation == 13 || activation == 32) return true;
                 if (activation == 27) break;
