@@ -791,8 +791,13 @@ public class SettlementAndScoring : GameComponent, ISettlementAndScoring
         }
 
         ushort search;
-        for (search = 0; search < 128 && search != townIndex && Owner.World.Towns[search].ConditionMarker != 255; search++)
+        for (search = 0; search < 128; search++)
         {
+            if (search == townIndex || Owner.World.Towns[search].ConditionMarker == 255)
+            {
+                continue;
+            }
+
             short distance = (short)Owner.Helpers.ObtainDistance(town.Place.X, Owner.World.Towns[search].Place.X, town.Place.Y, Owner.World.Towns[search].Place.Y);
             Owner.CityOperations.HandleCity((short)search, -1);
             // Attraction is (happy - unhappy) * 32 / distance and must beat the running best,
