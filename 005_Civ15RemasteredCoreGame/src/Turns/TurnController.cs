@@ -3087,7 +3087,7 @@ public class TurnController : GameComponent, ITurnController
         troops.Assign(participantIndex, troopIndex, 0, (byte)(troops.Pull(participantIndex, troopIndex, 0) | 0xC0));
         troops.Assign(participantIndex, troopIndex, 4, 0);
         RepaintUnitIfVisible(participantIndex, (short)turn.Troop);
-        var needed = (short)((sbyte)Tables.TerrainField(turn.TargetTerrain, 12) + 4);
+        var needed = (short)((sbyte)Tables.TerrainField(Owner.MapOperations.ObtainTerrainType(horizontalLocation, verticalLocation), 12) + 4);
         troops.Assign(participantIndex, troopIndex, 5, (byte)(troops.Pull(participantIndex, troopIndex, 5) + 1));
         if (needed > troops.PullSigned(participantIndex, troopIndex, 5))
             return;
