@@ -1072,6 +1072,7 @@ public class WorldEvents : GameComponent, IWorldEvents
                 kind = 26;
             }
             var unit = Owner.UnitOperations.CreateUnit(0, kind, place, peak);
+            if (unit == ushort.MaxValue) continue;
             var frame = (ushort)(12 * unit);
             Troops.AssignAt(frame, 0, (byte)(Troops.PullAt(frame, 0) | 1));
         }
@@ -1180,6 +1181,7 @@ public class WorldEvents : GameComponent, IWorldEvents
                 kind = 26;
             }
             var unit = Owner.UnitOperations.CreateUnit(0, kind, tileHorizontal, tileVertical);
+            if (unit == ushort.MaxValue) continue;
             var probeFlags = (ushort)(12 * unit + 33245);
             // Each new unit receives the tile's sight bits.
             Processor.EmitGlobalByte(probeFlags, (byte)(Processor.PullGlobalByte(probeFlags) | (byte)Owner.World.ChartSight[(ushort)tileHorizontal, (ushort)tileVertical]));
@@ -1229,7 +1231,7 @@ public class WorldEvents : GameComponent, IWorldEvents
     {
         var wonderIndex = (ushort)(Owner.Runtime.Dice.DrawInteger(21) + 1);
         // On hardness 0, the drawn wonder needs a technology the human knows.
-        if (Owner.World.HardnessTier == 0 && Owner.Advisors.PlayerKnowsTechnology(Owner.World.PersonParticipantIndex, (short)Tables.BuildingWord((int)wonderIndex, 28)) == 0)
+        if (Owner.World.HardnessTier == 0 && Owner.Advisors.PlayerKnowsTechnology(Owner.World.PersonParticipantIndex, (short)Tables.BuildingWord(24 + wonderIndex, 28)) == 0)
         {
             return false;
         }
