@@ -1247,6 +1247,7 @@ namespace Civ_1_5_Remastered.Core.Game.Units
                 // kind 6. It belongs to participant 0 and is made visible to the visitor.
                 short barbarianKind = (short)(TerrainMoveCost(tile) > 2 ? 3 : 6);
                 ushort barbarian = CreateUnit(0, barbarianKind, horizontalLocation, verticalLocation);
+                if (barbarian == ushort.MaxValue) continue;
                 ShowUnitTo(0, (short)barbarian, participantIndex);
                 RepaintForHuman(participantIndex, horizontalLocation, verticalLocation);
             }
