@@ -369,7 +369,7 @@ public class VideoGraphicsDriver
                     var main = Display(0);
                     var source = Display(displayIndex);
                     main.RenderImage(Origin(0), source,
-                        new Rectangle(Origin(displayIndex), new Size(320, 100)), false);
+                        new Rectangle(Origin(displayIndex), ClassicExtent), false);
                 }
             }
             processor.Journal = entrySite;
@@ -865,8 +865,7 @@ public class VideoGraphicsDriver
                 ? typeface.Letters[character]
                 : typeface.Letters['?']; // A letter not in the face: question mark
             breadth += letter.Breadth;
-            height = Math.Max(height, letter.Altitude);
-            height += typeface.StrokeGap;
+            height = Math.Max(height, letter.Altitude + typeface.StrokeGap);
         }
         return new Size(breadth, height);
     }

@@ -157,6 +157,8 @@ namespace Civ15Remastered.Tests.Imaging
             PlaceBox(processor, 0, 10, 20, 8, 50, 14, 0, 1, 7);
             Assert.Equal(11, driver.ObtainRenderTextSize(1, "AB").Width);
             Assert.Equal(5, driver.ObtainTextHeight(1));
+            // A line is as high as its highest letter plus the line spacing, however long it is.
+            Assert.Equal(5, driver.ObtainRenderTextSize(1, "AB?").Height);
             Assert.Equal(3, driver.ObtainCharacterWidth(9, (byte)'@'));
 
             // At (2,3) in the box: gap, 'A' at x 13..16; gap, 'Z' drawn as '?' at 18..20, cut by
@@ -206,6 +208,11 @@ namespace Civ15Remastered.Tests.Imaging
             driver.ReserveScreen(2);
             Assert.True(display.Seen);
             Assert.False(driver.Displays[2].Seen);
+
+            // Showing a back screen copies all of its 200 rows onto display 0.
+            driver.AssignDot(2, 5, 150, 6);
+            driver.DuplicateScreenToMainScreen(2);
+            Assert.Equal(6, display.ObtainDot(5, 150));
         }
 
         [Fact]
