@@ -920,6 +920,18 @@ public class Encyclopedia : GameComponent, IEncyclopedia
             Owner.Words.Set("Effect: Converts 50% net shields to Science each turn.");
             Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
         }
+        else if (scienceIndex == 102)
+        {
+            Owner.Words.Set("Requires ");
+            Owner.Words.Append(GameTables.TechnologyText(12));
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
+            cursorVertical += 8;
+            Owner.Words.Set("Cost: Continuous project (no end).");
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
+            cursorVertical += 8;
+            Owner.Words.Set("Effect: Converts 50% net shields to Food each turn.");
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
+        }
         else
         {
             ushort recordOffset = (ushort)(30 * scienceIndex);
