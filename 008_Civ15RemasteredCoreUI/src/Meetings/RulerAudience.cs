@@ -1485,6 +1485,7 @@ public class RulerAudience : GameComponent, IRulerAudience
                 this.audienceDanger = 0;
             }
         }
+        bool firstNuclear = (leader.Relations[personIndex] & 0x0080) == 0;
         if (leader.LiveTroops[25] != 0)
         {
             leader.Relations[personIndex] |= 0x0080;
@@ -1551,7 +1552,7 @@ public class RulerAudience : GameComponent, IRulerAudience
         }
         if (leader.LiveTroops[25] != 0)
         {
-            if ((Relation(participantIndex) & 0x0080) == 0 && person.Gold < (short)this.audienceTribute)
+            if (firstNuclear && person.Gold < (short)this.audienceTribute)
             {
                 this.audienceTribute = (ushort)(CentralProcessor.SignedQuotient(person.Gold, 50) * 50);
             }
