@@ -621,6 +621,10 @@ public class NewGameSetup : GameComponent, INewGameSetup
             int offset = choice - (civilizationCount + 2);
             Owner.World.PersonParticipantIndex = (short)(offset + 9);
         }
+        else
+        {
+            Owner.World.PersonParticipantIndex = 0;
+        }
         if (Owner.World.HardnessTier == 0)
         {
             Owner.World.SessionPreferenceMarkers |= 1;
