@@ -445,10 +445,10 @@ public class AdvisorScreens : GameComponent, IAdvisorScreens
 			{
 				Owner.Words.Clear();
 				// The count is recovered from the summed cost. Three buildings at 2$ make 6$,
-				// which gives 3. Kind 1 divides by corruptionPermille instead, matching how it was
-				// summed.
+				// which gives 3. Kind 1 divides by its table cost plus corruptionPermille,
+				// matching how it was summed.
 				short count = kind == 1
-					? (short)(bonus / corruptionPermille)
+					? (short)(bonus / ((short)Tables.BuildingWord(kind + 1, 26) + corruptionPermille))
 					: (short)(bonus / (short)Tables.BuildingWord(kind + 1, 26));
 				Owner.Words.Append(Owner.Runtime.IntegerToText(count, 10));
 				Owner.Words.Append(" ");
