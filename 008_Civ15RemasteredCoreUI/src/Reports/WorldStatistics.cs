@@ -711,14 +711,16 @@ namespace Civ_1_5_Remastered.Core.UI.Reports
             // The maximum starts at -9999 so that negated values can still produce a leader.
             short maximumAmount = -9999;
             short leaderIndex = viewingParticipant;
+            // This negates the caller's array in place, so a lower-is-better row ranks the
+            // smallest value first. Math.Abs restores the sign wherever a value is shown.
+            if (verticalLocation < 0)
+                for (short participantIndex = 1; participantIndex < 8; participantIndex++)
+                    if ((1 << participantIndex & Owner.World.LiveRealms) != 0)
+                        values[participantIndex] = (short)-Amount(participantIndex);
             for (short participantIndex = 1; participantIndex < 8; participantIndex++)
             {
                 if ((1 << participantIndex & Owner.World.LiveRealms) != 0)
                 {
-                    // This negates the caller's array in place, so a lower-is-better row ranks the
-                    // smallest value first. Math.Abs restores the sign wherever a value is shown.
-                    if (verticalLocation < 0)
-                        values[participantIndex] = (short)-Amount(participantIndex);
                     // The place is 1 plus the number of live realms strictly ahead of the viewer,
                     // so tied realms share a place.
                     if (Amount(participantIndex) > Amount(viewingParticipant))
