@@ -708,8 +708,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         supportMessage.Text("%");
         Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, supportRatio < 100 ? (ushort)0x0004 : (ushort)0);
         lineY += 8;
-        if (shown)
-            successChance = CentralProcessor.SignedQuotient((short)(Owner.Helpers.ClampValue(supportRatio, 0, 100) * successChance), 100);
+        successChance = CentralProcessor.SignedQuotient((short)(Owner.Helpers.ClampValue(supportRatio, 0, 100) * successChance), 100);
 
         short workers = (short)Owner.Helpers.ClampValue(Spaceship.Colonists + Spaceship.Support, 1, 99);
         // Energy serves colonists and support together at double weight. Energy 3 for 4 colonists
