@@ -11,34 +11,34 @@ public partial class Cities : GameComponent, ICities
 {
     private bool CompleteImprovement(short townIndex)
     {
-        City val = Owner.World.Towns![(int)townIndex];
-        if (SpecialProjects.IsSpecialProject(val.PresentMakingIndex))
+        City town = Owner.World.Towns![(int)townIndex];
+        if (SpecialProjects.IsSpecialProject(town.PresentMakingIndex))
         {
             return false;
         }
-        short als = (short)CityTurn.Owner;
-        if ((short)(Tables!.BuildingWordAt((ushort)(-val.PresentMakingIndex * 30), 24) * (short)round!.CostFactor) > val.MaterialsTally)
+        short owner = (short)CityTurn.Owner;
+        if ((short)(Tables!.BuildingWordAt((ushort)(-town.PresentMakingIndex * 30), 24) * (short)round!.CostFactor) > town.MaterialsTally)
         {
             return false;
         }
-        round!.Value = (ushort)(-val.PresentMakingIndex);
-        short num3 = (short)round!.Value;
+        round!.Value = (ushort)(-town.PresentMakingIndex);
+        short improvement = (short)round!.Value;
         // Numbers above 24 are wonders. The wonder slot is the number minus 24, and a slot holding
         // -1 is unclaimed, so the first town to finish takes it and later finishers get the
         // sentinel.
-        if (num3 > 24)
+        if (improvement > 24)
         {
-            if (Owner.World!.MarvelTownIndex![(int)(num3 - 24)] != -1)
+            if (Owner.World!.MarvelTownIndex![(int)(improvement - 24)] != -1)
             {
                 round!.Value = (ushort)65535;
             }
             else
             {
-                Owner.World!.MarvelTownIndex![(int)(num3 - 24)] = townIndex;
-                Owner.UnitOperations!.AttachReplayContent((ushort)10, (byte)CityTurn.Owner, (byte)(num3 - 24));
+                Owner.World!.MarvelTownIndex![(int)(improvement - 24)] = townIndex;
+                Owner.UnitOperations!.AttachReplayContent((ushort)10, (byte)CityTurn.Owner, (byte)(improvement - 24));
             }
         }
-        else if (TestImprovement(townIndex, num3))
+        else if (TestImprovement(townIndex, improvement))
         {
             round!.Value = (ushort)65535;
         }
@@ -49,7 +49,7 @@ public partial class Cities : GameComponent, ICities
             return false;
         }
         GameMessage m;
-        if (num3 == 41)
+        if (improvement == 41)
         {
             m = Message("Sensors report a\nNUCLEAR WEAPONS test\nnear ");
             m = m.City(townIndex);
@@ -60,51 +60,51 @@ public partial class Cities : GameComponent, ICities
         }
         // Only improvements 1 to 21 get a structure bit. Numbers 22 to 24 are spaceship parts and
         // are never marked, so they can be built again.
-        if (num3 < 22)
+        if (improvement < 22)
         {
-            uint num5 = (uint)(1 << (byte)(num3 - 1 & 255));
-            val.StructureMarkersLow |= (ushort)num5;
-            val.StructureMarkersHigh |= (ushort)(num5 >> 16);
+            uint structureBit = (uint)(1 << (byte)(improvement - 1 & 255));
+            town.StructureMarkersLow |= (ushort)structureBit;
+            town.StructureMarkersHigh |= (ushort)(structureBit >> 16);
         }
-        val.MaterialsTally -= (short)(Tables!.BuildingWord(-val.PresentMakingIndex, 24) * (short)round!.CostFactor);
-        bool flag2 = Owner.World.IsHuman((int)als);
+        town.MaterialsTally -= (short)(Tables!.BuildingWord(-town.PresentMakingIndex, 24) * (short)round!.CostFactor);
+        bool humanOwner = Owner.World.IsHuman((int)owner);
         // Computer towns finishing an ordinary improvement or part switch production at once and
         // skip the announcement and queue handling below.
-        if (!flag2 && num3 <= 24)
+        if (!humanOwner && improvement <= 24)
         {
-            if (num3 == 1)
+            if (improvement == 1)
             {
-                val.PresentMakingIndex = -2;
+                town.PresentMakingIndex = -2;
             }
-            val.PresentMakingIndex = (sbyte)(byte)Owner.Advisors!.PickCityProduction(als, townIndex);
-            StartMakingUnit(val, als);
+            town.PresentMakingIndex = (sbyte)(byte)Owner.Advisors!.PickCityProduction(owner, townIndex);
+            StartMakingUnit(town, owner);
             return true;
         }
-        bool flag3 = als == Owner.World!.PersonParticipantIndex && AdvanceProductionQueue(townIndex);
-        if (flag2)
+        bool queueAdvanced = owner == Owner.World!.PersonParticipantIndex && AdvanceProductionQueue(townIndex);
+        if (humanOwner)
         {
             // For the human owner Again becomes 1 only when the queue supplied no next item.
-            CityTurn.Again = (ushort)(!flag3 ? 1 : 0);
+            CityTurn.Again = (ushort)(!queueAdvanced ? 1 : 0);
         }
         else
         {
-            Owner.World!.ChartSight![val.Place!.X, val.Place!.Y] = -1;
+            Owner.World!.ChartSight![town.Place!.X, town.Place!.Y] = -1;
         }
         m = EmptyMessage();
         m = m.City(townIndex);
         m.Text(" builds\n");
-        Owner.Words!.Append(GameTables.BuildingRecordText(num3));
+        Owner.Words!.Append(GameTables.BuildingRecordText(improvement));
         Owner.Words!.Append(".\n");
-        if (flag3)
+        if (queueAdvanced)
         {
-            Owner.Words!.Append("Next: " + ProductionName(val.PresentMakingIndex) + ".\n");
+            Owner.Words!.Append("Next: " + ProductionName(town.PresentMakingIndex) + ".\n");
         }
-        bool flag4 = false;
-        if (als == Owner.World!.PersonParticipantIndex && (Owner.World!.SessionPreferenceMarkers & 8) != 0 && (num3 <= 21 || num3 > 24) && (val.ConditionMarker & 0x10) == 0 && num3 != 1)
+        bool showPicture = false;
+        if (owner == Owner.World!.PersonParticipantIndex && (Owner.World!.SessionPreferenceMarkers & 8) != 0 && (improvement <= 21 || improvement > 24) && (town.ConditionMarker & 0x10) == 0 && improvement != 1)
         {
-            flag4 = Owner.Startup!.AskForDisk((ushort)1, (ushort)0) != 0;
+            showPicture = Owner.Startup!.AskForDisk((ushort)1, (ushort)0) != 0;
         }
-        if (flag4)
+        if (showPicture)
         {
             Owner.CityScene!.ShowCityScreen(townIndex, (short)round!.Value);
         }
@@ -112,7 +112,7 @@ public partial class Cities : GameComponent, ICities
         {
             Owner.Paper!.ShowNewspaper(townIndex);
         }
-        val.MaterialsTally = 0;
+        town.MaterialsTally = 0;
         // On success round.Value is left holding the improvement number. BuildSpaceshipPart and
         // ApplyImprovement read it from there, so they must run after this and before anything
         // else overwrites round.Value.
@@ -121,145 +121,145 @@ public partial class Cities : GameComponent, ICities
 
     private bool TestImprovement(short townIndex, short improvement)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         // Improvement n uses bit n-1 across both words. Example: improvement 18 is bit 17, which
         // lands as bit 1 of the high word.
-        uint num = (uint)(1 << (byte)(improvement - 1 & 255));
-        return (num & val.StructureMarkersLow) != 0 || ((num >> 16) & val.StructureMarkersHigh) != 0;
+        uint structureBit = (uint)(1 << (byte)(improvement - 1 & 255));
+        return (structureBit & town.StructureMarkersLow) != 0 || ((structureBit >> 16) & town.StructureMarkersHigh) != 0;
     }
 
     private void BuildSpaceshipPart(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
-        short als = (short)CityTurn.Owner;
-        short num = Owner.World!.PersonParticipantIndex;
-        short num2 = (short)round!.Value;
-        if (num2 < 22 || num2 > 24 || (Owner.World!.StarshipMarkers & 1 << (als & 255)) != 0)
+        City town = Owner.World!.Towns![(int)townIndex];
+        short owner = (short)CityTurn.Owner;
+        short personIndex = Owner.World!.PersonParticipantIndex;
+        short part = (short)round!.Value;
+        if (part < 22 || part > 24 || (Owner.World!.StarshipMarkers & 1 << (owner & 255)) != 0)
         {
             return;
         }
-        if (als == num)
+        if (owner == personIndex)
         {
-            Owner.RocketScreen!.AttachSpaceshipPart(als, (ushort)(num2 - 22));
+            Owner.RocketScreen!.AttachSpaceshipPart(owner, (ushort)(part - 22));
             return;
         }
         // For a computer owner, a nonzero Best refunds this part's cost into the town and moves
         // production on to the next part number. The part it just finished is effectively rebuilt
         // as the following one.
-        round!.Best = Owner.RocketScreen!.ComputeSpaceshipSuccess(als, (short)(ushort)(num2 - 22));
-        if (round!.Best != 0 && num2 < 24)
+        round!.Best = Owner.RocketScreen!.ComputeSpaceshipSuccess(owner, (short)(ushort)(part - 22));
+        if (round!.Best != 0 && part < 24)
         {
-            ushort num3 = (ushort)(Tables!.BuildingWordAt((ushort)(num2 * 30), 24) * (short)round!.CostFactor);
-            val.MaterialsTally += (short)num3;
-            if (val.PresentMakingIndex <= -22 && val.PresentMakingIndex >= -24)
+            ushort refund = (ushort)(Tables!.BuildingWordAt((ushort)(part * 30), 24) * (short)round!.CostFactor);
+            town.MaterialsTally += (short)refund;
+            if (town.PresentMakingIndex <= -22 && town.PresentMakingIndex >= -24)
             {
-                val.PresentMakingIndex = (sbyte)(byte)(-num2 - 1);
+                town.PresentMakingIndex = (sbyte)(byte)(-part - 1);
             }
             round!.Best = (ushort)(round!.Best - 1);
         }
         short best = (short)round!.Best;
-        bool flag;
+        bool launches;
         // Without a refund, a computer launch needs the human to know technology 40 and a victory
         // ratio of at least 40. Above 75 it always launches. Otherwise it launches if the human
         // outranks it, or if the human has launched and this ship would arrive no later.
-        if ((Owner.World.StarshipMarkers & 1 << (als & 255)) != 0 || Owner.World.ComputerStarshipVictoryRatio < 40 || best != 0)
+        if ((Owner.World.StarshipMarkers & 1 << (owner & 255)) != 0 || Owner.World.ComputerStarshipVictoryRatio < 40 || best != 0)
         {
-            flag = best != 0;
+            launches = best != 0;
         }
-        else if (Owner.Advisors!.PlayerKnowsTechnology(num, 40) == 0)
+        else if (Owner.Advisors!.PlayerKnowsTechnology(personIndex, 40) == 0)
         {
-            flag = false;
+            launches = false;
         }
         else if (Owner.World.ComputerStarshipVictoryRatio > 75)
         {
-            flag = true;
+            launches = true;
         }
         else
         {
-            Player human = Owner.World.Participants![num];
-            Player rival = Owner.World.Participants![als];
+            Player human = Owner.World.Participants![personIndex];
+            Player rival = Owner.World.Participants![owner];
             if (human.Standing > rival.Standing)
             {
-                flag = true;
+                launches = true;
             }
-            else if ((Owner.World.StarshipMarkers & 1 << (num & 255)) != 0 && (short)(ushort)(rival.StarshipArrivalSeason - Owner.World!.Season) <= (short)(ushort)(human.StarshipArrivalSeason - Owner.World!.Season))
+            else if ((Owner.World.StarshipMarkers & 1 << (personIndex & 255)) != 0 && (short)(ushort)(rival.StarshipArrivalSeason - Owner.World!.Season) <= (short)(ushort)(human.StarshipArrivalSeason - Owner.World!.Season))
             {
-                flag = true;
+                launches = true;
             }
             else
             {
-                flag = ((ushort)Owner.World.StarshipMarkers & (ushort)(1 << (byte)((num & 255) + 8 & 255))) != 0 && rival.Gold > 1000;
+                launches = ((ushort)Owner.World.StarshipMarkers & (ushort)(1 << (byte)((personIndex & 255) + 8 & 255))) != 0 && rival.Gold > 1000;
             }
         }
-        if (flag)
+        if (launches)
         {
-            Owner.RocketScreen!.FireSpaceship(als);
+            Owner.RocketScreen!.FireSpaceship(owner);
         }
     }
 
     private void ApplyImprovement(short townIndex)
     {
-        City val = Owner!.World!.Towns![(int)townIndex];
-        short num = (short)CityTurn.Owner;
-        short num2 = Owner.World!.PersonParticipantIndex;
-        short num3 = (short)round!.Value;
-        if (num3 == 1)
+        City town = Owner!.World!.Towns![(int)townIndex];
+        short owner = (short)CityTurn.Owner;
+        short personIndex = Owner.World!.PersonParticipantIndex;
+        short improvement = (short)round!.Value;
+        if (improvement == 1)
         {
             // Bit 0 is cleared in every town of this owner, so at most one of them keeps it
             // afterwards.
-            for (ushort num4 = 0; num4 < 128; num4++)
+            for (ushort otherIndex = 0; otherIndex < 128; otherIndex++)
             {
-                round!.OtherCity = num4;
-                City val2 = Owner.World!.Towns![(int)num4];
-                if (val2.ParticipantIndex == num)
+                round!.OtherCity = otherIndex;
+                City other = Owner.World!.Towns![(int)otherIndex];
+                if (other.ParticipantIndex == owner)
                 {
-                    val2.StructureMarkersLow &= 0xFFFE;
-                    val2.StructureMarkersHigh &= 0xFFFF;
+                    other.StructureMarkersLow &= 0xFFFE;
+                    other.StructureMarkersHigh &= 0xFFFF;
                 }
             }
             round!.OtherCity = 128;
-            bool flag = num == num2 || (Owner.World!.Participants![num2].Relations![num] & 0x40) != 0;
-            if (flag)
+            bool reported = owner == personIndex || (Owner.World!.Participants![personIndex].Relations![owner] & 0x40) != 0;
+            if (reported)
             {
                 Owner.Words!.Clear();
-                if (num != num2)
+                if (owner != personIndex)
                 {
                     Message("Diplomats report:\n").Style(1);
                 }
-                Owner.Words!.Append(Tables!.CivilizationNameAt((ushort)(num << 1)));
+                Owner.Words!.Append(Tables!.CivilizationNameAt((ushort)(owner << 1)));
                 Owner.Words!.Append(" capital\nmoved to ");
                 Owner.Conquest!.ObtainCityLabel(townIndex);
                 Owner.Words!.Append(".\n");
                 Screen!.DialogStyle = 5;
                 Owner.TurnHooks!.ShowDialog((ushort)47622, 80, 80);
             }
-            Owner.World.Participants![num].HorizontalBegin = (short)val.Place!.X;
-            val.StructureMarkersLow |= 1;
-            val.StructureMarkersHigh |= 0;
+            Owner.World.Participants![owner].HorizontalBegin = (short)town.Place!.X;
+            town.StructureMarkersLow |= 1;
+            town.StructureMarkersHigh |= 0;
         }
-        if (num3 == 38)
+        if (improvement == 38)
         {
             Owner.Startup!.ShowMouseCursorFully();
-            Owner.Advisors!.UncoverTechnology(num, 0);
-            Owner.Advisors!.UncoverTechnology(num, 0);
+            Owner.Advisors!.UncoverTechnology(owner, 0);
+            Owner.Advisors!.UncoverTechnology(owner, 0);
             Owner.Startup!.HideMouseCursorToSavedLevel();
         }
-        if (num3 == 43 && num == num2)
+        if (improvement == 43 && owner == personIndex)
         {
-            for (ushort num5 = 0; num5 < 128; num5++)
+            for (ushort otherIndex = 0; otherIndex < 128; otherIndex++)
             {
-                round!.OtherCity = num5;
-                City val3 = Owner.World!.Towns![(int)num5];
-                if (val3.ConditionMarker != byte.MaxValue && val3.ParticipantIndex != num)
+                round!.OtherCity = otherIndex;
+                City other = Owner.World!.Towns![(int)otherIndex];
+                if (other.ConditionMarker != byte.MaxValue && other.ParticipantIndex != owner)
                 {
-                    val3.ShownExtent = val3.TrueExtent;
-                    ChartSightGrid val4 = Owner.World!.ChartSight!;
-                    int x = val3.Place!.X;
-                    int y = val3.Place!.Y;
+                    other.ShownExtent = other.TrueExtent;
+                    ChartSightGrid sight = Owner.World!.ChartSight!;
+                    int x = other.Place!.X;
+                    int y = other.Place!.Y;
                     // The owner's sight bit is ORed into each foreign town tile, leaving other
                     // players' bits as they were.
-                    val4[x, y] = (sbyte)(val4[x, y] | (sbyte)(byte)(1 << (num & 0x1F)));
-                    Owner.MapOperations!.KeepKnownTileImprovements(val3.Place!.X, val3.Place!.Y);
+                    sight[x, y] = (sbyte)(sight[x, y] | (sbyte)(byte)(1 << (owner & 0x1F)));
+                    Owner.MapOperations!.KeepKnownTileImprovements(other.Place!.X, other.Place!.Y);
                 }
             }
             round!.OtherCity = 128;
@@ -268,28 +268,28 @@ public partial class Cities : GameComponent, ICities
 
     private void AdviseHumanProduction(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
-        short num = (short)CityTurn.Owner;
+        City town = Owner.World!.Towns![(int)townIndex];
+        short owner = (short)CityTurn.Owner;
         // Proceeds only for the human owner with marker bit 0x10 set and no special project. It
         // also needs either no stored materials, or a building whose completion was refused
         // (round.Value still 65535).
-        if (num != Owner.World!.PersonParticipantIndex || (val.ConditionMarker & 0x10) == 0 || SpecialProjects.IsSpecialProject(val.PresentMakingIndex) || (val.MaterialsTally != 0 && (val.PresentMakingIndex >= 0 || round!.Value != 65535)))
+        if (owner != Owner.World!.PersonParticipantIndex || (town.ConditionMarker & 0x10) == 0 || SpecialProjects.IsSpecialProject(town.PresentMakingIndex) || (town.MaterialsTally != 0 && (town.PresentMakingIndex >= 0 || round!.Value != 65535)))
         {
             return;
         }
-        round!.Value = Owner.Advisors!.PickCityProduction(num, townIndex);
+        round!.Value = Owner.Advisors!.PickCityProduction(owner, townIndex);
         DrawingBox!.TypefaceIndex = 2;
         // A pick of 99 keeps current production and drops bit 0x10, so the advisor is not offered
         // again.
         if (round!.Value == 99)
         {
-            val.ConditionMarker &= 239;
+            town.ConditionMarker &= 239;
             return;
         }
         CityTurn.Again = 0;
-        StopMakingUnit(val, num);
-        val.PresentMakingIndex = (sbyte)(byte)round!.Value;
-        StartMakingUnit(val, num);
+        StopMakingUnit(town, owner);
+        town.PresentMakingIndex = (sbyte)(byte)round!.Value;
+        StartMakingUnit(town, owner);
     }
 
     private void BuyForComputerCity(short townIndex)
@@ -308,8 +308,8 @@ public partial class Cities : GameComponent, ICities
         // Each rule below overwrites Amount instead of adding to it, so the last rule that applies
         // wins. Only the rich-treasury bonus adds on top.
         round!.Amount = 0;
-        ushort num = Owner.MapOperations!.ObtainContinentIdentifier((short)round!.Horizontal, (short)round!.Vertical);
-        round!.Approach = (ushort)((num < player.Landmasses!.Length) ? player.Landmasses[num].Approach : 0);
+        ushort continent = Owner.MapOperations!.ObtainContinentIdentifier((short)round!.Horizontal, (short)round!.Vertical);
+        round!.Approach = (ushort)((continent < player.Landmasses!.Length) ? player.Landmasses[continent].Approach : 0);
         ushort approach = round!.Approach;
         if ((approach == 1 || approach == 2 || approach == 5) && round!.Value != 0 && city.PresentMakingIndex >= 0 && Tables!.UnitKindWord(city.PresentMakingIndex, 30) == approach)
         {
@@ -353,8 +353,8 @@ public partial class Cities : GameComponent, ICities
 
     private void BuyShortfall(short townIndex, int limit)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
-        round!.Amount = (ushort)Owner.Helpers!.ClampValue((short)Tables!.UnitKindWord(val.PresentMakingIndex, 24) * (short)round!.CostFactor - val.MaterialsTally, 0, limit);
+        City town = Owner.World!.Towns![(int)townIndex];
+        round!.Amount = (ushort)Owner.Helpers!.ClampValue((short)Tables!.UnitKindWord(town.PresentMakingIndex, 24) * (short)round!.CostFactor - town.MaterialsTally, 0, limit);
     }
 
     public string ProductionName(sbyte making)
@@ -372,63 +372,63 @@ public partial class Cities : GameComponent, ICities
 
     public void ManageProductionQueue(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         RemasterExtras extras = Owner.World!.Extras!;
-        short ownerIndex = val.ParticipantIndex;
+        short ownerIndex = town.ParticipantIndex;
         byte[] array = Owner.VideoCard!.CaptureClassicScreen();
         while (true)
         {
             // The screen captured before the loop is restored on every pass, so each redraw of the
             // menu starts from a clean town screen.
             Owner.VideoCard!.RestoreClassicScreen(array);
-            int num = extras.QueueCount(townIndex, val);
-            string text = "Production queue (built after\nthe current item):\n";
-            for (int i = 0; i < num; i++)
+            int queueCount = extras.QueueCount(townIndex, town);
+            string menu = "Production queue (built after\nthe current item):\n";
+            for (int i = 0; i < queueCount; i++)
             {
-                text = text + " Remove " + (i + 1) + ". " + ProductionName(extras.QueueItem(townIndex, val, i)) + "\n";
+                menu = menu + " Remove " + (i + 1) + ". " + ProductionName(extras.QueueItem(townIndex, town, i)) + "\n";
             }
-            text += " Add an item...\n Clear the queue\n Done\n";
+            menu += " Add an item...\n Clear the queue\n Done\n";
             // Menu lines are: 0 to count-1 remove that item, count adds, count+1 clears, count+2
             // is Done. Add is disabled at five items and Clear is disabled when the queue is
             // empty.
             Menu!.DisabledLines = 0;
-            if (num >= 5)
+            if (queueCount >= 5)
             {
-                Menu!.DisabledLines |= (ushort)(1 << num);
+                Menu!.DisabledLines |= (ushort)(1 << queueCount);
             }
-            if (num == 0)
+            if (queueCount == 0)
             {
-                Menu!.DisabledLines |= (ushort)(1 << num + 1);
+                Menu!.DisabledLines |= (ushort)(1 << queueCount + 1);
             }
             Owner.Startup!.ShowMouseCursor();
             DrawingBox!.TypefaceIndex = 1;
-            ushort num2 = Owner.Dialogs!.ShowMenu(text, 96, 40, 1);
+            ushort choice = Owner.Dialogs!.ShowMenu(menu, 96, 40, 1);
             Owner.Startup!.HideMouseCursor();
-            if (num2 == ushort.MaxValue || num2 == num + 2)
+            if (choice == ushort.MaxValue || choice == queueCount + 2)
             {
                 Owner.VideoCard!.RestoreClassicScreen(array);
                 break;
             }
-            if (num2 < num)
+            if (choice < queueCount)
             {
-                extras.RemoveAt(townIndex, val, (int)num2);
+                extras.RemoveAt(townIndex, town, (int)choice);
             }
-            else if (num2 == num)
+            else if (choice == queueCount)
             {
                 // PickCityProduction changes the town's current item and markers. Both are saved
                 // and restored so that adding to the queue leaves the item in progress untouched.
-                sbyte presentMakingIndex = val.PresentMakingIndex;
-                byte conditionMarker = val.ConditionMarker;
-                val.ConditionMarker &= 239;
+                sbyte presentMakingIndex = town.PresentMakingIndex;
+                byte conditionMarker = town.ConditionMarker;
+                town.ConditionMarker &= 239;
                 Owner.Startup!.ShowMouseCursor();
-                ushort num3 = Owner.Advisors!.PickCityProduction(ownerIndex, townIndex);
+                ushort pick = Owner.Advisors!.PickCityProduction(ownerIndex, townIndex);
                 Owner.Startup!.HideMouseCursor();
-                val.ConditionMarker = conditionMarker;
-                val.PresentMakingIndex = presentMakingIndex;
+                town.ConditionMarker = conditionMarker;
+                town.PresentMakingIndex = presentMakingIndex;
                 // Cancelled picks and the codes 98 and 99 are not real items and are never queued.
-                if (!Owner.Advisors!.LastPickCancelled && num3 != 99 && num3 != 98)
+                if (!Owner.Advisors!.LastPickCancelled && pick != 99 && pick != 98)
                 {
-                    extras.Enqueue(townIndex, val, (sbyte)(byte)num3);
+                    extras.Enqueue(townIndex, town, (sbyte)(byte)pick);
                 }
             }
             else
@@ -440,19 +440,19 @@ public partial class Cities : GameComponent, ICities
 
     private bool AdvanceProductionQueue(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         RemasterExtras extras = Owner.World!.Extras!;
-        short ownerIndex = val.ParticipantIndex;
+        short ownerIndex = town.ParticipantIndex;
         // Items that can no longer be built are dropped. The first buildable one becomes current,
         // and false means the queue ran dry.
-        while (extras.QueueCount(townIndex, val) > 0)
+        while (extras.QueueCount(townIndex, town) > 0)
         {
-            sbyte b = extras.Dequeue(townIndex, val);
-            if (CanBuildQueued(townIndex, b))
+            sbyte next = extras.Dequeue(townIndex, town);
+            if (CanBuildQueued(townIndex, next))
             {
-                StopMakingUnit(val, ownerIndex);
-                val.PresentMakingIndex = b;
-                StartMakingUnit(val, ownerIndex);
+                StopMakingUnit(town, ownerIndex);
+                town.PresentMakingIndex = next;
+                StartMakingUnit(town, ownerIndex);
                 return true;
             }
         }
@@ -461,8 +461,8 @@ public partial class Cities : GameComponent, ICities
 
     private bool CanBuildQueued(short townIndex, sbyte making)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
-        short als = val.ParticipantIndex;
+        City town = Owner.World!.Towns![(int)townIndex];
+        short owner = town.ParticipantIndex;
         if (SpecialProjects.IsSpecialProject(making))
         {
             return true;
@@ -471,29 +471,29 @@ public partial class Cities : GameComponent, ICities
         {
             // Units must be below 28 and have their technology known. Units whose word 14 is 2
             // also need marker bit 2 on the town.
-            return making < 28 && Owner.Advisors!.PlayerKnowsTechnology(als, (short)Tables!.UnitKindWord(making, 32)) != 0 && ((val.ConditionMarker & 2) != 0 || Tables!.UnitKindWord(making, 14) != 2);
+            return making < 28 && Owner.Advisors!.PlayerKnowsTechnology(owner, (short)Tables!.UnitKindWord(making, 32)) != 0 && ((town.ConditionMarker & 2) != 0 || Tables!.UnitKindWord(making, 14) != 2);
         }
-        short num = (short)(-making);
-        if (num < 1 || Owner.Advisors!.PlayerKnowsTechnology(als, (short)Tables!.BuildingWord(num, 28)) == 0)
+        short improvement = (short)(-making);
+        if (improvement < 1 || Owner.Advisors!.PlayerKnowsTechnology(owner, (short)Tables!.BuildingWord(improvement, 28)) == 0)
         {
             return false;
         }
         // Improvements up to 21 are refused if already present. Parts 22 to 24 are always allowed,
         // and wonders only while their slot is unclaimed.
-        if (num <= 24)
+        if (improvement <= 24)
         {
-            if (num <= 21)
+            if (improvement <= 21)
             {
-                return !TestImprovement(townIndex, num);
+                return !TestImprovement(townIndex, improvement);
             }
             return true;
         }
-        return Owner.World!.MarvelTownIndex![num - 24] == -1;
+        return Owner.World!.MarvelTownIndex![improvement - 24] == -1;
     }
 
     private void DrawImprovementList(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         DrawingBox!.TypefaceIndex = 2;
         DrawFrame(211, 1, 317, 97);
         round!.Selected = 2;
@@ -504,12 +504,12 @@ public partial class Cities : GameComponent, ICities
         // zero-based index k+23.
         if (round!.ListStart == 0)
         {
-            for (ushort num = 0; num < 21; num++)
+            for (ushort wonder = 0; wonder < 21; wonder++)
             {
-                round!.Item = num;
-                if (Owner.World!.MarvelTownIndex![num + 1] == townIndex)
+                round!.Item = wonder;
+                if (Owner.World!.MarvelTownIndex![wonder + 1] == townIndex)
                 {
-                    round!.Value = (ushort)(num + 24);
+                    round!.Value = (ushort)(wonder + 24);
                     DrawImprovementName(round!.Value, 63, true);
                     round!.WonderRows = Processor!.IncrementWord(round!.WonderRows);
                 }
@@ -521,8 +521,8 @@ public partial class Cities : GameComponent, ICities
         while ((short)round!.Item < 24)
         {
             ushort item = round!.Item;
-            uint num2 = (uint)(1 << (byte)(item & 0xFF));
-            if ((ushort)((num2 >> 16 & val.StructureMarkersHigh) | (num2 & val.StructureMarkersLow)) != 0)
+            uint structureBit = (uint)(1 << (byte)(item & 0xFF));
+            if ((ushort)((structureBit >> 16 & town.StructureMarkersHigh) | (structureBit & town.StructureMarkersLow)) != 0)
             {
                 // At row 16, after 14 rows starting from 2, the list stops. It sets ListFlags bit
                 // 2 and records ListEnd so a later page resumes from that item.
@@ -567,7 +567,7 @@ public partial class Cities : GameComponent, ICities
 
     private void FinishImprovementList(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         Owner.VideoCard!.RenderLine(Screen!.Box, 231, 0, 250, 0, 0);
         Owner.VideoCard!.RenderLine(Screen!.Box, 231, 1, 250, 1, 1);
         if ((round!.ListFlags & 2) != 0)
@@ -575,12 +575,12 @@ public partial class Cities : GameComponent, ICities
             DrawLabelBox(287, 88, 315, 96, GameTexts.TextMore, 9);
         }
         Owner.VideoCard!.SubstituteHue(Screen!.Box, 309, 2, 8, 96, 14, 12);
-        if (val.PresentMakingIndex >= 0)
+        if (town.PresentMakingIndex >= 0)
         {
             // Unit prices are read from 34-byte records at data offset 4394, field 24.
-            round!.ProductionPrice = Processor!.PullWord(Processor!.SegmentData.Word, (ushort)(val.PresentMakingIndex * 34 + 4394 + 24));
+            round!.ProductionPrice = Processor!.PullWord(Processor!.SegmentData.Word, (ushort)(town.PresentMakingIndex * 34 + 4394 + 24));
         }
-        else if (SpecialProjects.IsSpecialProject(val.PresentMakingIndex))
+        else if (SpecialProjects.IsSpecialProject(town.PresentMakingIndex))
         {
             // Special projects get a price of 1, which keeps the price-1 terms in
             // DrawProductionBox from going negative.
@@ -588,64 +588,64 @@ public partial class Cities : GameComponent, ICities
         }
         else
         {
-            round!.ProductionPrice = Tables!.BuildingWordAt(-val.PresentMakingIndex * 30, 24);
+            round!.ProductionPrice = Tables!.BuildingWordAt(-town.PresentMakingIndex * 30, 24);
         }
     }
 
     private void DrawProductionBox(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
-        short num = (short)CityTurn.Owner;
+        City town = Owner.World!.Towns![(int)townIndex];
+        short owner = (short)CityTurn.Owner;
         // Example: price 60 and 50 materials give (59/10)+1 = 6 shields per row, and DrawVertical
         // = 59/6*8+8 = 80.
-        round!.ShieldsPerRow = (ushort)Owner.Helpers!.ClampValue((short)((((short)round!.ProductionPrice - 1) / 10) + 1), (short)(((val.MaterialsTally - 1) / 100) + 1), 99);
-        short num2 = (short)round!.CostFactor;
+        round!.ShieldsPerRow = (ushort)Owner.Helpers!.ClampValue((short)((((short)round!.ProductionPrice - 1) / 10) + 1), (short)(((town.MaterialsTally - 1) / 100) + 1), 99);
+        short costFactor = (short)round!.CostFactor;
         // Checked before the 80 / CostFactor division below.
-        if (num2 == 0)
+        if (costFactor == 0)
         {
             throw new Exception("Division by zero");
         }
-        round!.Value = (ushort)(80 / num2);
-        short num3 = (short)round!.ShieldsPerRow;
-        short num4 = (short)(num2 * (short)round!.Value);
-        round!.DrawHorizontal = (ushort)((short)((num3 * 8) - 8) / num3 + num4);
-        round!.DrawVertical = (ushort)((((short)round!.ProductionPrice - 1) / num3 * 8) + 8);
+        round!.Value = (ushort)(80 / costFactor);
+        short shieldsPerRow = (short)round!.ShieldsPerRow;
+        short rowBreadth = (short)(costFactor * (short)round!.Value);
+        round!.DrawHorizontal = (ushort)((short)((shieldsPerRow * 8) - 8) / shieldsPerRow + rowBreadth);
+        round!.DrawVertical = (ushort)((((short)round!.ProductionPrice - 1) / shieldsPerRow * 8) + 8);
         Owner.Services!.FloodBox(Screen!.Box, 230, 99, 90, (short)round!.DrawVertical + 19, 1);
-        if (num == Owner.World!.PersonParticipantIndex)
+        if (owner == Owner.World!.PersonParticipantIndex)
         {
-            DrawLabelBox(231, 106, 263, 114, (GameText)(ushort)((val.ConditionMarker & 0x10) != 0 ? 9775 : 9781), 9);
+            DrawLabelBox(231, 106, 263, 114, (GameText)(ushort)((town.ConditionMarker & 0x10) != 0 ? 9775 : 9781), 9);
             // The queue label is drawn in style 10 while the queue holds items.
-            DrawLabelBox(265, 106, 283, 114, new GameText((ushort)0, "QUE"), (ushort)((Owner.World!.Extras!.QueueCount(townIndex, val) > 0) ? 10 : 9));
+            DrawLabelBox(265, 106, 283, 114, new GameText((ushort)0, "QUE"), (ushort)((Owner.World!.Extras!.QueueCount(townIndex, town) > 0) ? 10 : 9));
             DrawLabelBox(300, 106, 317, 114, GameTexts.TextBuy, 9);
         }
-        if (val.PresentMakingIndex >= 0)
+        if (town.PresentMakingIndex >= 0)
         {
             // Unit pictures are indexed by unit + owner*32 + 64.
-            Owner.Services!.DrawPictureToScreen(Screen!.Box, 284, 100, Tables!.SpritePicture((byte)val.PresentMakingIndex + (num << 5) + 64));
+            Owner.Services!.DrawPictureToScreen(Screen!.Box, 284, 100, Tables!.SpritePicture((byte)town.PresentMakingIndex + (owner << 5) + 64));
             return;
         }
-        if (val.PresentMakingIndex == -100)
+        if (town.PresentMakingIndex == -100)
         {
             Owner.Words!.Set("Wealth");
             Owner.BlockText!.ShrinkTextToWidth((ushort)47622, 86);
             Owner.TextPainter!.DrawCenteredTextToPrimaryScreen(Owner.Words!.ToString(), 274, 100, 15);
             return;
         }
-        if (val.PresentMakingIndex == -101)
+        if (town.PresentMakingIndex == -101)
         {
             Owner.Words!.Set("Research");
             Owner.BlockText!.ShrinkTextToWidth((ushort)47622, 86);
             Owner.TextPainter!.DrawCenteredTextToPrimaryScreen(Owner.Words!.ToString(), 274, 100, 15);
             return;
         }
-        if (val.PresentMakingIndex == -102)
+        if (town.PresentMakingIndex == -102)
         {
             Owner.Words!.Set("Food");
             Owner.BlockText!.ShrinkTextToWidth((ushort)47622, 86);
             Owner.TextPainter!.DrawCenteredTextToPrimaryScreen(Owner.Words!.ToString(), 274, 100, 15);
             return;
         }
-        Owner.Words!.Set(GameTables.BuildingRecordText(-val.PresentMakingIndex));
+        Owner.Words!.Set(GameTables.BuildingRecordText(-town.PresentMakingIndex));
         Owner.BlockText!.ShrinkTextToWidth((ushort)47622, 86);
         Owner.TextPainter!.DrawCenteredTextToPrimaryScreen(Owner.Words!.ToString(), 274, 100, 15);
     }
@@ -670,10 +670,10 @@ public partial class Cities : GameComponent, ICities
 
     private void DrawFoodBox(short townIndex)
     {
-        City val = Owner.World!.Towns![(int)townIndex];
+        City town = Owner.World!.Towns![(int)townIndex];
         // Grain spacing is 80/size, clamped to 1..8, and 1 for size 0 so nothing divides by zero.
         // Example: size 4 gives 8.
-        round!.Value = (val.TrueExtent == 0) ? (ushort)1 : (ushort)Owner.Helpers!.ClampValue(80 / val.TrueExtent, 1, 8);
+        round!.Value = (town.TrueExtent == 0) ? (ushort)1 : (ushort)Owner.Helpers!.ClampValue(80 / town.TrueExtent, 1, 8);
         short cf = (short)round!.CostFactor;
         if (cf == 0)
         {
@@ -682,10 +682,10 @@ public partial class Cities : GameComponent, ICities
         round!.DrawVertical = (ushort)(80 / cf);
         Owner.Services!.FloodBox(Screen!.Box, 2, 106, 91, (short)((short)round!.CostFactor * (short)round!.DrawVertical) + 12, 1);
         Owner.TextPainter!.DrawTextToPrimaryScreen(GameTexts.TextFoodStorage, 8, 108, 15);
-        FillBoxWithMotif(3, 115, (short)(val.TrueExtent * (short)round!.Value) + 9, (short)(((short)round!.CostFactor * (short)round!.DrawVertical) + 2));
-        if (val.Has(CityStructure.Granary))
+        FillBoxWithMotif(3, 115, (short)(town.TrueExtent * (short)round!.Value) + 9, (short)(((short)round!.CostFactor * (short)round!.DrawVertical) + 2));
+        if (town.Has(CityStructure.Granary))
         {
-            Owner.VideoCard!.RenderLine(Screen!.Box, 5, 155, (short)(val.TrueExtent * (short)round!.Value) + 9, 155, 1);
+            Owner.VideoCard!.RenderLine(Screen!.Box, 5, 155, (short)(town.TrueExtent * (short)round!.Value) + 9, 155, 1);
         }
         ushort index = 0;
         while (true)
@@ -693,12 +693,12 @@ public partial class Cities : GameComponent, ICities
             round!.Index = index;
             // Grain drawn is capped at (size+1)*CostFactor, in rows of size+1. Example: size 4 and
             // factor 2 give at most 10, in rows of 5 spaced 40 apart.
-            if ((short)Owner.Helpers!.ClampValue(val.GrainTally, 0, (val.TrueExtent + 1) * (short)round!.CostFactor) <= (short)index)
+            if ((short)Owner.Helpers!.ClampValue(town.GrainTally, 0, (town.TrueExtent + 1) * (short)round!.CostFactor) <= (short)index)
             {
                 break;
             }
-            short num = (short)(val.TrueExtent + 1);
-            Owner.Services!.DrawPictureToScreen(Screen!.Box, (short)round!.Index % num * (short)round!.Value + 4, (short)((short)round!.Index / num) * (short)round!.DrawVertical + 116, Tables!.SpritePicture(8));
+            short rowLength = (short)(town.TrueExtent + 1);
+            Owner.Services!.DrawPictureToScreen(Screen!.Box, (short)round!.Index % rowLength * (short)round!.Value + 4, (short)((short)round!.Index / rowLength) * (short)round!.DrawVertical + 116, Tables!.SpritePicture(8));
             index++;
         }
     }
