@@ -124,119 +124,119 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 							Owner.World.Participants[m].TroopsInsideMaking[n] = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num = 0; num < Owner.World.Participants.Length; num++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num].FoundScienceTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].FoundScienceTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					// Literal counts here and below fix the layout at 8 participants, 5 marker
 					// words, 8 relations and 16 landmasses, whatever the array sizes are.
-					for (int num2 = 0; num2 < 8; num2++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num3 = 0; num3 < 5; num3++)
+						for (int marker = 0; marker < 5; marker++)
 						{
-							Owner.World.Participants[num2].FoundScienceMarkers[num3] = LittleEndianStream.PullWordOrZero(fileStream);
+							Owner.World.Participants[participant].FoundScienceMarkers[marker] = LittleEndianStream.PullWordOrZero(fileStream);
 						}
 					}
-					for (int num4 = 0; num4 < Owner.World.Participants.Length; num4++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num4].RegimeKind = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].RegimeKind = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num5 = 0; num5 < Owner.World.Participants.Length; num5++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						for (int num6 = 0; num6 < Owner.World.Participants[num5].Landmasses.Length; num6++)
+						for (int landmass = 0; landmass < Owner.World.Participants[participant].Landmasses.Length; landmass++)
 						{
-							Owner.World.Participants[num5].Landmasses[num6].Approach = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].Landmasses[landmass].Approach = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num7 = 0; num7 < 8; num7++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num8 = 0; num8 < 8; num8++)
+						for (int other = 0; other < 8; other++)
 						{
-							Owner.World.Participants[num7].Relations[num8] = LittleEndianStream.PullWordOrZero(fileStream);
+							Owner.World.Participants[participant].Relations[other] = LittleEndianStream.PullWordOrZero(fileStream);
 						}
 					}
-					for (int num9 = 0; num9 < Owner.World.Participants.Length; num9++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num9].TownTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].TownTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num10 = 0; num10 < Owner.World.Participants.Length; num10++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num10].TroopTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].TroopTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num11 = 0; num11 < Owner.World.Participants.Length; num11++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num11].SoilTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].SoilTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num12 = 0; num12 < Owner.World.Participants.Length; num12++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num12].ColonistTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].ColonistTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num13 = 0; num13 < Owner.World.Participants.Length; num13++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num13].GrandTownExtent = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].GrandTownExtent = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num14 = 0; num14 < Owner.World.Participants.Length; num14++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num14].MartialMight = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].MartialMight = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num15 = 0; num15 < Owner.World.Participants.Length; num15++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num15].Standing = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].Standing = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num16 = 0; num16 < Owner.World.Participants.Length; num16++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num16].LevyRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].LevyRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num17 = 0; num17 < Owner.World.Participants.Length; num17++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num17].Tally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].Tally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num18 = 0; num18 < Owner.World.Participants.Length; num18++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num18].TouchParticipantTimeLeft = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].TouchParticipantTimeLeft = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num19 = 0; num19 < Owner.World.Participants.Length; num19++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num19].HorizontalBegin = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].HorizontalBegin = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num20 = 0; num20 < Owner.World.Participants.Length; num20++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num20].ChiefVisuals = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].ChiefVisuals = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num21 = 0; num21 < 8; num21++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num22 = 0; num22 < 16; num22++)
+						for (int landmass = 0; landmass < 16; landmass++)
 						{
-							Owner.World.Participants[num21].Landmasses[num22].Assault = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].Landmasses[landmass].Assault = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num23 = 0; num23 < 8; num23++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num24 = 0; num24 < 16; num24++)
+						for (int landmass = 0; landmass < 16; landmass++)
 						{
-							Owner.World.Participants[num23].Landmasses[num24].Guard = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].Landmasses[landmass].Guard = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num25 = 0; num25 < Owner.World.Participants.Length; num25++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						for (int num26 = 0; num26 < Owner.World.Participants[num25].Landmasses.Length; num26++)
+						for (int landmass = 0; landmass < Owner.World.Participants[participant].Landmasses.Length; landmass++)
 						{
-							Owner.World.Participants[num25].Landmasses[num26].TownTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].Landmasses[landmass].TownTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
 					PullContent(fileStream, 56574, 256);
-					for (int num27 = 0; num27 < 16; num27++)
+					for (int landmass = 0; landmass < 16; landmass++)
 					{
-						Owner.World.Landmasses[num27].ConstructionSpotTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Landmasses[landmass].ConstructionSpotTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					PullContent(fileStream, 14194, 0, 1200);
-					for (int num28 = 0; num28 < Owner.World.TrucePlotContent.Length; num28++)
+					for (int plot = 0; plot < Owner.World.TrucePlotContent.Length; plot++)
 					{
-						Owner.World.TrucePlotContent[num28] = LittleEndianStream.PullByteOrZero(fileStream);
+						Owner.World.TrucePlotContent[plot] = LittleEndianStream.PullByteOrZero(fileStream);
 					}
-					for (int num29 = 0; num29 < Owner.World.Towns.Length; num29++)
+					for (int town = 0; town < Owner.World.Towns.Length; town++)
 					{
-						Owner.World.Towns[num29] = City.ReadFrom(fileStream);
+						Owner.World.Towns[town] = City.ReadFrom(fileStream);
 					}
 					PullContent(fileStream, 4394, 952);
 					// Keeps the frigate price exactly as read from the file, before Apply rewrites
@@ -248,15 +248,15 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 					// bytes. The block is parsed into Unit objects and then copied unchanged into
 					// emulated memory at 33236. SaveGameContent writes only that memory copy, so
 					// it is the one that persists.
-					byte[] array = new byte[12288];
-					fileStream.ReadExactly(array, 0, 12288);
-					using (MemoryStream memoryStream = new MemoryStream(array))
+					byte[] unitRecords = new byte[12288];
+					fileStream.ReadExactly(unitRecords, 0, 12288);
+					using (MemoryStream memoryStream = new MemoryStream(unitRecords))
 					{
-						for (int num30 = 0; num30 < 8; num30++)
+						for (int participant = 0; participant < 8; participant++)
 						{
-							for (int num31 = 0; num31 < 128; num31++)
+							for (int troop = 0; troop < 128; troop++)
 							{
-								Owner.World.Participants[num30].Troops[num31] = GameModel.State.Unit.ReadFrom(memoryStream);
+								Owner.World.Participants[participant].Troops[troop] = GameModel.State.Unit.ReadFrom(memoryStream);
 							}
 						}
 						// Rewinds so the raw copy gets the same 12288 bytes the Unit objects were
@@ -264,87 +264,87 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 						memoryStream.Position = 0L;
 						PullContent(memoryStream, 33236, 12288);
 					}
-					for (int num32 = 0; num32 < Owner.World.ChartSight.GetLength(0); num32++)
+					for (int column = 0; column < Owner.World.ChartSight.GetLength(0); column++)
 					{
-						for (int num33 = 0; num33 < Owner.World.ChartSight.GetLength(1); num33++)
+						for (int row = 0; row < Owner.World.ChartSight.GetLength(1); row++)
 						{
-							Owner.World.ChartSight[num32, num33] = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
+							Owner.World.ChartSight[column, row] = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
 						}
 					}
-					for (int num34 = 0; num34 < 8; num34++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num35 = 0; num35 < 16; num35++)
+						for (int site = 0; site < 16; site++)
 						{
-							Owner.World.Participants[num34].TacticalSites[num35].Live = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
+							Owner.World.Participants[participant].TacticalSites[site].Live = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
 						}
 					}
-					for (int num36 = 0; num36 < 8; num36++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num37 = 0; num37 < 16; num37++)
+						for (int site = 0; site < 16; site++)
 						{
-							Owner.World.Participants[num36].TacticalSites[num37].Strategy = LittleEndianStream.PullByteOrZero(fileStream);
+							Owner.World.Participants[participant].TacticalSites[site].Strategy = LittleEndianStream.PullByteOrZero(fileStream);
 						}
 					}
-					for (int num38 = 0; num38 < 8; num38++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num39 = 0; num39 < 16; num39++)
+						for (int site = 0; site < 16; site++)
 						{
 							// X and Y are stored as two separate 128-byte planes, X first. Each
 							// pass rebuilds Place and keeps the coordinate the other pass fills.
 							// Bytes are sign-extended, so 255 reads as -1.
-							Owner.World.Participants[num38].TacticalSites[num39].Place = new Point((sbyte)LittleEndianStream.PullByteOrZero(fileStream), Owner.World.Participants[num38].TacticalSites[num39].Place.Y);
+							Owner.World.Participants[participant].TacticalSites[site].Place = new Point((sbyte)LittleEndianStream.PullByteOrZero(fileStream), Owner.World.Participants[participant].TacticalSites[site].Place.Y);
 						}
 					}
-					for (int num40 = 0; num40 < 8; num40++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num41 = 0; num41 < 16; num41++)
+						for (int site = 0; site < 16; site++)
 						{
-							Owner.World.Participants[num40].TacticalSites[num41].Place = new Point(Owner.World.Participants[num40].TacticalSites[num41].Place.X, (sbyte)LittleEndianStream.PullByteOrZero(fileStream));
+							Owner.World.Participants[participant].TacticalSites[site].Place = new Point(Owner.World.Participants[participant].TacticalSites[site].Place.X, (sbyte)LittleEndianStream.PullByteOrZero(fileStream));
 						}
 					}
-					for (int num42 = 0; num42 < Owner.World.ScienceLeadingFoundVia.Length; num42++)
+					for (int science = 0; science < Owner.World.ScienceLeadingFoundVia.Length; science++)
 					{
-						Owner.World.ScienceLeadingFoundVia[num42] = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.ScienceLeadingFoundVia[science] = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num43 = 0; num43 < 8; num43++)
+					for (int participant = 0; participant < 8; participant++)
 					{
-						for (int num44 = 0; num44 < 8; num44++)
+						for (int other = 0; other < 8; other++)
 						{
-							Owner.World.Participants[num43].TroopsRuined[num44] = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].TroopsRuined[other] = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num45 = 0; num45 < Owner.World.TownLabels.Length; num45++)
+					for (int label = 0; label < Owner.World.TownLabels.Length; label++)
 					{
 						// Each name is a fixed 13-byte field read one char per byte, and any
 						// padding stays in the string.
-						char[] array2 = new char[13];
-						for (int num46 = 0; num46 < 13; num46++)
+						char[] letters = new char[13];
+						for (int letter = 0; letter < 13; letter++)
 						{
-							array2[num46] = (char)LittleEndianStream.PullByteOrZero(fileStream);
+							letters[letter] = (char)LittleEndianStream.PullByteOrZero(fileStream);
 						}
-						Owner.World.TownLabels[num45] = new string(array2);
+						Owner.World.TownLabels[label] = new string(letters);
 					}
 					Owner.World.RerunContentSpan = LittleEndianStream.PullSignedWordOrZero(fileStream);
-					for (int num47 = 0; num47 < Owner.World.RerunContent.Length; num47++)
+					for (int entry = 0; entry < Owner.World.RerunContent.Length; entry++)
 					{
-						Owner.World.RerunContent[num47] = LittleEndianStream.PullByteOrZero(fileStream);
+						Owner.World.RerunContent[entry] = LittleEndianStream.PullByteOrZero(fileStream);
 					}
-					for (int num48 = 0; num48 < Owner.World.MarvelTownIndex.Length; num48++)
+					for (int wonder = 0; wonder < Owner.World.MarvelTownIndex.Length; wonder++)
 					{
-						Owner.World.MarvelTownIndex[num48] = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.MarvelTownIndex[wonder] = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num49 = 0; num49 < Owner.World.Participants.Length; num49++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						for (int num50 = 0; num50 < Owner.World.Participants[num49].MissingTroops.Length; num50++)
+						for (int kind = 0; kind < Owner.World.Participants[participant].MissingTroops.Length; kind++)
 						{
-							Owner.World.Participants[num49].MissingTroops[num50] = LittleEndianStream.PullSignedWordOrZero(fileStream);
+							Owner.World.Participants[participant].MissingTroops[kind] = LittleEndianStream.PullSignedWordOrZero(fileStream);
 						}
 					}
-					for (int num51 = 0; num51 < Owner.World.Participants.Length; num51++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						for (int num52 = 0; num52 < Owner.World.Participants[num51].ScienceObtainedSince.Length; num52++)
+						for (int science = 0; science < Owner.World.Participants[participant].ScienceObtainedSince.Length; science++)
 						{
-							Owner.World.Participants[num51].ScienceObtainedSince[num52] = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
+							Owner.World.Participants[participant].ScienceObtainedSince[science] = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
 						}
 					}
 					Owner.World.DirtyCellTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
@@ -355,67 +355,67 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 					Owner.World.HighestScienceTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.Participants[Owner.World.PersonParticipantIndex].ComingScienceTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.DiagonalMarkers = LittleEndianStream.PullSignedWordOrZero(fileStream);
-					for (int num53 = 0; num53 < Owner.World.Participants.Length; num53++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num53].ResearchLevyRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].ResearchLevyRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					Owner.World.FollowingCollectionRound = LittleEndianStream.PullSignedWordOrZero(fileStream);
-					for (int num54 = 0; num54 < Owner.World.Participants.Length; num54++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num54].RunningSagaStanding = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].RunningSagaStanding = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					PullContent(fileStream, 14194, 5856, 1440);
 					Owner.World.StarshipMarkers = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.Participants[Owner.World.PersonParticipantIndex].StarshipVictoryRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.ComputerStarshipVictoryRatio = LittleEndianStream.PullSignedWordOrZero(fileStream);
-					for (int num55 = 0; num55 < Owner.World.Participants.Length; num55++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num55].StarshipArrivalSeason = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].StarshipArrivalSeason = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					PullContent(fileStream, 55582, 24);
 					PullContent(fileStream, 45602, 24);
-					for (int num56 = 0; num56 < Owner.World.TownPlaces.Length; num56++)
+					for (int place = 0; place < Owner.World.TownPlaces.Length; place++)
 					{
-						Owner.World.TownPlaces[num56].X = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
+						Owner.World.TownPlaces[place].X = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
 					}
-					for (int num57 = 0; num57 < Owner.World.TownPlaces.Length; num57++)
+					for (int place = 0; place < Owner.World.TownPlaces.Length; place++)
 					{
-						Owner.World.TownPlaces[num57].Y = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
+						Owner.World.TownPlaces[place].Y = (sbyte)LittleEndianStream.PullByteOrZero(fileStream);
 					}
 					Owner.World.CastleTier = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.TruceRoundTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					Owner.World.ComputerRivalTally = LittleEndianStream.PullSignedWordOrZero(fileStream);
-					for (int num58 = 0; num58 < Owner.World.Participants.Length; num58++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num58].StarshipInhabitants = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].StarshipInhabitants = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
-					for (int num59 = 0; num59 < Owner.World.Participants.Length; num59++)
+					for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 					{
-						Owner.World.Participants[num59].StarshipLiftoffSeason = LittleEndianStream.PullSignedWordOrZero(fileStream);
+						Owner.World.Participants[participant].StarshipLiftoffSeason = LittleEndianStream.PullSignedWordOrZero(fileStream);
 					}
 					Owner.World.ParticipantIdentifierMarkers = LittleEndianStream.PullSignedWordOrZero(fileStream);
 				}
 				// The .HP and .EXT files are optional. When one is missing or its Import returns
 				// false, its state is wiped rather than left over from the previous game.
-				string path = Path.Combine(Processor.StandardFolder, documentIdentifier + ".HP");
-				bool flag = false;
-				if (File.Exists(path))
+				string vitalsPath = Path.Combine(Processor.StandardFolder, documentIdentifier + ".HP");
+				bool vitalsRead = false;
+				if (File.Exists(vitalsPath))
 				{
-					using FileStream fileStream2 = new FileStream(path, FileMode.Open, FileAccess.Read);
-					flag = Owner.World.Vitals.Import(fileStream2);
+					using FileStream vitalsStream = new FileStream(vitalsPath, FileMode.Open, FileAccess.Read);
+					vitalsRead = Owner.World.Vitals.Import(vitalsStream);
 				}
-				if (!flag)
+				if (!vitalsRead)
 				{
 					Owner.World.Vitals.WipeAll();
 				}
-				string path2 = Path.Combine(Processor.StandardFolder, documentIdentifier + ".EXT");
-				bool flag2 = false;
-				if (File.Exists(path2))
+				string extrasPath = Path.Combine(Processor.StandardFolder, documentIdentifier + ".EXT");
+				bool extrasRead = false;
+				if (File.Exists(extrasPath))
 				{
-					using FileStream fileStream3 = new FileStream(path2, FileMode.Open, FileAccess.Read);
-					flag2 = Owner.World.Extras.Import(fileStream3);
+					using FileStream extrasStream = new FileStream(extrasPath, FileMode.Open, FileAccess.Read);
+					extrasRead = Owner.World.Extras.Import(extrasStream);
 				}
-				if (!flag2)
+				if (!extrasRead)
 				{
 					Owner.World.Extras.WipeAll();
 				}
@@ -498,117 +498,117 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[m].TroopsInsideMaking[n]);
 					}
 				}
-				for (int num = 0; num < Owner.World.Participants.Length; num++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num].FoundScienceTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].FoundScienceTally);
 				}
-				for (int num2 = 0; num2 < 8; num2++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num3 = 0; num3 < 5; num3++)
+					for (int marker = 0; marker < 5; marker++)
 					{
-						LittleEndianStream.EmitWord(fileStream, Owner.World.Participants[num2].FoundScienceMarkers[num3]);
+						LittleEndianStream.EmitWord(fileStream, Owner.World.Participants[participant].FoundScienceMarkers[marker]);
 					}
 				}
-				for (int num4 = 0; num4 < Owner.World.Participants.Length; num4++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num4].RegimeKind);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].RegimeKind);
 				}
-				for (int num5 = 0; num5 < Owner.World.Participants.Length; num5++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					for (int num6 = 0; num6 < Owner.World.Participants[num5].Landmasses.Length; num6++)
+					for (int landmass = 0; landmass < Owner.World.Participants[participant].Landmasses.Length; landmass++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num5].Landmasses[num6].Approach);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Landmasses[landmass].Approach);
 					}
 				}
-				for (int num7 = 0; num7 < 8; num7++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num8 = 0; num8 < 8; num8++)
+					for (int other = 0; other < 8; other++)
 					{
-						LittleEndianStream.EmitWord(fileStream, Owner.World.Participants[num7].Relations[num8]);
+						LittleEndianStream.EmitWord(fileStream, Owner.World.Participants[participant].Relations[other]);
 					}
 				}
-				for (int num9 = 0; num9 < Owner.World.Participants.Length; num9++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num9].TownTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].TownTally);
 				}
-				for (int num10 = 0; num10 < Owner.World.Participants.Length; num10++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num10].TroopTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].TroopTally);
 				}
-				for (int num11 = 0; num11 < Owner.World.Participants.Length; num11++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num11].SoilTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].SoilTally);
 				}
-				for (int num12 = 0; num12 < Owner.World.Participants.Length; num12++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num12].ColonistTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].ColonistTally);
 				}
-				for (int num13 = 0; num13 < Owner.World.Participants.Length; num13++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num13].GrandTownExtent);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].GrandTownExtent);
 				}
-				for (int num14 = 0; num14 < Owner.World.Participants.Length; num14++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num14].MartialMight);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].MartialMight);
 				}
-				for (int num15 = 0; num15 < Owner.World.Participants.Length; num15++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num15].Standing);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Standing);
 				}
-				for (int num16 = 0; num16 < Owner.World.Participants.Length; num16++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num16].LevyRatio);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].LevyRatio);
 				}
-				for (int num17 = 0; num17 < Owner.World.Participants.Length; num17++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num17].Tally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Tally);
 				}
-				for (int num18 = 0; num18 < Owner.World.Participants.Length; num18++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num18].TouchParticipantTimeLeft);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].TouchParticipantTimeLeft);
 				}
-				for (int num19 = 0; num19 < Owner.World.Participants.Length; num19++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num19].HorizontalBegin);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].HorizontalBegin);
 				}
-				for (int num20 = 0; num20 < Owner.World.Participants.Length; num20++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num20].ChiefVisuals);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].ChiefVisuals);
 				}
-				for (int num21 = 0; num21 < 8; num21++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num22 = 0; num22 < 16; num22++)
+					for (int landmass = 0; landmass < 16; landmass++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num21].Landmasses[num22].Assault);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Landmasses[landmass].Assault);
 					}
 				}
-				for (int num23 = 0; num23 < 8; num23++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num24 = 0; num24 < 16; num24++)
+					for (int landmass = 0; landmass < 16; landmass++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num23].Landmasses[num24].Guard);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Landmasses[landmass].Guard);
 					}
 				}
-				for (int num25 = 0; num25 < 8; num25++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num26 = 0; num26 < 16; num26++)
+					for (int landmass = 0; landmass < 16; landmass++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num25].Landmasses[num26].TownTally);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].Landmasses[landmass].TownTally);
 					}
 				}
 				EmitContent(fileStream, 56574, 256);
-				for (int num27 = 0; num27 < 16; num27++)
+				for (int landmass = 0; landmass < 16; landmass++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Landmasses[num27].ConstructionSpotTally);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Landmasses[landmass].ConstructionSpotTally);
 				}
 				EmitContent(fileStream, 14194, 0, 1200);
-				for (int num28 = 0; num28 < Owner.World.TrucePlotContent.Length; num28++)
+				for (int plot = 0; plot < Owner.World.TrucePlotContent.Length; plot++)
 				{
-					fileStream.WriteByte(Owner.World.TrucePlotContent[num28]);
+					fileStream.WriteByte(Owner.World.TrucePlotContent[plot]);
 				}
-				for (int num29 = 0; num29 < Owner.World.Towns.Length; num29++)
+				for (int town = 0; town < Owner.World.Towns.Length; town++)
 				{
-					Owner.World.Towns[num29].WriteTo(fileStream);
+					Owner.World.Towns[town].WriteTo(fileStream);
 				}
 				// Order matters here. The stock frigate price goes back in, the 952-byte table is
 				// written, and then Apply restores the remastered values. The file never carries
@@ -617,83 +617,83 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				EmitContent(fileStream, 4394, 952);
 				RemasterUnitTable.Apply(Owner.Tables);
 				EmitContent(fileStream, 33236, 12288);
-				for (int num30 = 0; num30 < Owner.World.ChartSight.GetLength(0); num30++)
+				for (int column = 0; column < Owner.World.ChartSight.GetLength(0); column++)
 				{
-					for (int num31 = 0; num31 < Owner.World.ChartSight.GetLength(1); num31++)
+					for (int row = 0; row < Owner.World.ChartSight.GetLength(1); row++)
 					{
-						fileStream.WriteByte((byte)Owner.World.ChartSight[num30, num31]);
+						fileStream.WriteByte((byte)Owner.World.ChartSight[column, row]);
 					}
 				}
-				for (int num32 = 0; num32 < 8; num32++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num33 = 0; num33 < 16; num33++)
+					for (int site = 0; site < 16; site++)
 					{
-						fileStream.WriteByte((byte)Owner.World.Participants[num32].TacticalSites[num33].Live);
+						fileStream.WriteByte((byte)Owner.World.Participants[participant].TacticalSites[site].Live);
 					}
 				}
-				for (int num34 = 0; num34 < 8; num34++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num35 = 0; num35 < 16; num35++)
+					for (int site = 0; site < 16; site++)
 					{
-						fileStream.WriteByte((byte)Owner.World.Participants[num34].TacticalSites[num35].Strategy);
+						fileStream.WriteByte((byte)Owner.World.Participants[participant].TacticalSites[site].Strategy);
 					}
 				}
-				for (int num36 = 0; num36 < 8; num36++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num37 = 0; num37 < 16; num37++)
+					for (int site = 0; site < 16; site++)
 					{
-						fileStream.WriteByte((byte)Owner.World.Participants[num36].TacticalSites[num37].Place.X);
+						fileStream.WriteByte((byte)Owner.World.Participants[participant].TacticalSites[site].Place.X);
 					}
 				}
-				for (int num38 = 0; num38 < 8; num38++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num39 = 0; num39 < 16; num39++)
+					for (int site = 0; site < 16; site++)
 					{
-						fileStream.WriteByte((byte)Owner.World.Participants[num38].TacticalSites[num39].Place.Y);
+						fileStream.WriteByte((byte)Owner.World.Participants[participant].TacticalSites[site].Place.Y);
 					}
 				}
-				for (int num40 = 0; num40 < Owner.World.ScienceLeadingFoundVia.Length; num40++)
+				for (int science = 0; science < Owner.World.ScienceLeadingFoundVia.Length; science++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.ScienceLeadingFoundVia[num40]);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.ScienceLeadingFoundVia[science]);
 				}
-				for (int num41 = 0; num41 < 8; num41++)
+				for (int participant = 0; participant < 8; participant++)
 				{
-					for (int num42 = 0; num42 < 8; num42++)
+					for (int other = 0; other < 8; other++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num41].TroopsRuined[num42]);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].TroopsRuined[other]);
 					}
 				}
-				for (int num43 = 0; num43 < Owner.World.TownLabels.Length; num43++)
+				for (int label = 0; label < Owner.World.TownLabels.Length; label++)
 				{
-					for (int num44 = 0; num44 < 13; num44++)
+					for (int entry = 0; entry < 13; entry++)
 					{
 						// Writes exactly 13 characters per name, so every label must be at least
 						// 13 long, or this throws and the catch reports the save as failed. Each
 						// char keeps only its low byte.
-						fileStream.WriteByte((byte)Owner.World.TownLabels[num43][num44]);
+						fileStream.WriteByte((byte)Owner.World.TownLabels[label][entry]);
 					}
 				}
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.RerunContentSpan);
-				for (int num45 = 0; num45 < Owner.World.RerunContent.Length; num45++)
+				for (int entry = 0; entry < Owner.World.RerunContent.Length; entry++)
 				{
-					fileStream.WriteByte(Owner.World.RerunContent[num45]);
+					fileStream.WriteByte(Owner.World.RerunContent[entry]);
 				}
-				for (int num46 = 0; num46 < Owner.World.MarvelTownIndex.Length; num46++)
+				for (int wonder = 0; wonder < Owner.World.MarvelTownIndex.Length; wonder++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.MarvelTownIndex[num46]);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.MarvelTownIndex[wonder]);
 				}
-				for (int num47 = 0; num47 < Owner.World.Participants.Length; num47++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					for (int num48 = 0; num48 < Owner.World.Participants[num47].MissingTroops.Length; num48++)
+					for (int kind = 0; kind < Owner.World.Participants[participant].MissingTroops.Length; kind++)
 					{
-						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num47].MissingTroops[num48]);
+						LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].MissingTroops[kind]);
 					}
 				}
-				for (int num49 = 0; num49 < Owner.World.Participants.Length; num49++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					for (int num50 = 0; num50 < Owner.World.Participants[num49].ScienceObtainedSince.Length; num50++)
+					for (int science = 0; science < Owner.World.Participants[participant].ScienceObtainedSince.Length; science++)
 					{
-						fileStream.WriteByte((byte)Owner.World.Participants[num49].ScienceObtainedSince[num50]);
+						fileStream.WriteByte((byte)Owner.World.Participants[participant].ScienceObtainedSince[science]);
 					}
 				}
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.DirtyCellTally);
@@ -704,45 +704,45 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.HighestScienceTally);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[Owner.World.PersonParticipantIndex].ComingScienceTally);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.DiagonalMarkers);
-				for (int num51 = 0; num51 < Owner.World.Participants.Length; num51++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num51].ResearchLevyRatio);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].ResearchLevyRatio);
 				}
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.FollowingCollectionRound);
-				for (int num52 = 0; num52 < Owner.World.Participants.Length; num52++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num52].RunningSagaStanding);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].RunningSagaStanding);
 				}
 				EmitContent(fileStream, 14194, 5856, 1440);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.StarshipMarkers);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[Owner.World.PersonParticipantIndex].StarshipVictoryRatio);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.ComputerStarshipVictoryRatio);
-				for (int num53 = 0; num53 < Owner.World.Participants.Length; num53++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num53].StarshipArrivalSeason);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].StarshipArrivalSeason);
 				}
 				EmitContent(fileStream, 55582, 24);
 				EmitContent(fileStream, 45602, 24);
 				// Writes exactly 256 entries per plane. The load side reads TownPlaces.Length
 				// entries, so both sizes must agree.
-				for (int num54 = 0; num54 < 256; num54++)
+				for (int place = 0; place < 256; place++)
 				{
-					fileStream.WriteByte((byte)Owner.World.TownPlaces[num54].X);
+					fileStream.WriteByte((byte)Owner.World.TownPlaces[place].X);
 				}
-				for (int num55 = 0; num55 < 256; num55++)
+				for (int place = 0; place < 256; place++)
 				{
-					fileStream.WriteByte((byte)Owner.World.TownPlaces[num55].Y);
+					fileStream.WriteByte((byte)Owner.World.TownPlaces[place].Y);
 				}
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.CastleTier);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.TruceRoundTally);
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.ComputerRivalTally);
-				for (int num56 = 0; num56 < Owner.World.Participants.Length; num56++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num56].StarshipInhabitants);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].StarshipInhabitants);
 				}
-				for (int num57 = 0; num57 < Owner.World.Participants.Length; num57++)
+				for (int participant = 0; participant < Owner.World.Participants.Length; participant++)
 				{
-					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[num57].StarshipLiftoffSeason);
+					LittleEndianStream.EmitSignedWord(fileStream, Owner.World.Participants[participant].StarshipLiftoffSeason);
 				}
 				LittleEndianStream.EmitSignedWord(fileStream, Owner.World.ParticipantIdentifierMarkers);
 				// Closes the .SVE before the sidecars are written. The using disposes it again,
@@ -786,17 +786,17 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 
 	private void ReadIntoMemory(Stream source, uint location, ushort span)
 	{
-		byte[] array = new byte[span];
+		byte[] content = new byte[span];
 		// ReadExactly throws when the file ends early, which fails the whole load.
-		source.ReadExactly(array, 0, span);
-		Processor.Storage.EmitChunk(location, array, 0, span);
+		source.ReadExactly(content, 0, span);
+		Processor.Storage.EmitChunk(location, content, 0, span);
 	}
 
 	private void WriteFromMemory(Stream sink, uint location, ushort span)
 	{
-		byte[] array = new byte[span];
-		Processor.Storage.ReadChunk(location, array, 0, span);
-		sink.Write(array, 0, span);
+		byte[] content = new byte[span];
+		Processor.Storage.ReadChunk(location, content, 0, span);
+		sink.Write(content, 0, span);
 	}
 
 	private void EmitContent(Stream sink, ushort stagingAddress, ushort span)
@@ -905,21 +905,21 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			{
 				return false;
 			}
-			int num = 0;
+			int matches = 0;
 			for (int i = 0; i < 50; i++)
 			{
 				for (int j = 0; j < 80; j++)
 				{
-					bool flag = Owner.MapOperations.ObtainTerrainType(j, i) == 10;
-					bool flag2 = videoGraphicsBitmap.ObtainDot(j, i) == 1;
-					if (flag == flag2)
+					bool mapOcean = Owner.MapOperations.ObtainTerrainType(j, i) == 10;
+					bool pictureOcean = videoGraphicsBitmap.ObtainDot(j, i) == 1;
+					if (mapOcean == pictureOcean)
 					{
-						num++;
+						matches++;
 					}
 				}
 			}
 			// 3400 of 4000 is 85%, so up to 600 cells may disagree.
-			return num >= 3400;
+			return matches >= 3400;
 		}
 		finally
 		{
@@ -948,15 +948,15 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			{
 				using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read))
 				{
-					int num = s.ReadByte();
-					int num2 = s.ReadByte();
-					if (num >= 0 && num2 >= 0)
+					int low = s.ReadByte();
+					int high = s.ReadByte();
+					if (low >= 0 && high >= 0)
 					{
 						// A save starts with RoundTally as a little-endian signed word, so bytes
 						// 0x2C, 0x01 give 300. A negative turn comes back as is. Both it and the
 						// -1 for a missing .SVE or .MAP, a file under two bytes or any I/O error
-						// are dropped by ShowImportList's num >= 0 test.
-						return (short)(num | (num2 << 8));
+						// are dropped by ShowImportList's turn >= 0 test.
+						return (short)(low | (high << 8));
 					}
 				}
 			}
@@ -1006,10 +1006,10 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				List<(int, int)> list = new List<(int, int)>();
 				for (int i = 0; i < 20; i++)
 				{
-					int num = PullAutosaveTurn(i);
-					if (num >= 0)
+					int turn = PullAutosaveTurn(i);
+					if (turn >= 0)
 					{
-						list.Add((i, num));
+						list.Add((i, turn));
 					}
 				}
 				// Sorts newest first by turn. List.Sort is not stable, so slots with equal turns
@@ -1188,10 +1188,10 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 		// load path reads the name again from memory, so it sees this change.
 		if (!text.EndsWith(".SVE", StringComparison.OrdinalIgnoreCase))
 		{
-			int num = text.LastIndexOf('.');
-			if (num >= 0)
+			int dot = text.LastIndexOf('.');
+			if (dot >= 0)
 			{
-				Owner.Runtime.CopyText((ushort)(documentNameAddress + num + 1), "SVE");
+				Owner.Runtime.CopyText((ushort)(documentNameAddress + dot + 1), "SVE");
 			}
 			else
 			{
