@@ -94,7 +94,7 @@ public class SettlementAndScoring : GameComponent, ISettlementAndScoring
         // The city name is built in Words and kept as text code 3 for the topic dialogs. Words is
         // then cleared, so only text appended below reaches ReportCityDisaster.
         var message = EmptyMessage().City(townIndex);
-        Owner.Codes.Set(3, ((object)Owner.Words).ToString());
+        Owner.Codes.Set(3, Owner.Words.ToString());
         Owner.Words.Clear();
 
         // Draws not matching cases 0–6 go to the revolt check.
@@ -268,7 +268,7 @@ public class SettlementAndScoring : GameComponent, ISettlementAndScoring
         Message(civilizationName).Text(" Citizens (").Number((short)signedThreatRatio).Text(")");
         if (marker)
         {
-            Owner.TextPainter.DrawTextWithShadow(((object)Owner.Words).ToString(), 16, visualTextY, 15);
+            Owner.TextPainter.DrawTextWithShadow(Owner.Words.ToString(), 16, visualTextY, 15);
         }
 
         // Wonder rows start 16 below the last icon row. The Achievements heading is drawn at this
@@ -310,7 +310,7 @@ public class SettlementAndScoring : GameComponent, ISettlementAndScoring
         Message(civilizationName).Text(" Achievements (").Number((short)signedMarkDifference).Text(")");
         if (marker)
         {
-            Owner.TextPainter.DrawTextWithShadow(((object)Owner.Words).ToString(), 16, scoreText, 15);
+            Owner.TextPainter.DrawTextWithShadow(Owner.Words.ToString(), 16, scoreText, 15);
         }
 
         Owner.World.Participants[0].Tally = (short)(signedMarkDifference + signedThreatRatio);

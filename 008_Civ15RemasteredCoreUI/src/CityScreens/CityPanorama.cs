@@ -50,7 +50,7 @@ public class CityPanorama : GameComponent, ICityPanorama
 
         if (Owner.Words.Length < 120)
         {
-            statusText = ((object)Owner.Words).ToString();
+            statusText = Owner.Words.ToString();
         }
 
         var headerMessage = EmptyMessage();
@@ -366,10 +366,10 @@ public class CityPanorama : GameComponent, ICityPanorama
             {
                 headerMessage = EmptyMessage();
                 headerMessage.City(townIndex);
-                Owner.TextPainter.DrawCenteredTextWithShadowToPrimaryScreen(((object)Owner.Words).ToString(), 160, 2, 15);
+                Owner.TextPainter.DrawCenteredTextWithShadowToPrimaryScreen(Owner.Words.ToString(), 160, 2, 15);
                 Owner.Words.Clear();
                 Owner.TurnHooks.FormatCurrentYear();
-                Owner.TextPainter.DrawCenteredTextWithShadowToPrimaryScreen(((object)Owner.Words).ToString(), 160, 15, 15);
+                Owner.TextPainter.DrawCenteredTextWithShadowToPrimaryScreen(Owner.Words.ToString(), 160, 15, 15);
             }
             else
             {

@@ -474,11 +474,11 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         Owner.TurnLogic.WaitForKey();
         GameMessage startripgame = Message(Tables.CivilizationPlural(participantIndex));
         startripgame = startripgame.Text(" LAUNCH space ship!");
-        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(((object)Owner.Words).ToString(), 160, 92, 0x000F);
+        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), 160, 92, 0x000F);
         startripgame = Message("Estimate arrival in ");
         startripgame = startripgame.Number((int)Owner.World.Participants[participantIndex].StarshipArrivalSeason);
         startripgame = startripgame.Text(".\n");
-        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(((object)Owner.Words).ToString(), 160, 100, 0x000F);
+        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), 160, 100, 0x000F);
         Owner.World.Participants[participantIndex].StarshipLiftoffSeason = Owner.World.Season;
         // The person launches from the spaceship screen already on display. A computer launch sets
         // up the scenery and restores it itself.
@@ -598,7 +598,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         // gives "R.S.S.".
         Owner.Words[leaderStart - 0x0007] = initial;
         Owner.TextPainter.DrawCenteredTextToPrimaryScreen(
-                ((object)Owner.Words).ToString(),
+                Owner.Words.ToString(),
                 0xA0,
                 1,
                 0x0000
@@ -696,7 +696,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         // Colonists are shown in tens of thousands, so 3 prints "30,000".
         populationMessage.Text("0,000");
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, 0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, 0);
         lineY += 8;
 
         // The divisors are clamped to 1..99, so an empty ship never divides by zero.
@@ -706,7 +706,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         var supportMessage = Message("Support: ");
         supportMessage.Number(supportRatio);
         supportMessage.Text("%");
-        Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, supportRatio < 100 ? (ushort)0x0004 : (ushort)0);
+        Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, supportRatio < 100 ? (ushort)0x0004 : (ushort)0);
         lineY += 8;
         successChance = CentralProcessor.SignedQuotient((short)(Owner.Helpers.ClampValue(supportRatio, 0, 100) * successChance), 100);
 
@@ -719,7 +719,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         energyMessage.Text("%");
         successChance = CentralProcessor.SignedQuotient((short)(Owner.Helpers.ClampValue(energy, 0, 100) * successChance), 100);
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, energy < 100 ? (ushort)0x0004 : (ushort)0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, energy < 100 ? (ushort)0x0004 : (ushort)0);
         lineY += 16;
 
         if (shown)
@@ -732,7 +732,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         massMessage.Number(TenthsRules.Tenth((short)mass));
         massMessage.Text("00 tons");
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, 0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, 0);
         lineY += 8;
 
         short propulsion = (short)Owner.Helpers.ClampValue(Spaceship.Propulsion, 1, 99);
@@ -741,7 +741,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         fuelMessage.Number(fuelRatio);
         fuelMessage.Text("%");
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, fuelRatio < 100 ? (ushort)0x0004 : (ushort)0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, fuelRatio < 100 ? (ushort)0x0004 : (ushort)0);
         lineY += 8;
 
         if (shown)
@@ -762,7 +762,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         timeMessage.Number(TenthsRules.Tenth(flightTime));
         timeMessage.Text(" Years");
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, 0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, 0);
         lineY += 16;
 
         // The flight-time penalty can push the chance below zero, hence this clamp.
@@ -775,7 +775,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         successMessage.Number(successChance);
         successMessage.Text("% ---");
         if (shown)
-            Owner.TextPainter.DrawTextToPrimaryScreen(((object)Owner.Words).ToString(), 242, lineY, 0);
+            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 242, lineY, 0);
 
         // The next free line leaves a 16-pixel gap below the success rate.
         return (successChance, flightTime, (short)(lineY + 16));
@@ -851,7 +851,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         Owner.Services.FloodBox(Screen.Box, 0, 0, 320, 200, 0x0000);
         GameMessage spacetext = Message(Tables.CivilizationPlural(participantIndex));
         spacetext = spacetext.Text(" build space ship.\n");
-        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(((object)Owner.Words).ToString(), 160, 96, 0x000F);
+        Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), 160, 96, 0x000F);
         Owner.Conquest.WaitForKeyPressOrMouseClick();
         DrawSpaceScenery();
         Owner.TurnLogic.WaitForKey();
