@@ -1198,15 +1198,15 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				Owner.Runtime.CopyText((ushort)(documentNameAddress + text.Length), ".SVE");
 			}
 		}
-		ushort num2 = 1;
+		ushort result = 1;
 		// A nonzero marker only previews the file. It appends a one-line description to Words and
 		// returns 0 when the file cannot be opened. Marker 0 loads the game and returns 0 when the
 		// load fails.
 		if (marker != 0)
 		{
 			Files.LoadFile = (ushort)Owner.Runtime.OpenHandle(documentNameAddress, 32768);
-			short num3 = (short)Files.LoadFile;
-			if (num3 == -1)
+			short handle = (short)Files.LoadFile;
+			if (handle == -1)
 			{
 				Owner.Words.Append(" (EMPTY)\n");
 			}
@@ -1215,35 +1215,35 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				// These offsets follow the .SVE header written by SaveGameContent: 2 for the
 				// player, 8 for the year and 10 for the difficulty. Leader names run from 16 in
 				// 14-byte fields and civilization plurals from 128 in 12-byte fields.
-				Owner.Runtime.SeekHandle(num3, 2, 0);
-				Owner.Runtime.ReadHandle(num3, Owner.Globals.Files.SavedHumanPlayerAddress, 2);
-				Owner.Runtime.SeekHandle(num3, 8, 0);
-				Owner.Runtime.ReadHandle(num3, Owner.Globals.Files.SavedYearAddress, 2);
+				Owner.Runtime.SeekHandle(handle, 2, 0);
+				Owner.Runtime.ReadHandle(handle, Owner.Globals.Files.SavedHumanPlayerAddress, 2);
+				Owner.Runtime.SeekHandle(handle, 8, 0);
+				Owner.Runtime.ReadHandle(handle, Owner.Globals.Files.SavedYearAddress, 2);
 				Owner.Words.Append(" ");
-				Owner.Runtime.SeekHandle(num3, 10, 0);
-				Owner.Runtime.ReadHandle(num3, Owner.Globals.Files.SavedDifficultyAddress, 2);
+				Owner.Runtime.SeekHandle(handle, 10, 0);
+				Owner.Runtime.ReadHandle(handle, Owner.Globals.Files.SavedDifficultyAddress, 2);
 				// Difficulty words lie 2 bytes apart from 13218, so difficulty 3 reads the word at
 				// 13224.
 				Owner.Words.Append(Processor.PullGlobalWord((ushort)((Files.SavedDifficulty << 1) + 13218)));
 				Owner.Words.Append(" ");
-				Owner.Runtime.SeekHandle(num3, 14 * (short)Files.SavedHumanPlayer + 16, 0);
-				string value = Owner.Runtime.ReadText(num3, 14);
-				Owner.Words.Append(value);
-				Owner.Runtime.SeekHandle(num3, 12 * (short)Files.SavedHumanPlayer + 128, 0);
-				string value2 = Owner.Runtime.ReadText(num3, 12);
+				Owner.Runtime.SeekHandle(handle, 14 * (short)Files.SavedHumanPlayer + 16, 0);
+				string leader = Owner.Runtime.ReadText(handle, 14);
+				Owner.Words.Append(leader);
+				Owner.Runtime.SeekHandle(handle, 12 * (short)Files.SavedHumanPlayer + 128, 0);
+				string plural = Owner.Runtime.ReadText(handle, 12);
 				Owner.Words.Append(", ");
-				Owner.Words.Append(value2);
+				Owner.Words.Append(plural);
 				Owner.Words.Append("/");
-				short num4 = (short)Files.SavedYear;
-				Owner.Words.Append(Owner.Runtime.IntegerToText(Math.Abs(num4), 10));
+				short year = (short)Files.SavedYear;
+				Owner.Words.Append(Owner.Runtime.IntegerToText(Math.Abs(year), 10));
 				// Year -3000 shows as 3000 BC; 0 and above show AD.
-				Owner.Words.Append((num4 < 0) ? " BC\n" : " AD\n");
+				Owner.Words.Append((year < 0) ? " BC\n" : " AD\n");
 			}
 			// Close runs even when the open returned -1.
-			Owner.Runtime.CloseHandle(num3);
-			if (num3 == -1)
+			Owner.Runtime.CloseHandle(handle);
+			if (handle == -1)
 			{
-				num2 = 0;
+				result = 0;
 			}
 		}
 		else
@@ -1262,7 +1262,7 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			// 32766 is 0x7FFE, so this clears bits 0 and 15 and keeps the rest.
 			Owner.World.StarshipMarkers &= 32766;
 		}
-		return num2;
+		return result;
 	}
 
 	/// <summary>
@@ -1297,9 +1297,9 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 				Owner.Startup.ShowMouseCursor();
 				// 21 lines are the title plus 20 slots, and 100 - (168 + 8) / 2 = 12, already
 				// even, so the menu starts at row 12.
-				int num2 = 21;
-				int num3 = Math.Max(4, (100 - ((num2 * 8) + 8) / 2) & 0xFFFE);
-				slot = Owner.Dialogs.ShowMenu(47622, 48, num3);
+				int lines = 21;
+				int top = Math.Max(4, (100 - ((lines * 8) + 8) / 2) & 0xFFFE);
+				slot = Owner.Dialogs.ShowMenu(47622, 48, top);
 				Owner.Startup.HideMouseCursor();
 			}
 			if (slot != 65535)
@@ -1383,7 +1383,7 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 		{
 			Owner.UnitOperations.DrawBusyIndicator();
 		}
-		ushort num;
+		ushort key;
 		do
 		{
 			Owner.Words.Set((Files.LoadingGame != 0) ? "  Which drive contains your\n    saved game files?\n\n            " : "  Which drive contains your\n     Save Game disk?\n\n            ");
@@ -1391,27 +1391,27 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			Owner.Words.Append(":\n\n    Press drive letter and\nReturn when disk is inserted.\n");
 			Owner.Words.Append("    Press Escape to cancel.\n");
 			Owner.BlockText.DrawTextChunk(99, 80, 72, 0);
-			num = Owner.Dialogs.ReadNavigationKey();
+			key = Owner.Dialogs.ReadNavigationKey();
 			// Keys A–F in either case pick drives 0–5 and redraw the prompt. Return keeps the
 			// current choice and Escape sets 65535. Other keys only redraw.
-			for (ushort num2 = 0; num2 < 6; num2++)
+			for (ushort drive = 0; drive < 6; drive++)
 			{
-				if (num == 65 + num2 || num == 97 + num2)
+				if (key == 65 + drive || key == 97 + drive)
 				{
-					Files.SaveDrive = num2;
+					Files.SaveDrive = drive;
 				}
 			}
-			if (num == 27)
+			if (key == 27)
 			{
 				Files.SaveDrive = 65535;
 			}
 			Owner.Services.FloodBox(Screen.Box, 80, 88, 160, 24, 15);
 		}
-		while (num != 13 && num != 27);
+		while (key != 13 && key != 27);
 		Owner.Services.FloodBox(Screen.Box, 8, 8, 304, 184, 15);
-		ushort num3 = Files.SaveDrive;
+		ushort chosen = Files.SaveDrive;
 		// Escape skips the check. CheckDrive probes only drives 0 and 1.
-		if (num3 != 65535 && CheckDrive(num3) == 0)
+		if (chosen != 65535 && CheckDrive(chosen) == 0)
 		{
 			Owner.Words.Set("No Disk in Drive A.\n");
 			// Overwrites the 'A' in place. With the text drawn from 47622, 47619 + 20 is character
@@ -1423,30 +1423,29 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 		// Writes the lowercase letter at 16838, the first byte of the name buffer that LoadGame
 		// and SaveGame read, so drive 2 writes 'c'.
 		Processor.EmitGlobalByte(16838, (byte)((byte)Files.SaveDrive + 97));
-		num3 = Files.SaveDrive;
-		return num3;
+		return Files.SaveDrive;
 	}
 
 	public ushort CheckDrive(ushort driveIndex)
 	{
 		using JournalScope scope = Processor.Journal.Scope($"VerifyDrive({driveIndex})");
-		ushort num = 1;
+		ushort present = 1;
 		// The signed compare means only drives 0 and 1 are probed and others count as present. It
 		// makes up to three attempts, with FirmwareDiskCall(0, 0) after each failure. It returns 1
 		// when present and 0 when not.
 		if ((short)driveIndex <= 1)
 		{
-			num = 0;
-			for (int i = 0; i < 3 && num == 0; i++)
+			present = 0;
+			for (int i = 0; i < 3 && present == 0; i++)
 			{
 				if (Owner.Runtime.FirmwareDiskCall(4, driveIndex))
 				{
-					num = 1;
+					present = 1;
 					continue;
 				}
 				Owner.Runtime.FirmwareDiskCall(0, 0);
 			}
 		}
-		return num;
+		return present;
 	}
 }
