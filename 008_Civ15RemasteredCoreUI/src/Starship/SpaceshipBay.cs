@@ -286,7 +286,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         // 999 means no free slot of a later group has been seen. While it stays 999, place -
         // lessPlace is negative, so the four-slot limit cannot stop the scan.
         ushort lessPlace = 999;
-        bool flag = false;
+        bool matched = false;
         byte kind;
         do
         {
@@ -301,7 +301,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
                     lessPlace = place;
                 if (gridKind / 0x0003 == partKind)
                 {
-                    flag = true;
+                    matched = true;
                     break;
                 }
             }
@@ -317,7 +317,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         ushort success;
         if (stillSuspicious && lessPlace == 999)
             success = 2;
-        else if (!flag)
+        else if (!matched)
             success = 1;
         else if (stillSuspicious && lessPlace != 999)
             success = 1;
@@ -337,7 +337,7 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
         DrawSpaceScenery();
         DrawSpaceship(participantIndex, 15, 0x0000);
         Owner.TurnLogic.WaitForKey();
-        bool flag = false;
+        bool partChosen = false;
         while (true)
         {
             short type = 2;
@@ -386,20 +386,20 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
             Owner.Startup.HideMouseCursor();
             // Structure picks its own slot and leaves the loop even when none is found. Other
             // kinds need a free slot of exactly the chosen type.
-            ushort num = ((partKind != 0x0000) ? FindSpaceshipSlot(participantIndex, type) : ChooseSpaceshipStructureSlot(participantIndex));
-            if (num != 0xFFFF)
+            ushort slot = ((partKind != 0x0000) ? FindSpaceshipSlot(participantIndex, type) : ChooseSpaceshipStructureSlot(participantIndex));
+            if (slot != 0xFFFF)
             {
                 Processor.EmitByte((ushort)0x3772,
-                        SpaceshipGridOffset(participantIndex, num),
-                        (byte)LayoutSlotKind(num)
+                        SpaceshipGridOffset(participantIndex, slot),
+                        (byte)LayoutSlotKind(slot)
                 );
-                flag = true;
+                partChosen = true;
                 break;
             }
 
             if (partKind == 0x0000)
             {
-                flag = true;
+                partChosen = true;
                 break;
             }
 
@@ -412,15 +412,15 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
                         | (1 << SpaceshipSlotRules.CompleteBit(type, partKind))
                     )
             );
-            GameMessage notepartgame = Message("No further ");
-            notepartgame = notepartgame.Text(SpaceshipSlotRules.PartName(type));
-            notepartgame = notepartgame.Text(" required.\n");
-            notepartgame.Dialog(120, 80);
+            GameMessage notice = Message("No further ");
+            notice = notice.Text(SpaceshipSlotRules.PartName(type));
+            notice = notice.Text(" required.\n");
+            notice.Dialog(120, 80);
         }
 
         // The first part placed sets bit 8 + participantIndex. At that moment every participant
         // from 1 to 7 already building gets TouchParticipantTimeLeft reset to 0.
-        if (flag && (Owner.World.StarshipMarkers & (1 << (byte)(participantIndex + 0x08))) == 0x0000)
+        if (partChosen && (Owner.World.StarshipMarkers & (1 << (byte)(participantIndex + 0x08))) == 0x0000)
         {
             for (short otherPlayer = 1; otherPlayer < 8; otherPlayer++)
             {
@@ -883,17 +883,17 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
 
     private ushort FindSpaceshipSlot(short participantIndex, short kind)
     {
-        ushort num = 0;
-        byte kind2;
+        ushort slot = 0;
+        byte marker;
         do
         {
-            sbyte kind3;
-            if (SpaceshipSlotFree(participantIndex, num, out kind3) && kind3 == kind)
-                return num;
-            num = (ushort)(num + 1);
-            kind2 = LayoutSlotMarker(num);
+            sbyte slotKind;
+            if (SpaceshipSlotFree(participantIndex, slot, out slotKind) && slotKind == kind)
+                return slot;
+            slot = (ushort)(slot + 1);
+            marker = LayoutSlotMarker(slot);
         }
-        while (kind2 != 255);
+        while (marker != 255);
         return 65535;
     }
 
@@ -901,14 +901,14 @@ public class SpaceshipBay : GameComponent, ISpaceshipBay
     {
         ushort firstFreeLower = 99;
         ushort lastBuiltLower = 65535;
-        for (ushort num = 0; num < 33; num = (ushort)(num + 1))
-            NoteSpaceshipStructureSlot(participantIndex, num, ref firstFreeLower, ref lastBuiltLower);
+        for (ushort slot = 0; slot < 33; slot = (ushort)(slot + 1))
+            NoteSpaceshipStructureSlot(participantIndex, slot, ref firstFreeLower, ref lastBuiltLower);
         ushort firstFreeUpper = 99;
         ushort lastBuiltUpper = 65535;
-        for (ushort num = 33; ; num = (ushort)(num + 1))
+        for (ushort slot = 33; ; slot = (ushort)(slot + 1))
         {
-            NoteSpaceshipStructureSlot(participantIndex, num, ref firstFreeUpper, ref lastBuiltUpper);
-            if (LayoutSlotMarker(num + 1) == 255)
+            NoteSpaceshipStructureSlot(participantIndex, slot, ref firstFreeUpper, ref lastBuiltUpper);
+            if (LayoutSlotMarker(slot + 1) == 255)
                 break;
         }
 
