@@ -484,14 +484,14 @@ public class CivilWar : GameComponent, ICivilWar
             (sbyte)Troops.PullAt(troop, 1),
             (sbyte)Troops.PullAt(troop, 2));
 
-        ushort creationKind = Owner.UnitOperations.CreateUnit(
+        ushort createdTroop = Owner.UnitOperations.CreateUnit(
             rebelIndex,
             unitKind,
             (sbyte)Troops.PullAt(troop, 1),
             (sbyte)Troops.PullAt(troop, 2));
 
         // The value CreateUnit returns is used as the new unit's slot number.
-        ushort rebelSlot = (ushort)((ushort)(12 * creationKind) + (ushort)(1536 * rebelIndex));
+        ushort rebelSlot = (ushort)((ushort)(12 * createdTroop) + (ushort)(1536 * rebelIndex));
 
         // Keeps byte 0 of the old record with bit 0 cleared.
         Troops.AssignAt(rebelSlot, 0, (byte)(Troops.PullAt(troop, 0) & 254));
@@ -541,13 +541,13 @@ public class CivilWar : GameComponent, ICivilWar
             (sbyte)Troops.PullAt(troop, 1),
             (sbyte)Troops.PullAt(troop, 2));
 
-        ushort projectedKind = Owner.UnitOperations.CreateUnit(
+        ushort projectedTroop = Owner.UnitOperations.CreateUnit(
             rebelIndex,
             unitKind,
             (sbyte)Troops.PullAt(troop, 1),
             (sbyte)Troops.PullAt(troop, 2));
 
-        ushort projectedSlot = (ushort)((ushort)(1536 * rebelIndex) + (ushort)(12 * projectedKind));
+        ushort projectedSlot = (ushort)((ushort)(1536 * rebelIndex) + (ushort)(12 * projectedTroop));
 
         Troops.AssignAt(projectedSlot, 0, (byte)(Troops.PullAt(troop, 0) & 254));
 

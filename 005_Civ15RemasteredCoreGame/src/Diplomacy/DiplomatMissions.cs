@@ -526,12 +526,12 @@ namespace Civ_1_5_Remastered.Core.Game.Diplomacy
             // The live unit counts move with the unit: one less for the old owner, and one more
             // for the buyer only if CreateUnit did not return 65535.
             this.Owner.World.Participants[participantIndex].LiveTroops[kindIndex]--;
-            ushort sentunitindex = this.Owner.UnitOperations.CreateUnit(firstParticipantIndex, kindIndex, memory.PullSigned(participantIndex, troopIndex, 1), memory.PullSigned(participantIndex, troopIndex, 2));
-            if (sentunitindex != 65535)
+            ushort createdTroop = this.Owner.UnitOperations.CreateUnit(firstParticipantIndex, kindIndex, memory.PullSigned(participantIndex, troopIndex, 1), memory.PullSigned(participantIndex, troopIndex, 2));
+            if (createdTroop != 65535)
             {
                 this.Owner.World.Participants[firstParticipantIndex].LiveTroops[kindIndex]++;
                 // The new unit's byte 9 gets the bit of the participant it was bought from.
-                memory.Assign(firstParticipantIndex, (int)sentunitindex, 9, (byte)(memory.Pull(firstParticipantIndex, (int)sentunitindex, 9) | (1 << participantIndex)));
+                memory.Assign(firstParticipantIndex, (int)createdTroop, 9, (byte)(memory.Pull(firstParticipantIndex, (int)createdTroop, 9) | (1 << participantIndex)));
             }
             this.Owner.World.Participants[firstParticipantIndex].Gold -= price;
             if (participantIndex == personParticipantIndex)
@@ -547,7 +547,7 @@ namespace Civ_1_5_Remastered.Core.Game.Diplomacy
             var city = this.Owner.World.Towns[townIndex];
             // Sight bit of the new owner; the town tile and its 20 surrounding offsets are
             // revealed to it.
-            sbyte flag = (sbyte)(byte)(1 << (byte)participantIndex);
+            sbyte sightBit = (sbyte)(byte)(1 << (byte)participantIndex);
             this.Processor.SegmentExtra.Word = (ushort)0x3772;
             ChartSightGrid sights;
             ushort horizontalIndex;
@@ -555,13 +555,13 @@ namespace Civ_1_5_Remastered.Core.Game.Diplomacy
             sights = this.Owner.World.ChartSight;
             horizontalIndex = (ushort)horizontalLocation;
             verticalIndex = (ushort)verticalLocation;
-            sights[horizontalIndex, verticalIndex] = (sbyte)(sights[horizontalIndex, verticalIndex] | flag);
+            sights[horizontalIndex, verticalIndex] = (sbyte)(sights[horizontalIndex, verticalIndex] | sightBit);
             for (int offsetIndex = 0; offsetIndex < 20; offsetIndex++)
             {
                 sights = this.Owner.World.ChartSight;
-                verticalIndex = (ushort)(this.Owner.TownDeltas[offsetIndex].X + horizontalLocation);
-                horizontalIndex = (ushort)(this.Owner.TownDeltas[offsetIndex].Y + verticalLocation);
-                sights[verticalIndex, horizontalIndex] = (sbyte)(sights[verticalIndex, horizontalIndex] | flag);
+                horizontalIndex = (ushort)(this.Owner.TownDeltas[offsetIndex].X + horizontalLocation);
+                verticalIndex = (ushort)(this.Owner.TownDeltas[offsetIndex].Y + verticalLocation);
+                sights[horizontalIndex, verticalIndex] = (sbyte)(sights[horizontalIndex, verticalIndex] | sightBit);
             }
             short personParticipantIndex = this.Owner.World.PersonParticipantIndex;
             ushort[] personRelations = this.Owner.World.Participants[personParticipantIndex].Relations;
@@ -601,13 +601,13 @@ namespace Civ_1_5_Remastered.Core.Game.Diplomacy
                     this.Owner.UnitOperations.DestroyUnit(ownerIndex, sentUnitIndex);
                     this.Owner.MapOperations.MapAssignCityOwner(participantIndex, sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 1), sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 2));
                     this.Owner.MapOperations.TagTileOwned(sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 1), sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 2));
-                    ushort sentunitindex = this.Owner.UnitOperations.CreateUnit(participantIndex, kindIndex, sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 1), sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 2));
-                    if (sentunitindex != 65535)
+                    ushort createdTroop = this.Owner.UnitOperations.CreateUnit(participantIndex, kindIndex, sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 1), sentUnitMemory.PullSigned(ownerIndex, sentUnitIndex, 2));
+                    if (createdTroop != 65535)
                     {
                         // A converted unit records its former owner's bit in byte 9 and this town
                         // in byte 11.
-                        sentUnitMemory.Assign(participantIndex, (int)sentunitindex, 9, (byte)(sentUnitMemory.Pull(participantIndex, (int)sentunitindex, 9) | (byte)(1 << ownerIndex)));
-                        sentUnitMemory.Assign(participantIndex, (int)sentunitindex, 11, (byte)townIndex);
+                        sentUnitMemory.Assign(participantIndex, (int)createdTroop, 9, (byte)(sentUnitMemory.Pull(participantIndex, (int)createdTroop, 9) | (byte)(1 << ownerIndex)));
+                        sentUnitMemory.Assign(participantIndex, (int)createdTroop, 11, (byte)townIndex);
                     }
                 }
             }

@@ -36,7 +36,7 @@ public partial class Cities : GameComponent, ICities
                 if (Value == 0
                     && (TownMemory.ConditionMarker & 128) == 0)
                 {
-                    var Upkeep = Tables.BuildingWord(
+                    var Cost = Tables.BuildingWord(
                         ListIndex + 1, 24);
                     var SaleBuilder = Message("Do you want to sell\nyour ");
                     SaleBuilder = SaleBuilder.Text(GameTables.BuildingText(
@@ -44,7 +44,7 @@ public partial class Cities : GameComponent, ICities
                     SaleBuilder = SaleBuilder.Text(" for ");
                     // The same price, ten times the table word, is shown and credited: word 4
                     // gives 40 gold.
-                    SaleBuilder = SaleBuilder.Number((short)(10 * (short)Upkeep));
+                    SaleBuilder = SaleBuilder.Number((short)(10 * (short)Cost));
                     SaleBuilder.Text("$?\n No.\n Yes.\n");
                     DrawingBox.TypefaceIndex = 1;
                     Owner.Startup.ShowMouseCursor();
@@ -54,7 +54,7 @@ public partial class Cities : GameComponent, ICities
                     {
                         Owner.World.Participants![
                             CityTurn.Owner].Gold
-                            += (short)(10 * Upkeep);
+                            += (short)(10 * Cost);
                         TownMemory.Structures -= StructureBit;
                         TownMemory.ConditionMarker
                             |= 128;

@@ -3478,14 +3478,14 @@ public class TurnController : GameComponent, ITurnController
         );
 
         var chart = Owner.MapOperations.Chart;
-        var flag = (ushort)0;
+        var coastal = (ushort)0;
         if (Owner.MapOperations.ObtainTerrainType(horizontalLocation, verticalLocation) == 11)
         {
-            flag = 1;
+            coastal = 1;
         }
         else
         {
-            for (int dir = 1; dir <= 8 && flag == 0; dir += 2)
+            for (int dir = 1; dir <= 8 && coastal == 0; dir += 2)
             {
                 short nearbyH = (short)(chart.DirectionHorizontal(dir) + horizontalLocation);
                 short nearbyV = (short)(chart.DirectionVertical(dir) + verticalLocation);
@@ -3495,12 +3495,12 @@ public class TurnController : GameComponent, ITurnController
                     && (terrain == 11 || terrain == 10
                                             || (improvements & 2) != 0))
                 {
-                    flag = 1;
+                    coastal = 1;
                 }
             }
         }
 
-        return flag;
+        return coastal;
     }
 
     public void DrawUnitInformation(short participantIndex, ushort troopIndex)
