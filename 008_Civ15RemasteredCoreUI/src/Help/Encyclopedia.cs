@@ -892,45 +892,36 @@ public class Encyclopedia : GameComponent, IEncyclopedia
         Owner.TextPainter.DrawCenteredTextToPrimaryScreen(Owner.Words.ToString(), titleHorizontal, 48, 7);
     }
 
+    /// <summary>
+    /// Wealth, Research and Food: the advance that allows the project and what half the net
+    /// shields become.
+    /// </summary>
+    private void DrawSpecialProjectDetails(short requiredTech, string product, short cursorVertical)
+    {
+        Owner.Words.Set("Requires ");
+        Owner.Words.Append(GameTables.TechnologyText(requiredTech));
+        Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
+        cursorVertical += 8;
+        Owner.Words.Set("Cost: Continuous project (no end).");
+        Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
+        cursorVertical += 8;
+        Owner.Words.Set("Effect: Converts 50% net shields to " + product + " each turn.");
+        Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
+    }
+
     private void DrawImprovementCivilopediaDetails(ushort scienceIndex, short cursorVertical)
     {
         if (scienceIndex == 100)
         {
-            ushort requiredTech = Tables.BuildingWord(10, 28);
-            Owner.Words.Set("Requires ");
-            Owner.Words.Append(GameTables.TechnologyText((short)requiredTech));
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Cost: Continuous project (no end).");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Effect: Converts 50% net shields to Gold each turn.");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
+            DrawSpecialProjectDetails((short)Tables.BuildingWord(10, 28), "Gold", cursorVertical);
         }
         else if (scienceIndex == 101)
         {
-            ushort requiredTech = Tables.BuildingWord(12, 28);
-            Owner.Words.Set("Requires ");
-            Owner.Words.Append(GameTables.TechnologyText((short)requiredTech));
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Cost: Continuous project (no end).");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Effect: Converts 50% net shields to Science each turn.");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
+            DrawSpecialProjectDetails((short)Tables.BuildingWord(12, 28), "Science", cursorVertical);
         }
         else if (scienceIndex == 102)
         {
-            Owner.Words.Set("Requires ");
-            Owner.Words.Append(GameTables.TechnologyText(12));
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Cost: Continuous project (no end).");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 9);
-            cursorVertical += 8;
-            Owner.Words.Set("Effect: Converts 50% net shields to Food each turn.");
-            Owner.TextPainter.DrawTextToPrimaryScreen(Owner.Words.ToString(), 12, cursorVertical, 2);
+            DrawSpecialProjectDetails(12, "Food", cursorVertical);
         }
         else
         {
