@@ -762,6 +762,9 @@ public class SaveGameStore : GameComponent, ISaveGameStore
 			{
 				Owner.Words.Set(ex.Message);
 				Owner.Dialogs.ShowMenu(47622, 4, 64);
+				// The save dialog then says "Game NOT saved", with its line for 13 (no write
+				// access) or 28 (disk full: errno 28 here, Windows error 112).
+				Files.FileError = (ushort)(ex is UnauthorizedAccessException ? 13 : (ex.HResult & 0xFFFF) is 28 or 112 ? 28 : 1);
 				result = false;
 			}
 			return result;

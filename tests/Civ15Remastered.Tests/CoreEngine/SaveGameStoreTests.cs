@@ -83,5 +83,21 @@ namespace Civ15Remastered.Tests.CoreEngine
                 Assert.Equal(saved, Snapshot(session.Engine));
             }
         }
+
+        [Fact]
+        public void ASaveThatCannotBeWrittenIsReportedNotSaved()
+        {
+            using var session = GameSession.StartEarthGame();
+            // A folder where the first slot's .SVE goes: the file can't be created.
+            Directory.CreateDirectory(Path.Combine(session.Engine.Processor.StandardFolder, "CIVIL0.SVE"));
+            session.Press(GameSession.Space, () => session.Engine.World.RoundTally >= 1);
+            session.Press('S', () => session.Words.Contains("drive"));
+            session.Press(GameSession.Enter, () => session.Words.Contains("Select Save File"));
+            session.Answer(GameSession.Enter);
+            session.Answer(GameSession.Enter);
+            session.WaitUntil(() => session.Words.Contains("saved"));
+            Assert.Contains("Game NOT saved", session.Words);
+            Assert.Contains("Write access denied", session.Words);
+        }
     }
 }
